@@ -1,0 +1,9 @@
+using WindowsShared.CommandLine;
+
+namespace Stratus.WindowsClient.Options
+{
+    public class SharedOptions : WindowsOptions
+    {
+
+    }
+}

@@ -1,0 +1,7 @@
+namespace Shared.Http
+{
+    public class HttpAcceptHeader
+    {
+        public string Accept { get; set; }
+    }
+}
