@@ -50,7 +50,7 @@ namespace WindowsServiceConfigurator
             {
                 var parsed = WindowsCommandLineParser.Parse<GetOptions, SetOptions, ResetOptions>(args, Console.Out);
 
-                parsed.InnerParsed.WithParsed(ParseLogs);
+                parsed.InnerParsed.WithParsed<SharedOptions>(ParseLogs);
 
                 return parsed.MapResult(
                     (GetOptions opts) => RunGetOptions(opts),

@@ -382,7 +382,7 @@ namespace Stratus.WindowsClient.Plap.RpcService
             Log.Debug("Responding to action.");
             try
             {
-                loginAction.PlapResponse(_configurationManager);
+                loginAction.ServiceResponse(_configurationManager);
                 return;
             }
             catch (OnboardingProviderNotSupportedException)

@@ -46,9 +46,9 @@ namespace Windows.Shared.Pipe
                 pipeAccessSecurity.AddAccessRule(accessRule);
             }
 
-            var pipeHandle = NativeNamedPipeServer.CreateNamedPipeServer(_pipeName, pipeAccessSecurity.GetSecurityDescriptorSddlForm(AccessControlSections.Access));
+            var pipeHandle = System.Environment.OSVersion.Platform == System.PlatformID.Win32NT ? NativeNamedPipeServer.CreateNamedPipeServer(_pipeName, pipeAccessSecurity.GetSecurityDescriptorSddlForm(AccessControlSections.Access)) : null;
 
-            var pipeServer = new PipeServer(new NamedPipeServerStream(PipeDirection.InOut, true, false, pipeHandle), _debugName, _allowedUser);
+            var pipeServer = new PipeServer(pipeHandle != null ? new NamedPipeServerStream(PipeDirection.InOut, true, false, pipeHandle) : new NamedPipeServerStream(_pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous), _debugName, _allowedUser);
 
             Log.Debug($"Creating PipeServer with name '{_pipeName}'");
             if (start)

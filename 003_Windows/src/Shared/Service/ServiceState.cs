@@ -1,0 +1,14 @@
+namespace Windows.Shared.Service
+{
+    public enum ServiceState
+    {
+        NotInstalled,
+        Stopped,
+        StartPending,
+        StopPending,
+        Running,
+        ContinuePending,
+        PausePending,
+        Paused
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Shared.Base.Exceptions
+{
+    public class NewClaimsTokenRequiredException : Exception
+    {
+        public NewClaimsTokenRequiredException(string message, Exception innerException) : base(message, innerException)
+        {
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Shared.Base.Exceptions
+{
+    public class OperationFailedException : Exception
+    {
+        public OperationFailedException(string message, Exception innerException) : base(message, innerException)
+        {
+        }
+    }
+}

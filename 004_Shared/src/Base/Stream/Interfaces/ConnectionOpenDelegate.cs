@@ -1,0 +1,4 @@
+namespace Shared.Base.Stream.Interfaces
+{
+    public delegate void ConnectionOpenDelegate(ICommunication communication);
+}

@@ -1,0 +1,7 @@
+namespace Shared.Base.Stream.Interfaces
+{
+    public interface ITextMessageCommunicationFactory
+    {
+        TextLineStreamToMessageCommunication Create();
+    }
+}

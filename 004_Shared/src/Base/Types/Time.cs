@@ -1,0 +1,29 @@
+using System.Diagnostics;
+
+namespace Shared.Base.Types
+{
+    /// <summary>
+    /// A point in time, in seconds since the start of the process.
+    /// </summary>
+    public class Time
+    {
+        private static readonly Stopwatch SinceStart = Stopwatch.StartNew();
+
+        public Time(double seconds)
+        {
+            Seconds = seconds;
+        }
+
+        public double Seconds { get; }
+
+        public static Time GetTimeInSecondsSinceStart()
+        {
+            return new Time(SinceStart.Elapsed.TotalSeconds);
+        }
+
+        public override string ToString()
+        {
+            return $"[Time: {Seconds:F3}s]";
+        }
+    }
+}

@@ -1,0 +1,16 @@
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Interfaces;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic {
+    public class RespondEnterPasswordSamlContractLogic : ContractLogicBase {
+        private readonly RespondGenericContract _contract;
+
+        public RespondEnterPasswordSamlContractLogic(RespondGenericContract contract) => _contract = contract;
+
+        public override ResultContract Response(IActionCenterConsumer actionCenter) {
+            return RespondUserAction<Action>(actionCenter, _contract.Id, action => action.Submit());
+        }
+    }
+}

@@ -1,0 +1,16 @@
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
+using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic {
+    public class RespondMfaPushContractLogic : ContractLogicBase {
+        private readonly UserActionContract _contract;
+
+        public RespondMfaPushContractLogic(UserActionContract contract) => _contract = contract;
+
+        public override ResultContract Response(IActionCenterConsumer actionCenter) {
+            return RespondUserAction<OtpAction>(actionCenter, _contract.Id, action => action.Submit());
+        }
+    }
+}

@@ -1,0 +1,4 @@
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts {
+    public class AppCanceledContract {
+    }
+}

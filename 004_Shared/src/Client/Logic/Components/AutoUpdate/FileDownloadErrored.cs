@@ -1,0 +1,3 @@
+namespace Shared.Client.Logic.Components.AutoUpdate {
+    public delegate void FileDownloadErrored(System.Exception exception);
+}

@@ -1,0 +1,7 @@
+namespace Shared.Client.Logic.Components.ClientApps.Interfaces
+{
+    public interface IUserActionEndListener
+    {
+        void UserActionFinished();
+    }
+}

@@ -1,0 +1,20 @@
+using System.Runtime.Serialization;
+
+namespace Shared.Client.Logic.Components.ControlChannel.Contracts
+{
+    [DataContract]
+    public class OtpContract : RemedyContract
+    {
+        [DataMember(Name = "providerId")]
+        public string ProviderId { get; set; }
+
+        [DataMember(Name = "message")]
+        public string Message { get; set; }
+
+        [DataMember(Name = "claimSuffix")]
+        public string ClaimSuffix { get; set; }
+
+        [DataMember(Name = "actionIdentifier")]
+        public string ActionIdentifier { get; set; }
+    }
+}

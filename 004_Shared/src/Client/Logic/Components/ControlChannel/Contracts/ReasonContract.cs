@@ -1,0 +1,17 @@
+using System.Runtime.Serialization;
+
+namespace Shared.Client.Logic.Components.ControlChannel.Contracts
+{
+    [DataContract]
+    public class ReasonContract : RemedyContract
+    {
+        [DataMember(Name = "message")]
+        public string Message { get; set; }
+
+        [DataMember(Name = "claimSuffix")]
+        public string ClaimSuffix { get; set; }
+
+        [DataMember(Name = "actionIdentifier")]
+        public string ActionIdentifier { get; set; }
+    }
+}

@@ -1,0 +1,14 @@
+using System.Runtime.Serialization;
+
+namespace Shared.Client.Logic.Components.ControlChannel.Contracts
+{
+    [DataContract]
+    public class TokenRenewalNotificationContract
+    {
+        [DataMember(Name = "id")]
+        public string Id { get; set; }
+
+        [DataMember(Name = "timeLeft")]
+        public int TimeLeft { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Shared.Client.Logic.Components.ControlChannel.Interfaces
+{
+    public enum Connection
+    {
+        Connected,
+        Disconnected
+    }
+}

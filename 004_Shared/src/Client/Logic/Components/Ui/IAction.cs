@@ -1,0 +1,6 @@
+namespace Shared.Client.Logic.Components.Ui {
+    public interface IAction {
+        void WaitForUserInput();
+        void Finish();
+    }
+}

@@ -1,0 +1,3 @@
+namespace Shared.Client.Logic.Components.Ui {
+    public delegate void OnActivateDelegate();
+}

@@ -1,0 +1,4 @@
+namespace Shared.Client.Logic.Components.Ui.Saml.Types {
+    public class LoginSamlContract {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Shared.Client.Logic.Components.UserAction.Types {
+    public class ConsumableProperties {
+        public bool ShowFullscreen { get; set; }
+        public string DisplayName { get; set; }
+    }
+}

@@ -1,0 +1,212 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Shared.Base.Stream.Interfaces;
+using Shared.Base.Types;
+using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
+using Shared.Client.Logic.Components.Sites;
+using Shared.Client.Logic.Exceptions;
+using Shared.Client.Logic.Provider.Interfaces;
+using Shared.Client.Tokens;
+using Shared.Debug;
+using Shared.Utility.Json;
+using Shared.Vpn;
+using StreamJsonRpc;
+
+namespace Shared.Client.Logic.Components.VpnDriver
+{
+    /// <summary>
+    ///     Deploys the Sites of the SiteStatusProvider, with the VPN certificate and the CA, to the VPN driver, and
+    ///     hands the Site statuses it reports back to the SiteStatusProvider and on as session details.
+    ///     Process runs on the logic thread; the driver's reports and the site configuration arrive on others.
+    /// </summary>
+    public class VpnDriverLogic : IDisposable
+    {
+        private readonly ITextMessageCommunicationFactory _driverCommunicationFactory;
+        private readonly ICertificateProvider _certificateProvider;
+        private readonly SiteStatusProvider _siteStatusProvider;
+        private readonly object _reportLock = new object();
+
+        private DriverVpnDevice _device;
+        private VpnDeployment _deployment;
+        private string _deployed;
+        private bool _incompatible;
+        private Sites.Types.Sites _reportedSites;
+        private string _reportedIp4;
+        private string _reportedIp6;
+
+        public VpnDriverLogic(ITextMessageCommunicationFactory driverCommunicationFactory,
+            ICertificateProvider certificateProvider, SiteStatusProvider siteStatusProvider)
+        {
+            _driverCommunicationFactory = driverCommunicationFactory;
+            _certificateProvider = certificateProvider;
+            _siteStatusProvider = siteStatusProvider;
+            _siteStatusProvider.OnSiteConfigUpdated += HandleSiteConfigUpdated;
+        }
+
+        public event VpnDriverSettingsChangedDelegate OnVpnDriverSettingsChanged;
+
+        public LogicStatus Status { get; private set; } = LogicStatus.Idle;
+
+        public void Process(Time currentTime)
+        {
+            if (_incompatible)
+            {
+                return;
+            }
+
+            try
+            {
+                if (_device == null)
+                {
+                    Log.Info("Connecting to the VPN driver.");
+                    _device = new DriverVpnDevice(_driverCommunicationFactory);
+                    _device.OnSiteStatusChanged += HandleSiteStatusChanged;
+                }
+                else if (!_device.IsConnected)
+                {
+                    throw new IOException("The connection to the VPN driver was lost.");
+                }
+
+                Deploy();
+            }
+            catch (ApiVersionIncompatibleException)
+            {
+                _incompatible = true;
+                throw;
+            }
+            catch (Exception e) when (e is IOException || e is TimeoutException || e is OperationCanceledException
+                                      || e is RemoteRpcException || e is ObjectDisposedException)
+            {
+                CloseDevice();
+                throw new VpnDriverMalfunctionException(e.Message);
+            }
+
+            PublishStatus();
+        }
+
+        public void Dispose()
+        {
+            _siteStatusProvider.OnSiteConfigUpdated -= HandleSiteConfigUpdated;
+            if (_device == null)
+            {
+                return;
+            }
+
+            try
+            {
+                _device.Logout();
+            }
+            catch (Exception e) when (e is IOException || e is OperationCanceledException || e is RemoteRpcException || e is ObjectDisposedException)
+            {
+                Log.Warn($"Could not log out from the VPN driver: {e.Message}");
+            }
+
+            CloseDevice();
+        }
+
+        private void Deploy()
+        {
+            VpnDeployment deployment;
+            lock (_reportLock)
+            {
+                deployment = _deployment;
+            }
+
+            var p12 = _certificateProvider.VpnCertificate;
+            var ca = _certificateProvider.CaCertificate;
+            if (deployment == null || p12 == null || ca == null)
+            {
+                Status = deployment == null ? LogicStatus.Idle : LogicStatus.Working;
+                return;
+            }
+
+            var json = deployment.ToJson();
+            if (json + p12 + ca == _deployed)
+            {
+                return;
+            }
+
+            Log.Info($"Deploying {deployment.Sites.Count} sites to the VPN driver.");
+            Status = LogicStatus.Working;
+            _device.Deploy(json, p12, ca);
+            _deployed = json + p12 + ca;
+        }
+
+        // The entitlement tokens name each Site's gateways and their control channel URLs; the driver gets those.
+        private void HandleSiteConfigUpdated(List<SiteInfo> sites)
+        {
+            var deployment = new VpnDeployment();
+            foreach (var site in sites)
+            {
+                var vpnSite = new VpnSite { Name = site.Name };
+                foreach (var gateway in site.Gateways)
+                {
+                    if (Uri.TryCreate(gateway.ControlChannelUrl, UriKind.Absolute, out var url))
+                    {
+                        vpnSite.Gateways.Add(new VpnGateway { Id = gateway.Name, Hostname = url.Host, Port = url.Port, Protocol = "tls", Weight = 1 });
+                    }
+                    else
+                    {
+                        Log.Warn($"Site '{site.Name}': gateway '{gateway.Name}' has no valid URL '{gateway.ControlChannelUrl}'.");
+                    }
+                }
+
+                deployment.Sites.Add(vpnSite);
+            }
+
+            lock (_reportLock)
+            {
+                _deployment = deployment;
+            }
+        }
+
+        private void HandleSiteStatusChanged(Sites.Types.Sites sites, string ip4, string ip6)
+        {
+            lock (_reportLock)
+            {
+                _reportedSites = sites;
+                _reportedIp4 = ip4;
+                _reportedIp6 = ip6;
+            }
+        }
+
+        private void PublishStatus()
+        {
+            Sites.Types.Sites reported;
+            string ip4, ip6;
+            lock (_reportLock)
+            {
+                reported = _reportedSites;
+                ip4 = _reportedIp4;
+                ip6 = _reportedIp6;
+                _reportedSites = null;
+            }
+
+            if (reported == null)
+            {
+                return;
+            }
+
+            _siteStatusProvider.UpdateSiteStatuses(reported);
+            Status = LogicStatus.Idle;
+            var connected = reported.Statuses.Values.Any(status => status.IsConnected);
+            Log.Info($"VPN driver: {reported.Statuses.Count(status => status.Value.IsConnected)} of {reported.Statuses.Count} sites connected.");
+            OnVpnDriverSettingsChanged?.Invoke(new SessionDetailsContract { Connected = connected, Ip4 = ip4, Ip6 = ip6 });
+        }
+
+        private void CloseDevice()
+        {
+            if (_device == null)
+            {
+                return;
+            }
+
+            _device.OnSiteStatusChanged -= HandleSiteStatusChanged;
+            _device.Dispose();
+            _device = null;
+            _deployed = null;
+        }
+    }
+}

@@ -1,0 +1,86 @@
+using System;
+using System.IO;
+using Shared.Base.Types;
+using Shared.Client.App.Interfaces;
+using Shared.Client.Logic.Components.Controller;
+using Shared.Client.Logic.Exceptions;
+using Shared.Debug;
+
+namespace Shared.Client.Logic.Profile {
+    /// <summary>
+    /// Keeps the profile that the stored profile link selects (the configurator or the UI sets it) and sets it up at the
+    /// controller: trusts the controller's CA by the link's fingerprint and finds the identity provider.
+    /// </summary>
+    public class SetupLogic {
+        private readonly ISettingsManager _settingsManager;
+        private readonly ControllerLoginApi _controllerLoginApi;
+        private readonly Setup _setup;
+        private readonly Timeout _retryTimeout = TimeoutSettings.CreateBackoffTimeout();
+        private Uri _link;
+        private Exception _setupError;
+
+        public event Action OnSetupWillBeUpdated;
+        public event Action OnSetupUpdated;
+
+        // Needs AppConfiguration.SettingsManager (stores the profile link) and LogicFactory's ControllerLoginApi (the one the login uses).
+        public SetupLogic(ISettingsManager settingsManager, ControllerLoginApi controllerLoginApi) {
+            _settingsManager = settingsManager;
+            _controllerLoginApi = controllerLoginApi;
+            _setup = new Setup(settingsManager);
+            _setup.OnStoredProfileChanged += () => RetrieveSetup();
+        }
+
+        /// <summary>A profile link is stored whose setup has not run yet: no need to ask the user for one.</summary>
+        public bool WillMigrate => _setup.SelectedProfile != null && !_setup.Created;
+
+        /// <summary>Reads the stored profile link; a changed link replaces the selected profile.</summary>
+        /// <param name="onError">Told about an invalid link or the last failed setup.</param>
+        public Setup RetrieveSetup(Action<Exception> onError = null) {
+            var link = _settingsManager.ControllerUrl;
+            if (!Equals(link, _link)) {
+                Log.Info($"Profile link changed to '{link}'");
+                OnSetupWillBeUpdated?.Invoke();
+                _link = link;
+                _setup.SelectedProfile = null;
+                _setupError = null;
+                _retryTimeout.Reset();
+                try {
+                    _setup.SelectedProfile = link == null ? null : new SetupProfile(link);
+                }
+                catch (Exception e) when (e is FormatException || e is ArgumentException) {
+                    Log.Warn($"Invalid profile link. {e.Message}");
+                    _setupError = e;
+                }
+            }
+
+            if (_setupError != null) onError?.Invoke(_setupError);
+            return _setup;
+        }
+
+        /// <returns>true when the selected profile is set up and signing in can start</returns>
+        public bool Process(Time currentTime) {
+            var profile = _setup.SelectedProfile;
+            if (profile == null || !_retryTimeout.HasTimedOut(currentTime)) {
+                return false;
+            }
+
+            _retryTimeout.ActivateTimeout(currentTime, Timeout.Behavior.Normal);
+            try {
+                _controllerLoginApi.InitializeController(profile.ControllerUrl, profile.CaFingerprint,
+                    profile.IdentityProviderName, out var identityProvider, out _);
+                profile.IdentityProvider = identityProvider;
+            }
+            catch (Exception e) when (e is ErrorMessageException || e is IOException) {
+                Log.Warn($"Setup of profile '{profile.ControllerUrl}' failed, will retry. {e.Message}");
+                _setupError = e;
+                return false;
+            }
+
+            Log.Info($"Profile '{profile.ControllerUrl}' is set up with identity provider '{profile.IdentityProviderName}'.");
+            _setupError = null;
+            _retryTimeout.TimeoutBehavior = Timeout.Behavior.Inactive;
+            OnSetupUpdated?.Invoke();
+            return true;
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using Shared.Client.Logic.Components.Sites.Types;
+
+namespace Shared.Client.Logic.Provider.Interfaces
+{
+    /// <summary>
+    /// The sites and their status as the VPN driver reports them (implemented by SiteStatusProvider).
+    /// </summary>
+    public interface ISiteStatusProvider
+    {
+        Sites Sites { get; }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Shared.Client.Service
+{
+    public interface IServiceListener : IDisposable
+    {
+        void Start();
+    }
+}

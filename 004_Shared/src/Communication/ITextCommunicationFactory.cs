@@ -1,0 +1,8 @@
+using Shared.Base.Stream.Interfaces;
+
+namespace Shared.Communication
+{
+    public interface ITextCommunicationFactory : ITextMessageCommunicationFactory
+    {
+    }
+}

@@ -1,0 +1,40 @@
+using System;
+using System.IO;
+using System.Threading;
+using Shared.Debug.Interfaces;
+
+namespace Shared.Debug
+{
+    /// <summary>
+    /// Appends timestamped lines to the file &lt;path&gt;/&lt;name&gt;.log.
+    /// </summary>
+    public class FileLog : ILogger
+    {
+        private readonly object _lock = new object();
+
+        public FileLog(string path, string name)
+        {
+            Directory.CreateDirectory(path);
+            FilePath = Path.Combine(path, name + ".log");
+        }
+
+        public string FilePath { get; }
+
+        public void Write(LogLevel level, string message)
+        {
+            var line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [{level.ToString().ToUpperInvariant()}] " +
+                       $"[{Thread.CurrentThread.ManagedThreadId}] {message}{Environment.NewLine}";
+            lock (_lock)
+            {
+                try
+                {
+                    File.AppendAllText(FilePath, line);
+                }
+                catch (IOException)
+                {
+                    // A log line must never break the caller.
+                }
+            }
+        }
+    }
+}

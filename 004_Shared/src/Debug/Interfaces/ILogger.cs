@@ -1,0 +1,7 @@
+namespace Shared.Debug.Interfaces
+{
+    public interface ILogger
+    {
+        void Write(LogLevel level, string message);
+    }
+}

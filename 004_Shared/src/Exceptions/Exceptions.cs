@@ -1,0 +1,4 @@
+// DeviceClaimCollector.cs imports this namespace; the first commit puts no type in it.
+namespace Shared.Exceptions
+{
+}

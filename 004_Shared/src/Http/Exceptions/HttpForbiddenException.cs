@@ -1,0 +1,9 @@
+namespace Shared.Http.Exceptions
+{
+    public class HttpForbiddenException : HttpException
+    {
+        public HttpForbiddenException(string message, string body) : base(message, body, 403)
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Shared.Http.Exceptions
+{
+    public class HttpInternalServerError : HttpException
+    {
+        public HttpInternalServerError(string message, string body) : base(message, body, 500)
+        {
+        }
+    }
+}

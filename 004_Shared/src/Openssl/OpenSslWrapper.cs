@@ -1,0 +1,475 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Authentication;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Shared.Debug;
+
+namespace Shared.Openssl
+{
+    /// <summary>
+    ///     The product's TLS/SPA shim: TLS connections (SslStream over TCP) checked against the given CA and host name,
+    ///     Single Packet Authorization in front of them, and the compression of tunnel control messages
+    ///     (0 = none, otherwise zlib, RFC 1950). Handles are keys of a connection table; timeouts are in seconds, 0 = none.
+    ///     SPA packet, one UTF-8 line: "SPA1 name unixtime nonce appversion hmac\n", hmac = hex HMAC-SHA256 (key: the
+    ///     UTF-8 SPA key) of the text before it. Grammar "udp-tcp": sent as a UDP datagram to the gateway's port before
+    ///     connecting; other grammars but "none": written on the TCP connection before the TLS handshake.
+    /// </summary>
+    public static class OpenSslWrapper
+    {
+        private static readonly ConcurrentDictionary<IntPtr, Connection> Connections = new ConcurrentDictionary<IntPtr, Connection>();
+        private static long _lastHandle;
+
+        private class Connection
+        {
+            public TcpClient Client;
+            public SslStream Stream;
+            public OpenSslError Error;
+            public readonly object WriteLock = new object();
+
+            public int Fail(SslErrorCode code, string text)
+            {
+                Error = new OpenSslError(code, text);
+                Close();
+                return -1;
+            }
+
+            public void Close()
+            {
+                Stream?.Dispose();
+                Client?.Close();
+            }
+        }
+
+        private class ShimException : Exception
+        {
+            public readonly SslErrorCode Code;
+
+            public ShimException(SslErrorCode code, string message) : base(message)
+            {
+                Code = code;
+            }
+        }
+
+        public static IntPtr shim_connect(string host, string hostname, string ipAddress, int port, int timeout,
+            bool tunnel, bool dtls, string p12, string caCertificate, string grammar, string spaName, string spaKey,
+            string appVersion, out OpenSslError error)
+        {
+            var connection = new Connection();
+            try
+            {
+                Log.Debug($"Shim connecting '{host}' at {hostname}/{ipAddress}:{port}, SPA '{grammar}'.");
+                if (dtls)
+                {
+                    throw new ShimException(SslErrorCode.ERR_CONNECT_FAILED, "DTLS is not available, use a TLS gateway");
+                }
+
+                var deadline = timeout > 0 ? DateTime.UtcNow.AddSeconds(timeout) : DateTime.MaxValue;
+                var caCertificates = LoadCaCertificates(caCertificate);
+                var clientCertificates = new X509CertificateCollection();
+                if (!string.IsNullOrEmpty(p12))
+                {
+                    clientCertificates.Add(LoadClientCertificate(p12));
+                }
+
+                var address = IPAddress.TryParse(ipAddress, out var ip) ? ip : Dns.GetHostAddresses(ipAddress).First();
+                var spa = string.IsNullOrEmpty(spaName) || string.IsNullOrEmpty(spaKey) || grammar == null || grammar == "none"
+                    ? null
+                    : SpaPacket(spaName, spaKey, appVersion);
+                if (spa != null && grammar == "udp-tcp")
+                {
+                    using (var udp = new UdpClient(address.AddressFamily))
+                    {
+                        udp.Send(spa, spa.Length, new IPEndPoint(address, port));
+                    }
+
+                    Thread.Sleep(100); // let the gateway open up before the TCP connection
+                    spa = null;
+                }
+
+                connection.Client = new TcpClient(address.AddressFamily) { NoDelay = tunnel }; // tunnel packets go out at once
+                Await(connection.Client.ConnectAsync(address, port), deadline, "Connect");
+                var network = connection.Client.GetStream();
+                if (spa != null)
+                {
+                    network.Write(spa, 0, spa.Length);
+                }
+
+                var nameToCheck = !string.IsNullOrEmpty(hostname) ? hostname : IPAddress.TryParse(ipAddress, out _) ? null : ipAddress;
+                connection.Stream = new SslStream(network, false,
+                    (sender, certificate, chain, errors) => Validate(connection, caCertificates, nameToCheck, certificate, errors));
+                Await(connection.Stream.AuthenticateAsClientAsync(!string.IsNullOrEmpty(hostname) ? hostname : ipAddress,
+                    clientCertificates, SslProtocols.Tls12, false), deadline, "TLS handshake");
+
+                error = new OpenSslError(SslErrorCode.NO_ERROR, "");
+                var handle = new IntPtr(Interlocked.Increment(ref _lastHandle));
+                Connections[handle] = connection;
+                return handle;
+            }
+            catch (ShimException e)
+            {
+                error = new OpenSslError(e.Code, e.Message);
+            }
+            catch (Exception e)
+            {
+                error = connection.Error.error_code != SslErrorCode.NO_ERROR
+                    ? connection.Error
+                    : new OpenSslError(SslErrorCode.ERR_CONNECT_FAILED, e.GetBaseException().Message);
+            }
+
+            connection.Close();
+            return IntPtr.Zero;
+        }
+
+        public static int shim_write(IntPtr czHandle, byte[] data, int length, int timeout)
+        {
+            if (!Connections.TryGetValue(czHandle, out var connection))
+            {
+                return -1;
+            }
+
+            try
+            {
+                lock (connection.WriteLock)
+                {
+                    return connection.Stream.WriteAsync(data, 0, length).Wait(Milliseconds(timeout))
+                        ? length
+                        : connection.Fail(SslErrorCode.ERR_CONNECT_TIMEOUT, "Write timed out");
+                }
+            }
+            catch (Exception e)
+            {
+                return connection.Fail(SslErrorCode.ERR_CONNECTION_LOST, (e.InnerException ?? e).Message);
+            }
+        }
+
+        public static int shim_read(IntPtr czHandle, byte[] receivedBuffer, int length, int timeout)
+        {
+            if (!Connections.TryGetValue(czHandle, out var connection))
+            {
+                return -1;
+            }
+
+            try
+            {
+                var read = connection.Stream.ReadAsync(receivedBuffer, 0, length);
+                if (!read.Wait(Milliseconds(timeout)))
+                {
+                    return connection.Fail(SslErrorCode.ERR_CONNECT_TIMEOUT, "Read timed out");
+                }
+
+                if (read.Result > 0)
+                {
+                    return read.Result;
+                }
+
+                connection.Fail(SslErrorCode.ERR_CONNECTION_LOST, "Connection closed by the server");
+                return 0;
+            }
+            catch (Exception e)
+            {
+                return connection.Fail(SslErrorCode.ERR_CONNECTION_LOST, (e.InnerException ?? e).Message);
+            }
+        }
+
+        public static void shim_get_last_error(IntPtr handle, out OpenSslError error)
+        {
+            error = Connections.TryGetValue(handle, out var connection)
+                ? connection.Error
+                : new OpenSslError(SslErrorCode.ERR_CONNECTION_LOST, "Not connected");
+        }
+
+        public static void shim_disconnect(IntPtr czHandle)
+        {
+            if (Connections.TryRemove(czHandle, out var connection))
+            {
+                connection.Close();
+            }
+        }
+
+        public static int shim_get_protocol_version(IntPtr tunnelCtx)
+        {
+            if (!Connections.TryGetValue(tunnelCtx, out var connection))
+            {
+                return 0;
+            }
+
+            // The TLS version as it is on the wire (0x0303 = TLS 1.2).
+            switch (connection.Stream.SslProtocol)
+            {
+                case SslProtocols.Tls12: return 0x0303;
+                case SslProtocols.Tls11: return 0x0302;
+                case SslProtocols.Tls: return 0x0301;
+                default: return (int)connection.Stream.SslProtocol;
+            }
+        }
+
+        public static void shim_log_device(string message)
+        {
+            Log.Info("VPN device: " + message);
+        }
+
+        public static int shim_pack(byte compression, byte[] source, int sourceLength, byte[] destination,
+            int destinationOffset, int destinationLength)
+        {
+            var packed = new MemoryStream();
+            if (compression == 0)
+            {
+                packed.Write(source, 0, sourceLength);
+            }
+            else
+            {
+                packed.Write(new byte[] { 0x78, 0x9C }, 0, 2);
+                using (var deflate = new DeflateStream(packed, CompressionLevel.Optimal, true))
+                {
+                    deflate.Write(source, 0, sourceLength);
+                }
+
+                uint a = 1, b = 0;
+                for (var i = 0; i < sourceLength; i++)
+                {
+                    a = (a + source[i]) % 65521;
+                    b = (b + a) % 65521;
+                }
+
+                var adler = BitConverter.GetBytes((b << 16) | a);
+                Array.Reverse(adler);
+                packed.Write(adler, 0, 4);
+            }
+
+            if (packed.Length > destinationLength)
+            {
+                return -1;
+            }
+
+            packed.Position = 0;
+            return packed.Read(destination, destinationOffset, (int)packed.Length);
+        }
+
+        public static int shim_unpack(byte compression, byte[] source_data, int source_data_offset,
+            int source_data_length, byte[] decompressed_data, int length)
+        {
+            if (compression == 0)
+            {
+                if (source_data_length > length)
+                {
+                    return -1;
+                }
+
+                Buffer.BlockCopy(source_data, source_data_offset, decompressed_data, 0, source_data_length);
+                return source_data_length;
+            }
+
+            try
+            {
+                // Skip the two octets of the zlib header; the Adler-32 trailer follows the last deflate block.
+                using (var deflate = new DeflateStream(new MemoryStream(source_data, source_data_offset + 2, source_data_length - 2),
+                           CompressionMode.Decompress))
+                {
+                    int total = 0, read;
+                    while (total < length && (read = deflate.Read(decompressed_data, total, length - total)) > 0)
+                    {
+                        total += read;
+                    }
+
+                    return total == length && deflate.ReadByte() != -1 ? -1 : total;
+                }
+            }
+            catch (Exception e) when (e is InvalidDataException || e is ArgumentException)
+            {
+                Log.Debug("Unpack failed: " + e.Message);
+                return -1;
+            }
+        }
+
+        private static int Milliseconds(int timeout)
+        {
+            return timeout > 0 ? timeout * 1000 : Timeout.Infinite;
+        }
+
+        private static void Await(System.Threading.Tasks.Task task, DateTime deadline, string step)
+        {
+            var left = deadline == DateTime.MaxValue ? Timeout.Infinite : (int)Math.Max(0, (deadline - DateTime.UtcNow).TotalMilliseconds);
+            if (!task.Wait(left))
+            {
+                throw new ShimException(SslErrorCode.ERR_CONNECT_TIMEOUT, step + " timed out");
+            }
+        }
+
+        private static X509Certificate2Collection LoadCaCertificates(string caCertificate)
+        {
+            var certificates = new X509Certificate2Collection();
+            if (string.IsNullOrEmpty(caCertificate))
+            {
+                return certificates;
+            }
+
+            try
+            {
+                var pem = caCertificate.Contains("-----BEGIN") ? caCertificate : File.ReadAllText(caCertificate);
+                foreach (Match match in Regex.Matches(pem, "-----BEGIN CERTIFICATE-----(.*?)-----END CERTIFICATE-----", RegexOptions.Singleline))
+                {
+                    certificates.Add(new X509Certificate2(Convert.FromBase64String(match.Groups[1].Value)));
+                }
+            }
+            catch (Exception e) when (e is IOException || e is FormatException || e is CryptographicException || e is UnauthorizedAccessException || e is ArgumentException)
+            {
+                throw new ShimException(SslErrorCode.ERR_CONNECT_CA_CERT_ERROR, "Could not read the CA certificate: " + e.Message);
+            }
+
+            if (certificates.Count == 0)
+            {
+                throw new ShimException(SslErrorCode.ERR_CONNECT_CA_CERT_ERROR, "No certificate in the CA certificate");
+            }
+
+            return certificates;
+        }
+
+        // A PKCS#12 file path, or its content in base64; no password.
+        private static X509Certificate2 LoadClientCertificate(string p12)
+        {
+            try
+            {
+                var certificate = new X509Certificate2(File.Exists(p12) ? File.ReadAllBytes(p12) : Convert.FromBase64String(p12), "");
+                return certificate.HasPrivateKey
+                    ? certificate
+                    : throw new ShimException(SslErrorCode.ERR_CONNECT_CLIENT_CERT_ERROR, "The client certificate has no private key");
+            }
+            catch (Exception e) when (e is FormatException || e is CryptographicException || e is IOException)
+            {
+                throw new ShimException(SslErrorCode.ERR_CONNECT_CLIENT_CERT_ERROR, "Could not read the client certificate: " + e.Message);
+            }
+        }
+
+        private static bool Validate(Connection connection, X509Certificate2Collection caCertificates, string nameToCheck,
+            X509Certificate certificate, SslPolicyErrors errors)
+        {
+            if (certificate == null)
+            {
+                return Reject(connection, SslErrorCode.ERR_CONNECT_CERT_ERR, "The server sent no certificate");
+            }
+
+            var serverCertificate = new X509Certificate2(certificate);
+            if (nameToCheck != null && !IsCertificateFor(serverCertificate, nameToCheck))
+            {
+                return Reject(connection, SslErrorCode.ERR_CONNECT_NAME_ERROR, $"The server certificate is not for '{nameToCheck}'");
+            }
+
+            if (caCertificates.Count == 0)
+            {
+                return (errors & ~SslPolicyErrors.RemoteCertificateNameMismatch) == SslPolicyErrors.None
+                       || Reject(connection, SslErrorCode.ERR_CONNECT_CERT_INVALID, "The server certificate is not trusted");
+            }
+
+            using (var chain = new X509Chain())
+            {
+                chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                chain.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;
+                chain.ChainPolicy.ExtraStore.AddRange(caCertificates);
+                chain.Build(serverCertificate);
+
+                var problems = chain.ChainStatus.Where(s => s.Status != X509ChainStatusFlags.UntrustedRoot)
+                    .Aggregate(X509ChainStatusFlags.NoError, (all, s) => all | s.Status);
+                if (problems.HasFlag(X509ChainStatusFlags.NotTimeValid))
+                {
+                    return Reject(connection, SslErrorCode.ERR_CONNECT_CERT_ERR, "The server certificate has expired or is not valid yet");
+                }
+
+                var root = chain.ChainElements[chain.ChainElements.Count - 1].Certificate;
+                if (problems != X509ChainStatusFlags.NoError || caCertificates.Find(X509FindType.FindByThumbprint, root.Thumbprint, false).Count == 0)
+                {
+                    return Reject(connection, SslErrorCode.ERR_CONNECT_CERT_INVALID, $"The server certificate is not issued by the CA ({problems})");
+                }
+            }
+
+            return true;
+        }
+
+        // The DNS names and IP addresses of the subjectAltName extension (DER: SEQUENCE of [2] dNSName / [7] iPAddress),
+        // or the common name without one; "*." matches one label.
+        private static bool IsCertificateFor(X509Certificate2 certificate, string name)
+        {
+            var names = new List<string>();
+            var der = certificate.Extensions["2.5.29.17"]?.RawData;
+            for (var i = der == null ? 0 : DerHeader(der, 0, out _); der != null && i < der.Length;)
+            {
+                var start = DerHeader(der, i, out var length);
+                if (der[i] == 0x82)
+                {
+                    names.Add(Encoding.ASCII.GetString(der, start, length));
+                }
+                else if (der[i] == 0x87)
+                {
+                    names.Add(new IPAddress(der.Skip(start).Take(length).ToArray()).ToString());
+                }
+
+                i = start + length;
+            }
+
+            if (der == null)
+            {
+                names.Add(certificate.GetNameInfo(X509NameType.SimpleName, false));
+            }
+
+            var host = IPAddress.TryParse(name, out var address) ? address.ToString() : name;
+            var parent = host.IndexOf('.') > 0 ? host.Substring(host.IndexOf('.')) : null;
+            return names.Any(n => string.Equals(n, host, StringComparison.OrdinalIgnoreCase)
+                                  || n.StartsWith("*.") && string.Equals(n.Substring(1), parent, StringComparison.OrdinalIgnoreCase));
+        }
+
+        // Returns the offset of the content of the DER element at offset.
+        private static int DerHeader(byte[] der, int offset, out int length)
+        {
+            length = der[offset + 1];
+            if (length < 0x80)
+            {
+                return offset + 2;
+            }
+
+            var count = length & 0x7F;
+            length = 0;
+            for (var i = 0; i < count; i++)
+            {
+                length = (length << 8) | der[offset + 2 + i];
+            }
+
+            return offset + 2 + count;
+        }
+
+        private static bool Reject(Connection connection, SslErrorCode code, string text)
+        {
+            connection.Error = new OpenSslError(code, text);
+            return false;
+        }
+
+        private static byte[] SpaPacket(string name, string key, string appVersion)
+        {
+            var nonce = new byte[16];
+            using (var random = RandomNumberGenerator.Create())
+            {
+                random.GetBytes(nonce);
+            }
+
+            var text = $"SPA1 {name} {DateTimeOffset.UtcNow.ToUnixTimeSeconds()} {Hex(nonce)} {(string.IsNullOrEmpty(appVersion) ? "-" : appVersion)}";
+            using (var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(key)))
+            {
+                return Encoding.UTF8.GetBytes(text + " " + Hex(hmac.ComputeHash(Encoding.UTF8.GetBytes(text))) + "\n");
+            }
+        }
+
+        private static string Hex(byte[] data)
+        {
+            return BitConverter.ToString(data).Replace("-", "").ToLowerInvariant();
+        }
+    }
+}

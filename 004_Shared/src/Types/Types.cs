@@ -1,0 +1,4 @@
+// LoginHandlerFactory.cs imports this namespace; the first commit puts no type in it.
+namespace Shared.Types
+{
+}
