@@ -18,7 +18,7 @@ namespace Windows.Updater.Service
         {
             _installer = installer;
 
-            _pipeServer = new PipeServerFactory(pipeName, PipeServerFactory.UserAccessRule, debugName).Create();
+            _pipeServer = new PipeServerFactory(pipeName, PipeServerFactory.UserAccessRule, debugName).Create(false);
             _pipeServer.OnConnectionOpen += PipeServerOnConnectionOpen;
         }
 

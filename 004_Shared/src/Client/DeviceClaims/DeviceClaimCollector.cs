@@ -5,7 +5,6 @@ using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Tokens;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Debug;
-using Shared.Exceptions;
 using Shared.Utility.Json;
 using System;
 using System.Collections.Generic;

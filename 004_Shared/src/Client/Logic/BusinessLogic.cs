@@ -6,7 +6,6 @@ using Shared.Base.Types;
 using Shared.Client.App;
 using Shared.Client.App.Configuration;
 using Shared.Client.App.Connection;
-using Shared.Client.App.Contracts.Sites;
 using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Components.AutoUpdate;

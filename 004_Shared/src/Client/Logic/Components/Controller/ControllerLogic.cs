@@ -4,7 +4,6 @@ using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Exceptions;
-using Shared.Common;
 using Shared.Debug;
 using Shared.Http.Exceptions;
 using Shared.Openssl.Exceptions;

@@ -5,7 +5,6 @@ using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.FIDO2;
-using Shared.Types;
 
 namespace Shared.Client.Logic.Components.Login.Handler.Factory
 {

@@ -1,4 +1,0 @@
-// DeviceClaimCollector.cs imports this namespace; the first commit puts no type in it.
-namespace Shared.Exceptions
-{
-}

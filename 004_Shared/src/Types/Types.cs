@@ -1,4 +1,0 @@
-// LoginHandlerFactory.cs imports this namespace; the first commit puts no type in it.
-namespace Shared.Types
-{
-}
