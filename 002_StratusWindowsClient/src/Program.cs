@@ -17,10 +17,11 @@ namespace Stratus.WindowsClient
             var exitCode = -1;
 
             WindowsCommandLineParser.Parse(args, Console.Out, typeof(HeadlessOptions), typeof(PlapOptions),
-                    typeof(PlapBackwardCompatibilityOptions), typeof(UtilityOptions))
+                    typeof(PlapBackwardCompatibilityOptions), typeof(UtilityOptions), typeof(ClientOptions))
                 .WithParsed<HeadlessOptions>(options => exitCode = Run(new HeadlessApplication(), options))
                 .WithParsed<PlapOptions>(options => exitCode = Run(new PlapApplication(), options))
-                .WithParsed<UtilityOptions>(options => exitCode = UtilityCommands.Run(options));
+                .WithParsed<UtilityOptions>(options => exitCode = UtilityCommands.Run(options))
+                .WithParsed<ClientOptions>(options => exitCode = Run(new ClientApplication(options), options));
 
             return exitCode;
         }

@@ -6,10 +6,8 @@ using System.Threading;
 namespace Shared.Proxy
 {
     /// <summary>
-    ///     Stand-in for the native SDP proxy engine (the sdp_proxy_* functions of the product's proxy library) behind
-    ///     ProxyVpnDevice. It keeps the configuration it is given in memory: listen addresses, callbacks, PAC script,
-    ///     default proxy, gateways with their routes, DNS servers and search domains. It neither listens nor forwards
-    ///     traffic; sdp_proxy_run blocks until sdp_proxy_stop.
+    ///     Stand-in for the native SDP proxy engine behind ProxyVpnDevice: keeps the configuration it is given in memory,
+    ///     neither listens nor forwards traffic; sdp_proxy_run blocks until sdp_proxy_stop.
     /// </summary>
     public static class SdpProxyWrapper
     {

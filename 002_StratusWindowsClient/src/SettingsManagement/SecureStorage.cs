@@ -45,8 +45,7 @@ namespace Stratus.WindowsClient.SettingsManagement
         {
             Log.Info("Wiping secure storage.");
             RemoveCredentials();
-            _keychain.Remove(CredentialsKey);
-            foreach (var prefix in new[] { OnBoardingCookiePrefix, CaCertificatePrefix, NextCaCertificatePrefix, VpnCertificatePrefix })
+            foreach (var prefix in new[] { CredentialsKey, OnBoardingCookiePrefix, CaCertificatePrefix, NextCaCertificatePrefix, VpnCertificatePrefix })
             {
                 _keychain.FindKeys(prefix).ForEach(_keychain.Remove);
             }

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using Microsoft.Win32;
 using Shared.Debug;
 using Windows.Shared.Resources;
 using Windows.Shared.SettingsManagement;
@@ -14,7 +13,7 @@ namespace Stratus.WindowsClient.Updater
     {
         public static void Install()
         {
-            var rebootFile = RegistryManager.ReadRegValue(RegistryQueries.RegistryAutoUpdateRebootFileLocationQuery, RegistryView.Default);
+            var rebootFile = RegistryManager.ReadRegValue(RegistryQueries.RegistryAutoUpdateRebootFileLocationQuery);
             try
             {
                 var installerPath = File.ReadAllText(rebootFile).Trim();

@@ -13,6 +13,8 @@ namespace Stratus.WindowsClient.Updater
     /// </summary>
     public class WindowsHeadlessVersionUpdateLogic : VersionUpdateLogic
     {
+        protected const string UpdateNotStarted = "The update could not be started.";
+
         protected string InstallerPath { get; private set; }
 
         public WindowsHeadlessVersionUpdateLogic() : base(CreateSettingsManager(),
@@ -27,14 +29,20 @@ namespace Stratus.WindowsClient.Updater
 
         public override bool StartUpdating(out ErrorMessage errorMessage)
         {
-            errorMessage = null;
+            errorMessage = new ErrorMessage(UpdateNotStarted);
             if (InstallerPath == null || !File.Exists(InstallerPath))
             {
                 Log.Warn("No downloaded update to install.");
                 return false;
             }
 
-            return UpdateServiceClient.Update(InstallerPath);
+            if (!UpdateServiceClient.Update(InstallerPath))
+            {
+                return false;
+            }
+
+            errorMessage = null;
+            return true;
         }
 
         private static ServiceSettingsManager CreateSettingsManager()

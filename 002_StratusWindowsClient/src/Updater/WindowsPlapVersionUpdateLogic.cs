@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using Microsoft.Win32;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Debug;
 using Windows.Shared.Resources;
@@ -16,8 +15,8 @@ namespace Stratus.WindowsClient.Updater
     {
         public override bool StartUpdating(out ErrorMessage errorMessage)
         {
-            errorMessage = null;
-            var rebootFile = RegistryManager.ReadRegValue(RegistryQueries.RegistryAutoUpdateRebootFileLocationQuery, RegistryView.Default);
+            errorMessage = new ErrorMessage(UpdateNotStarted);
+            var rebootFile = RegistryManager.ReadRegValue(RegistryQueries.RegistryAutoUpdateRebootFileLocationQuery);
             if (string.IsNullOrEmpty(rebootFile) || InstallerPath == null)
             {
                 Log.Warn("No reboot file location or no downloaded update, update not scheduled.");
@@ -28,6 +27,7 @@ namespace Stratus.WindowsClient.Updater
             {
                 File.WriteAllText(rebootFile, InstallerPath);
                 Log.Info($"Update '{InstallerPath}' will be installed when the service starts next.");
+                errorMessage = null;
                 return true;
             }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)

@@ -11,14 +11,13 @@ namespace Shared.Debug
     public class FileLog : ILogger
     {
         private readonly object _lock = new object();
+        private readonly string _filePath;
 
         public FileLog(string path, string name)
         {
             Directory.CreateDirectory(path);
-            FilePath = Path.Combine(path, name + ".log");
+            _filePath = Path.Combine(path, name + ".log");
         }
-
-        public string FilePath { get; }
 
         public void Write(LogLevel level, string message)
         {
@@ -28,7 +27,7 @@ namespace Shared.Debug
             {
                 try
                 {
-                    File.AppendAllText(FilePath, line);
+                    File.AppendAllText(_filePath, line);
                 }
                 catch (IOException)
                 {

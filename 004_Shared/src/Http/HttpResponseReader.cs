@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Shared.Http.Header;
 
@@ -8,12 +9,10 @@ namespace Shared.Http
 {
     /// <summary>
     /// Assembles an HTTP/1.1 response from the received pieces: status line, header fields and a body sized by
-    /// Content-Length, chunked transfer coding or, without both, the end of the connection (an empty piece).
+    /// Content-Length or chunked transfer coding.
     /// </summary>
     public class HttpResponseReader
     {
-        private static readonly byte[] HeaderEnd = { 13, 10, 13, 10 };
-
         private readonly MemoryStream _buffer = new MemoryStream();
 
         public void CleanUp()
@@ -26,169 +25,86 @@ namespace Shared.Http
         /// </summary>
         public HttpResponse FeedData(byte[] data)
         {
-            var connectionClosed = data == null || data.Length == 0;
-            if (!connectionClosed)
+            _buffer.Write(data, 0, data.Length);
+            var received = _buffer.ToArray();
+            // ISO-8859-1 keeps one char per octet, so text positions are octet positions
+            var text = Encoding.GetEncoding(28591).GetString(received);
+            var headerLength = text.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+            if (headerLength < 0)
             {
-                _buffer.Write(data, 0, data.Length);
+                return null;
             }
 
-            while (true)
+            var headerLines = text.Substring(0, headerLength).Split(new[] { "\r\n" }, StringSplitOptions.None);
+            var statusLine = headerLines[0].Split(new[] { ' ' }, 3);
+            if (statusLine.Length < 2 || !statusLine[0].StartsWith("HTTP/") || !int.TryParse(statusLine[1], out var statusCode))
             {
-                var received = _buffer.ToArray();
-                var headerLength = IndexOf(received, HeaderEnd, 0);
-                if (headerLength < 0)
-                {
-                    if (connectionClosed)
-                    {
-                        throw new IOException("Connection closed before the HTTP response header was complete.");
-                    }
+                throw new FormatException($"Invalid HTTP status line '{headerLines[0]}'.");
+            }
 
-                    return null;
-                }
+            var headers = new HttpHeaderDictionary();
+            foreach (var line in headerLines.Skip(1).Where(line => line.IndexOf(':') > 0))
+            {
+                headers.Add(line.Substring(0, line.IndexOf(':')).Trim(), line.Substring(line.IndexOf(':') + 1).Trim());
+            }
 
-                var headerLines = Encoding.ASCII.GetString(received, 0, headerLength).Split(new[] { "\r\n" }, StringSplitOptions.None);
-                var statusLine = headerLines[0].Split(new[] { ' ' }, 3);
-                if (statusLine.Length < 2 || !statusLine[0].StartsWith("HTTP/") ||
-                    !int.TryParse(statusLine[1], out var statusCode))
-                {
-                    throw new FormatException($"Invalid HTTP status line '{headerLines[0]}'.");
-                }
-
-                var headers = new HttpHeaderDictionary();
-                for (var i = 1; i < headerLines.Length; i++)
-                {
-                    var separator = headerLines[i].IndexOf(':');
-                    if (separator > 0)
-                    {
-                        headers.Add(headerLines[i].Substring(0, separator).Trim(), headerLines[i].Substring(separator + 1).Trim());
-                    }
-                }
-
-                var bodyStart = headerLength + HeaderEnd.Length;
-                if (statusCode == 100)
-                {
-                    // An interim response: the final one follows.
-                    _buffer.SetLength(0);
-                    _buffer.Write(received, bodyStart, received.Length - bodyStart);
-                    continue;
-                }
-
-                var body = ReadBody(received, bodyStart, statusCode, headers, connectionClosed);
-                if (body == null)
-                {
-                    return null;
-                }
-
-                var codeText = statusLine.Length > 2 ? statusLine[2] : "";
-                return new HttpResponse(headers, new HttpResponseCode(statusCode), codeText,
+            var body = ReadBody(received, text, headerLength + 4, statusCode, headers);
+            return body == null
+                ? null
+                : new HttpResponse(headers, new HttpResponseCode(statusCode), statusLine.Length > 2 ? statusLine[2] : "",
                     Encoding.UTF8.GetString(body), statusLine[0]);
-            }
         }
 
-        private static byte[] ReadBody(byte[] received, int bodyStart, int statusCode, HttpHeaderDictionary headers,
-            bool connectionClosed)
+        // Null while the body is incomplete; a body that only the end of the connection would end stays incomplete.
+        private static byte[] ReadBody(byte[] received, string text, int position, int statusCode, HttpHeaderDictionary headers)
         {
-            var available = received.Length - bodyStart;
             if (statusCode < 200 || statusCode == 204 || statusCode == 304)
             {
                 return new byte[0];
             }
 
-            var transferEncoding = headers.Get("Transfer-Encoding");
-            if (transferEncoding != null && transferEncoding.IndexOf("chunked", StringComparison.OrdinalIgnoreCase) >= 0)
+            if (headers.Get("Transfer-Encoding")?.IndexOf("chunked", StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                return ReadChunkedBody(received, bodyStart, connectionClosed);
+                var body = new MemoryStream();
+                for (var lineEnd = text.IndexOf("\r\n", position, StringComparison.Ordinal); lineEnd >= 0;
+                     lineEnd = text.IndexOf("\r\n", position, StringComparison.Ordinal))
+                {
+                    var sizeText = text.Substring(position, lineEnd - position).Split(';')[0].Trim();
+                    if (!int.TryParse(sizeText, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var size))
+                    {
+                        throw new FormatException($"Invalid chunk size '{sizeText}'.");
+                    }
+
+                    if (size == 0)
+                    {
+                        // The last chunk; trailer fields end with an empty line
+                        return text.IndexOf("\r\n\r\n", lineEnd, StringComparison.Ordinal) < 0 ? null : body.ToArray();
+                    }
+
+                    position = lineEnd + 2 + size + 2;
+                    if (received.Length < position)
+                    {
+                        return null;
+                    }
+
+                    body.Write(received, lineEnd + 2, size);
+                }
+
+                return null;
             }
 
             var contentLength = headers.Get("Content-Length");
-            if (contentLength != null)
+            if (contentLength == null)
             {
-                if (!int.TryParse(contentLength, NumberStyles.None, CultureInfo.InvariantCulture, out var length))
-                {
-                    throw new FormatException($"Invalid Content-Length '{contentLength}'.");
-                }
-
-                if (available < length)
-                {
-                    return connectionClosed ? throw new IOException("Connection closed before the HTTP body was complete.") : null;
-                }
-
-                return Slice(received, bodyStart, length);
+                return null;
             }
 
-            return connectionClosed ? Slice(received, bodyStart, available) : null;
-        }
-
-        private static byte[] ReadChunkedBody(byte[] received, int position, bool connectionClosed)
-        {
-            var body = new MemoryStream();
-            while (true)
+            if (!int.TryParse(contentLength, NumberStyles.None, CultureInfo.InvariantCulture, out var length))
             {
-                var lineEnd = IndexOf(received, HeaderEnd, position, 2);
-                if (lineEnd < 0)
-                {
-                    break;
-                }
-
-                var sizeText = Encoding.ASCII.GetString(received, position, lineEnd - position).Split(';')[0].Trim();
-                if (!int.TryParse(sizeText, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var size))
-                {
-                    throw new FormatException($"Invalid chunk size '{sizeText}'.");
-                }
-
-                var chunkStart = lineEnd + 2;
-                if (size == 0)
-                {
-                    // The last chunk; trailer fields end with an empty line.
-                    if (IndexOf(received, HeaderEnd, lineEnd) < 0)
-                    {
-                        break;
-                    }
-
-                    return body.ToArray();
-                }
-
-                if (received.Length < chunkStart + size + 2)
-                {
-                    break;
-                }
-
-                body.Write(received, chunkStart, size);
-                position = chunkStart + size + 2;
+                throw new FormatException($"Invalid Content-Length '{contentLength}'.");
             }
 
-            return connectionClosed ? throw new IOException("Connection closed before the chunked HTTP body was complete.") : null;
-        }
-
-        private static byte[] Slice(byte[] data, int start, int length)
-        {
-            var slice = new byte[length];
-            Array.Copy(data, start, slice, 0, length);
-            return slice;
-        }
-
-        private static int IndexOf(byte[] data, byte[] pattern, int start, int patternLength = -1)
-        {
-            if (patternLength < 0)
-            {
-                patternLength = pattern.Length;
-            }
-
-            for (var i = start; i <= data.Length - patternLength; i++)
-            {
-                var match = true;
-                for (var j = 0; j < patternLength && match; j++)
-                {
-                    match = data[i + j] == pattern[j];
-                }
-
-                if (match)
-                {
-                    return i;
-                }
-            }
-
-            return -1;
+            return received.Length - position < length ? null : received.Skip(position).Take(length).ToArray();
         }
     }
 }

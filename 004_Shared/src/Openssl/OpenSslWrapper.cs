@@ -13,17 +13,14 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using Shared.Debug;
 
 namespace Shared.Openssl
 {
     /// <summary>
-    ///     The product's TLS/SPA shim: TLS connections (SslStream over TCP) checked against the given CA and host name,
-    ///     Single Packet Authorization in front of them, and the compression of tunnel control messages
-    ///     (0 = none, otherwise zlib, RFC 1950). Handles are keys of a connection table; timeouts are in seconds, 0 = none.
-    ///     SPA packet, one UTF-8 line: "SPA1 name unixtime nonce appversion hmac\n", hmac = hex HMAC-SHA256 (key: the
-    ///     UTF-8 SPA key) of the text before it. Grammar "udp-tcp": sent as a UDP datagram to the gateway's port before
-    ///     connecting; other grammars but "none": written on the TCP connection before the TLS handshake.
+    ///     The product's TLS/SPA shim: TLS 1.2 over TCP checked against the CA and host name, the SPA packet before it
+    ///     and zlib packing of tunnel control messages. Handles key a connection table; timeouts are seconds, 0 = none.
     /// </summary>
     public static class OpenSslWrapper
     {
@@ -37,27 +34,25 @@ namespace Shared.Openssl
             public OpenSslError Error;
             public readonly object WriteLock = new object();
 
+            // Records the error and closes the connection
             public int Fail(SslErrorCode code, string text)
             {
-                Error = new OpenSslError(code, text);
-                Close();
+                Reject(code, text);
+                Stream?.Dispose();
+                Client?.Close();
                 return -1;
             }
 
-            public void Close()
+            public bool Reject(SslErrorCode code, string text)
             {
-                Stream?.Dispose();
-                Client?.Close();
+                Error = new OpenSslError(code, text);
+                return false;
             }
-        }
 
-        private class ShimException : Exception
-        {
-            public readonly SslErrorCode Code;
-
-            public ShimException(SslErrorCode code, string message) : base(message)
+            public Exception Failure(SslErrorCode code, string text)
             {
-                Code = code;
+                Reject(code, text);
+                return new IOException(text);
             }
         }
 
@@ -71,15 +66,15 @@ namespace Shared.Openssl
                 Log.Debug($"Shim connecting '{host}' at {hostname}/{ipAddress}:{port}, SPA '{grammar}'.");
                 if (dtls)
                 {
-                    throw new ShimException(SslErrorCode.ERR_CONNECT_FAILED, "DTLS is not available, use a TLS gateway");
+                    throw connection.Failure(SslErrorCode.ERR_CONNECT_FAILED, "DTLS is not available, use a TLS gateway");
                 }
 
                 var deadline = timeout > 0 ? DateTime.UtcNow.AddSeconds(timeout) : DateTime.MaxValue;
-                var caCertificates = LoadCaCertificates(caCertificate);
+                var caCertificates = LoadCaCertificates(connection, caCertificate);
                 var clientCertificates = new X509CertificateCollection();
                 if (!string.IsNullOrEmpty(p12))
                 {
-                    clientCertificates.Add(LoadClientCertificate(p12));
+                    clientCertificates.Add(LoadClientCertificate(connection, p12));
                 }
 
                 var address = IPAddress.TryParse(ipAddress, out var ip) ? ip : Dns.GetHostAddresses(ipAddress).First();
@@ -98,27 +93,24 @@ namespace Shared.Openssl
                 }
 
                 connection.Client = new TcpClient(address.AddressFamily) { NoDelay = tunnel }; // tunnel packets go out at once
-                Await(connection.Client.ConnectAsync(address, port), deadline, "Connect");
+                Await(connection, connection.Client.ConnectAsync(address, port), deadline, "Connect");
                 var network = connection.Client.GetStream();
                 if (spa != null)
                 {
                     network.Write(spa, 0, spa.Length);
                 }
 
-                var nameToCheck = !string.IsNullOrEmpty(hostname) ? hostname : IPAddress.TryParse(ipAddress, out _) ? null : ipAddress;
+                var targetHost = !string.IsNullOrEmpty(hostname) ? hostname : ipAddress;
+                var nameToCheck = IPAddress.TryParse(targetHost, out _) ? null : targetHost;
                 connection.Stream = new SslStream(network, false,
                     (sender, certificate, chain, errors) => Validate(connection, caCertificates, nameToCheck, certificate, errors));
-                Await(connection.Stream.AuthenticateAsClientAsync(!string.IsNullOrEmpty(hostname) ? hostname : ipAddress,
-                    clientCertificates, SslProtocols.Tls12, false), deadline, "TLS handshake");
+                Await(connection, connection.Stream.AuthenticateAsClientAsync(targetHost, clientCertificates, SslProtocols.Tls12, false),
+                    deadline, "TLS handshake");
 
                 error = new OpenSslError(SslErrorCode.NO_ERROR, "");
                 var handle = new IntPtr(Interlocked.Increment(ref _lastHandle));
                 Connections[handle] = connection;
                 return handle;
-            }
-            catch (ShimException e)
-            {
-                error = new OpenSslError(e.Code, e.Message);
             }
             catch (Exception e)
             {
@@ -127,7 +119,7 @@ namespace Shared.Openssl
                     : new OpenSslError(SslErrorCode.ERR_CONNECT_FAILED, e.GetBaseException().Message);
             }
 
-            connection.Close();
+            connection.Fail(error.error_code, error.error_text);
             return IntPtr.Zero;
         }
 
@@ -193,25 +185,14 @@ namespace Shared.Openssl
         {
             if (Connections.TryRemove(czHandle, out var connection))
             {
-                connection.Close();
+                connection.Fail(SslErrorCode.ERR_CONNECTION_LOST, "Disconnected");
             }
         }
 
         public static int shim_get_protocol_version(IntPtr tunnelCtx)
         {
-            if (!Connections.TryGetValue(tunnelCtx, out var connection))
-            {
-                return 0;
-            }
-
-            // The TLS version as it is on the wire (0x0303 = TLS 1.2).
-            switch (connection.Stream.SslProtocol)
-            {
-                case SslProtocols.Tls12: return 0x0303;
-                case SslProtocols.Tls11: return 0x0302;
-                case SslProtocols.Tls: return 0x0301;
-                default: return (int)connection.Stream.SslProtocol;
-            }
+            // The TLS version as on the wire; shim_connect allows TLS 1.2 (0x0303) only
+            return Connections.TryGetValue(tunnelCtx, out var connection) && connection.Stream.SslProtocol == SslProtocols.Tls12 ? 0x0303 : 0;
         }
 
         public static void shim_log_device(string message)
@@ -219,34 +200,27 @@ namespace Shared.Openssl
             Log.Info("VPN device: " + message);
         }
 
+        // Its callers pack with zlib (RFC 1950) only: header, deflate data, Adler-32 of the source
         public static int shim_pack(byte compression, byte[] source, int sourceLength, byte[] destination,
             int destinationOffset, int destinationLength)
         {
             var packed = new MemoryStream();
-            if (compression == 0)
+            packed.Write(new byte[] { 0x78, 0x9C }, 0, 2);
+            using (var deflate = new DeflateStream(packed, CompressionLevel.Optimal, true))
             {
-                packed.Write(source, 0, sourceLength);
-            }
-            else
-            {
-                packed.Write(new byte[] { 0x78, 0x9C }, 0, 2);
-                using (var deflate = new DeflateStream(packed, CompressionLevel.Optimal, true))
-                {
-                    deflate.Write(source, 0, sourceLength);
-                }
-
-                uint a = 1, b = 0;
-                for (var i = 0; i < sourceLength; i++)
-                {
-                    a = (a + source[i]) % 65521;
-                    b = (b + a) % 65521;
-                }
-
-                var adler = BitConverter.GetBytes((b << 16) | a);
-                Array.Reverse(adler);
-                packed.Write(adler, 0, 4);
+                deflate.Write(source, 0, sourceLength);
             }
 
+            uint a = 1, b = 0;
+            for (var i = 0; i < sourceLength; i++)
+            {
+                a = (a + source[i]) % 65521;
+                b = (b + a) % 65521;
+            }
+
+            var adler = BitConverter.GetBytes((b << 16) | a);
+            Array.Reverse(adler);
+            packed.Write(adler, 0, 4);
             if (packed.Length > destinationLength)
             {
                 return -1;
@@ -256,23 +230,12 @@ namespace Shared.Openssl
             return packed.Read(destination, destinationOffset, (int)packed.Length);
         }
 
+        // Its callers unpack zlib only: the deflate data follows the two octets of the header
         public static int shim_unpack(byte compression, byte[] source_data, int source_data_offset,
             int source_data_length, byte[] decompressed_data, int length)
         {
-            if (compression == 0)
-            {
-                if (source_data_length > length)
-                {
-                    return -1;
-                }
-
-                Buffer.BlockCopy(source_data, source_data_offset, decompressed_data, 0, source_data_length);
-                return source_data_length;
-            }
-
             try
             {
-                // Skip the two octets of the zlib header; the Adler-32 trailer follows the last deflate block.
                 using (var deflate = new DeflateStream(new MemoryStream(source_data, source_data_offset + 2, source_data_length - 2),
                            CompressionMode.Decompress))
                 {
@@ -297,58 +260,52 @@ namespace Shared.Openssl
             return timeout > 0 ? timeout * 1000 : Timeout.Infinite;
         }
 
-        private static void Await(System.Threading.Tasks.Task task, DateTime deadline, string step)
+        private static void Await(Connection connection, Task task, DateTime deadline, string step)
         {
             var left = deadline == DateTime.MaxValue ? Timeout.Infinite : (int)Math.Max(0, (deadline - DateTime.UtcNow).TotalMilliseconds);
             if (!task.Wait(left))
             {
-                throw new ShimException(SslErrorCode.ERR_CONNECT_TIMEOUT, step + " timed out");
+                throw connection.Failure(SslErrorCode.ERR_CONNECT_TIMEOUT, step + " timed out");
             }
         }
 
-        private static X509Certificate2Collection LoadCaCertificates(string caCertificate)
+        // The CA certificates in PEM text; none: the platform's trust decides
+        private static X509Certificate2Collection LoadCaCertificates(Connection connection, string caCertificate)
         {
             var certificates = new X509Certificate2Collection();
-            if (string.IsNullOrEmpty(caCertificate))
-            {
-                return certificates;
-            }
-
             try
             {
-                var pem = caCertificate.Contains("-----BEGIN") ? caCertificate : File.ReadAllText(caCertificate);
-                foreach (Match match in Regex.Matches(pem, "-----BEGIN CERTIFICATE-----(.*?)-----END CERTIFICATE-----", RegexOptions.Singleline))
+                foreach (Match match in Regex.Matches(caCertificate ?? "", "-----BEGIN CERTIFICATE-----(.*?)-----END CERTIFICATE-----", RegexOptions.Singleline))
                 {
                     certificates.Add(new X509Certificate2(Convert.FromBase64String(match.Groups[1].Value)));
                 }
             }
-            catch (Exception e) when (e is IOException || e is FormatException || e is CryptographicException || e is UnauthorizedAccessException || e is ArgumentException)
+            catch (Exception e) when (e is FormatException || e is CryptographicException)
             {
-                throw new ShimException(SslErrorCode.ERR_CONNECT_CA_CERT_ERROR, "Could not read the CA certificate: " + e.Message);
+                throw connection.Failure(SslErrorCode.ERR_CONNECT_CA_CERT_ERROR, "Could not read the CA certificate: " + e.Message);
             }
 
-            if (certificates.Count == 0)
-            {
-                throw new ShimException(SslErrorCode.ERR_CONNECT_CA_CERT_ERROR, "No certificate in the CA certificate");
-            }
-
-            return certificates;
+            return certificates.Count > 0 || string.IsNullOrEmpty(caCertificate)
+                ? certificates
+                : throw connection.Failure(SslErrorCode.ERR_CONNECT_CA_CERT_ERROR, "No certificate in the CA certificate");
         }
 
-        // A PKCS#12 file path, or its content in base64; no password.
-        private static X509Certificate2 LoadClientCertificate(string p12)
+        // The PKCS#12 content in base64, without password
+        private static X509Certificate2 LoadClientCertificate(Connection connection, string p12)
         {
+            X509Certificate2 certificate;
             try
             {
-                var certificate = new X509Certificate2(File.Exists(p12) ? File.ReadAllBytes(p12) : Convert.FromBase64String(p12), "");
-                return certificate.HasPrivateKey
-                    ? certificate
-                    : throw new ShimException(SslErrorCode.ERR_CONNECT_CLIENT_CERT_ERROR, "The client certificate has no private key");
+                certificate = new X509Certificate2(Convert.FromBase64String(p12), "");
             }
-            catch (Exception e) when (e is FormatException || e is CryptographicException || e is IOException)
+            catch (Exception e) when (e is FormatException || e is CryptographicException)
             {
-                throw new ShimException(SslErrorCode.ERR_CONNECT_CLIENT_CERT_ERROR, "Could not read the client certificate: " + e.Message);
+                throw connection.Failure(SslErrorCode.ERR_CONNECT_CLIENT_CERT_ERROR, "Could not read the client certificate: " + e.Message);
             }
+
+            return certificate.HasPrivateKey
+                ? certificate
+                : throw connection.Failure(SslErrorCode.ERR_CONNECT_CLIENT_CERT_ERROR, "The client certificate has no private key");
         }
 
         private static bool Validate(Connection connection, X509Certificate2Collection caCertificates, string nameToCheck,
@@ -356,19 +313,19 @@ namespace Shared.Openssl
         {
             if (certificate == null)
             {
-                return Reject(connection, SslErrorCode.ERR_CONNECT_CERT_ERR, "The server sent no certificate");
+                return connection.Reject(SslErrorCode.ERR_CONNECT_CERT_ERR, "The server sent no certificate");
             }
 
             var serverCertificate = new X509Certificate2(certificate);
             if (nameToCheck != null && !IsCertificateFor(serverCertificate, nameToCheck))
             {
-                return Reject(connection, SslErrorCode.ERR_CONNECT_NAME_ERROR, $"The server certificate is not for '{nameToCheck}'");
+                return connection.Reject(SslErrorCode.ERR_CONNECT_NAME_ERROR, $"The server certificate is not for '{nameToCheck}'");
             }
 
             if (caCertificates.Count == 0)
             {
                 return (errors & ~SslPolicyErrors.RemoteCertificateNameMismatch) == SslPolicyErrors.None
-                       || Reject(connection, SslErrorCode.ERR_CONNECT_CERT_INVALID, "The server certificate is not trusted");
+                       || connection.Reject(SslErrorCode.ERR_CONNECT_CERT_INVALID, "The server certificate is not trusted");
             }
 
             using (var chain = new X509Chain())
@@ -382,25 +339,30 @@ namespace Shared.Openssl
                     .Aggregate(X509ChainStatusFlags.NoError, (all, s) => all | s.Status);
                 if (problems.HasFlag(X509ChainStatusFlags.NotTimeValid))
                 {
-                    return Reject(connection, SslErrorCode.ERR_CONNECT_CERT_ERR, "The server certificate has expired or is not valid yet");
+                    return connection.Reject(SslErrorCode.ERR_CONNECT_CERT_ERR, "The server certificate has expired or is not valid yet");
                 }
 
                 var root = chain.ChainElements[chain.ChainElements.Count - 1].Certificate;
                 if (problems != X509ChainStatusFlags.NoError || caCertificates.Find(X509FindType.FindByThumbprint, root.Thumbprint, false).Count == 0)
                 {
-                    return Reject(connection, SslErrorCode.ERR_CONNECT_CERT_INVALID, $"The server certificate is not issued by the CA ({problems})");
+                    return connection.Reject(SslErrorCode.ERR_CONNECT_CERT_INVALID, $"The server certificate is not issued by the CA ({problems})");
                 }
             }
 
             return true;
         }
 
-        // The DNS names and IP addresses of the subjectAltName extension (DER: SEQUENCE of [2] dNSName / [7] iPAddress),
-        // or the common name without one; "*." matches one label.
+        // The dNSNames of the subjectAltName extension (DER: SEQUENCE of [2] dNSName, ...), or the common name without
+        // one; "*." matches one label.
         private static bool IsCertificateFor(X509Certificate2 certificate, string name)
         {
-            var names = new List<string>();
             var der = certificate.Extensions["2.5.29.17"]?.RawData;
+            var names = new List<string>();
+            if (der == null)
+            {
+                names.Add(certificate.GetNameInfo(X509NameType.SimpleName, false));
+            }
+
             for (var i = der == null ? 0 : DerHeader(der, 0, out _); der != null && i < der.Length;)
             {
                 var start = DerHeader(der, i, out var length);
@@ -408,22 +370,12 @@ namespace Shared.Openssl
                 {
                     names.Add(Encoding.ASCII.GetString(der, start, length));
                 }
-                else if (der[i] == 0x87)
-                {
-                    names.Add(new IPAddress(der.Skip(start).Take(length).ToArray()).ToString());
-                }
 
                 i = start + length;
             }
 
-            if (der == null)
-            {
-                names.Add(certificate.GetNameInfo(X509NameType.SimpleName, false));
-            }
-
-            var host = IPAddress.TryParse(name, out var address) ? address.ToString() : name;
-            var parent = host.IndexOf('.') > 0 ? host.Substring(host.IndexOf('.')) : null;
-            return names.Any(n => string.Equals(n, host, StringComparison.OrdinalIgnoreCase)
+            var parent = name.IndexOf('.') > 0 ? name.Substring(name.IndexOf('.')) : null;
+            return names.Any(n => string.Equals(n, name, StringComparison.OrdinalIgnoreCase)
                                   || n.StartsWith("*.") && string.Equals(n.Substring(1), parent, StringComparison.OrdinalIgnoreCase));
         }
 
@@ -446,12 +398,7 @@ namespace Shared.Openssl
             return offset + 2 + count;
         }
 
-        private static bool Reject(Connection connection, SslErrorCode code, string text)
-        {
-            connection.Error = new OpenSslError(code, text);
-            return false;
-        }
-
+        // One UTF-8 line "SPA1 name unixtime nonce appversion hmac", hmac: hex HMAC-SHA256 with the key of the text before it
         private static byte[] SpaPacket(string name, string key, string appVersion)
         {
             var nonce = new byte[16];

@@ -1,6 +1,3 @@
-using Shared.Client.Logic.Components.VpnDriver.Contracts;
-using Shared.Proxy;
-
 namespace Shared.Vpn
 {
     /// <summary>
@@ -8,12 +5,5 @@ namespace Shared.Vpn
     /// </summary>
     public interface IVpnDevice
     {
-        event OnProxySiteStatusChangedDelegate OnSiteStatusChanged;
-        event OnProxyControlChannelMessageReceivedDelegate OnControlChannelMessageReceived;
-        event OnProxyControlChannelErrorReceivedDelegate OnControlChannelErrorReceived;
-
-        void Deploy(string deploymentJson, string p12, string ca);
-        void SendToServer(VpnDriverControlChannelMessageContract contract);
-        void Logout(bool undeploy = true);
     }
 }

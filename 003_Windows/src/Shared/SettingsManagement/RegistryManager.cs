@@ -8,12 +8,7 @@ namespace Windows.Shared.SettingsManagement
 {
     public static class RegistryManager
     {
-        public static string ReadRegValue(RegistryQuery query)
-        {
-            return ReadRegValue(query, RegistryView.Default);
-        }
-
-        public static string ReadRegValue(RegistryQuery query, RegistryView view)
+        public static string ReadRegValue(RegistryQuery query, RegistryView view = RegistryView.Default)
         {
             try
             {
@@ -28,12 +23,7 @@ namespace Windows.Shared.SettingsManagement
             }
         }
 
-        public static int ReadRegValueInt(RegistryQuery query)
-        {
-            return ReadRegValueInt(query, RegistryView.Default);
-        }
-
-        public static int ReadRegValueInt(RegistryQuery query, RegistryView view)
+        public static int ReadRegValueInt(RegistryQuery query, RegistryView view = RegistryView.Default)
         {
             return int.TryParse(ReadRegValue(query, view), out var value) ? value : 0;
         }

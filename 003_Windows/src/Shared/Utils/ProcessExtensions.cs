@@ -84,7 +84,7 @@ namespace Windows.Shared.Utils
         [DllImport("kernel32.dll", SetLastError = true)]
         private static extern bool CloseHandle(IntPtr handle);
 
-        public static ProcessInformation? StartProcessAsCurrentUser(this string appPath, string cmdLine = null, string workDir = null, bool visible = true)
+        public static ProcessInformation? StartProcessAsCurrentUser(this string appPath, string cmdLine, string workDir, bool visible = true)
         {
             var sessionId = WTSGetActiveConsoleSessionId();
             if (sessionId == InvalidSessionId || !WTSQueryUserToken(sessionId, out var impersonationToken))
@@ -146,6 +146,7 @@ namespace Windows.Shared.Utils
             if (processInformation.HasValue)
             {
                 WaitForSingleObject(processInformation.Value.hProcess, timeoutMs < 0 ? Infinite : (uint)timeoutMs);
+                CloseHandle(processInformation.Value.hProcess);
             }
         }
 

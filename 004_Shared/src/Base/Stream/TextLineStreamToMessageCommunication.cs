@@ -97,8 +97,6 @@ namespace Shared.Base.Stream
             {
             }
 
-            public override Task FlushAsync(CancellationToken cancellationToken) => Task.CompletedTask;
-
             public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
 
             public override void SetLength(long value) => throw new NotSupportedException();

@@ -8,10 +8,6 @@ namespace Shared.Base.Types
     /// </summary>
     public class ComparableDictionary : Dictionary<string, object>
     {
-        public ComparableDictionary()
-        {
-        }
-
         public ComparableDictionary(IDictionary<string, object> dictionary) : base(dictionary)
         {
         }

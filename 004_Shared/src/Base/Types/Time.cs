@@ -9,7 +9,7 @@ namespace Shared.Base.Types
     {
         private static readonly Stopwatch SinceStart = Stopwatch.StartNew();
 
-        public Time(double seconds)
+        private Time(double seconds)
         {
             Seconds = seconds;
         }
@@ -19,11 +19,6 @@ namespace Shared.Base.Types
         public static Time GetTimeInSecondsSinceStart()
         {
             return new Time(SinceStart.Elapsed.TotalSeconds);
-        }
-
-        public override string ToString()
-        {
-            return $"[Time: {Seconds:F3}s]";
         }
     }
 }

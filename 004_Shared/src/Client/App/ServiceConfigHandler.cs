@@ -34,23 +34,13 @@ namespace Shared.Client.App
         {
             get
             {
-                if (_actionCenter.ConnectionStatus.IsLoggedIn() && !_platformTools.ShouldIBeRunning)
-                {
-                    return "Paused";
-                }
-
                 // The connected values have two names each: report the service's ones
-                switch (_actionCenter.ConnectionStatus)
-                {
-                    case ConnectionStatus.ConnectedAll:
-                        return nameof(ConnectionStatus.ConnectedAll);
-                    case ConnectionStatus.ConnectedPartial:
-                        return nameof(ConnectionStatus.ConnectedPartial);
-                    case ConnectionStatus.ConnectedNone:
-                        return nameof(ConnectionStatus.ConnectedNone);
-                    default:
-                        return _actionCenter.ConnectionStatus.ToString();
-                }
+                var status = _actionCenter.ConnectionStatus;
+                return status.IsLoggedIn() && !_platformTools.ShouldIBeRunning ? "Paused"
+                    : status == ConnectionStatus.ConnectedAll ? nameof(ConnectionStatus.ConnectedAll)
+                    : status == ConnectionStatus.ConnectedPartial ? nameof(ConnectionStatus.ConnectedPartial)
+                    : status == ConnectionStatus.ConnectedNone ? nameof(ConnectionStatus.ConnectedNone)
+                    : status.ToString();
             }
         }
 
@@ -130,11 +120,6 @@ namespace Shared.Client.App
             try
             {
                 loginAction.ServiceResponse(_configuratorManager);
-            }
-            catch (OnboardingProviderNotSupportedException)
-            {
-                _loginError = "On-boarding is not supported by the headless service.";
-                loginAction.Cancel();
             }
             catch (ProviderNotSupportedException)
             {

@@ -37,13 +37,5 @@ namespace Shared.Client.Types
                 return _objects.TryGetValue(id, out var obj) ? obj : default;
             }
         }
-
-        public string GetId(T obj)
-        {
-            lock (_lock)
-            {
-                return _ids.TryGetValue(obj, out var id) ? id : null;
-            }
-        }
     }
 }

@@ -1,20 +1,20 @@
 namespace Shared.Http.Header
 {
+    /// <summary>
+    /// The method token of a request, e.g. "POST".
+    /// </summary>
     public class HttpMethod
     {
+        private readonly string _method;
+
         public HttpMethod(string method)
         {
-            Method = method;
+            _method = method;
         }
-
-        /// <summary>
-        /// The method token, e.g. "POST".
-        /// </summary>
-        public string Method { get; private set; }
 
         public override string ToString()
         {
-            return Method;
+            return _method;
         }
     }
 }

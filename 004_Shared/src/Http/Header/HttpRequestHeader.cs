@@ -1,4 +1,4 @@
-using System.Text;
+using System.Linq;
 
 namespace Shared.Http.Header
 {
@@ -9,14 +9,7 @@ namespace Shared.Http.Header
         /// </summary>
         public static string Write(HttpMethod method, HttpUri uri, HttpHeaderDictionary headers)
         {
-            var builder = new StringBuilder();
-            builder.Append(method.Method).Append(' ').Append(uri.Path).Append(" HTTP/1.1\r\n");
-            foreach (var header in headers)
-            {
-                builder.Append(header.Key).Append(": ").Append(header.Value).Append("\r\n");
-            }
-
-            return builder.Append("\r\n").ToString();
+            return $"{method} {uri} HTTP/1.1\r\n" + string.Concat(headers.Select(header => $"{header.Key}: {header.Value}\r\n")) + "\r\n";
         }
     }
 }

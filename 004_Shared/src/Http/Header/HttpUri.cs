@@ -1,20 +1,20 @@
 namespace Shared.Http.Header
 {
+    /// <summary>
+    /// The request target, e.g. "/api/v5/identityProviders".
+    /// </summary>
     public class HttpUri
     {
+        private readonly string _path;
+
         public HttpUri(string path)
         {
-            Path = path;
+            _path = path;
         }
-
-        /// <summary>
-        /// The request target, e.g. "/api/v5/identityProviders".
-        /// </summary>
-        public string Path { get; private set; }
 
         public override string ToString()
         {
-            return Path;
+            return _path;
         }
     }
 }

@@ -4,8 +4,5 @@ namespace Shared.Service.Exceptions
 {
     public class OnboardingProviderNotSupportedException : Exception
     {
-        public OnboardingProviderNotSupportedException(string message) : base(message)
-        {
-        }
     }
 }

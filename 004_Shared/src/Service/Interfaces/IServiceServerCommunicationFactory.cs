@@ -4,6 +4,6 @@ namespace Shared.Service.Interfaces
 {
     public interface IServiceServerCommunicationFactory
     {
-        ICommunicationServer Create(bool start = true);
+        ICommunicationServer Create(bool start);
     }
 }

@@ -19,10 +19,5 @@ namespace Shared.Utility.Version
             var assembly = Assembly.GetEntryAssembly() ?? typeof(ApplicationVersion).Assembly;
             return new ApplicationVersion(assembly.GetName().Version.ToString());
         }
-
-        public override string ToString()
-        {
-            return Version;
-        }
     }
 }

@@ -43,7 +43,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic {
         }
 
         /// <summary>
-        /// The user has read the user action, which dismisses it.
+        /// The user has read or done what the user action asked, which dismisses it.
         /// </summary>
         protected static ResultContract Acknowledge(IActionCenterConsumer actionCenter, string id) =>
             RespondUserAction<Action>(actionCenter, id, action => action.Submit());

@@ -1,6 +1,5 @@
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
-using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic {
@@ -10,7 +9,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic {
         public RespondEnterPasswordSamlContractLogic(RespondGenericContract contract) => _contract = contract;
 
         public override ResultContract Response(IActionCenterConsumer actionCenter) {
-            return RespondUserAction<Action>(actionCenter, _contract.Id, action => action.Submit());
+            return Acknowledge(actionCenter, _contract.Id);
         }
     }
 }

@@ -1,0 +1,121 @@
+using System;
+using System.Linq;
+using System.Threading;
+using Shared.Client.App;
+using Shared.Service.Configurator.Contracts;
+using Stratus.WindowsClient.Application;
+using Windows.Shared.Pipe;
+using WindowsServiceConfigurator;
+using Xunit;
+
+namespace EvsaTix.Tests
+{
+    /// <summary>
+    /// The headless service joined as HeadlessApplication does, on its own pipe, and the configurator's ServiceContext.
+    /// </summary>
+    public sealed class HeadlessService : IDisposable
+    {
+        private readonly ServiceApp _service;
+
+        internal ServiceContext Configurator { get; }
+
+        public HeadlessService()
+        {
+            var pipeName = "evsatix.test." + Guid.NewGuid().ToString("N");
+            var configuration = new HeadlessApplication().CreateConfiguration();
+            _service = new ServiceApp(configuration.ActionCenter,
+                new PipeServerFactory(pipeName, PipeServerFactory.AdminAccessRule, pipeName),
+                configuration.ConfiguratorManager, configuration.AppConfiguration.PlatformTools, configuration.LogicFactory);
+            _service.StartService();
+            Configurator = new ServiceContext(new PipeClientFactory(pipeName, 5));
+        }
+
+        public void Dispose() => _service.Dispose();
+    }
+
+    public class ConfiguratorTests : IClassFixture<HeadlessService>
+    {
+        // Nothing listens on port 1: the sign-in fails at once
+        private const string ProfileLink = "https://127.0.0.1:1/?provider=local&fingerprint=ab12";
+
+        private readonly ServiceContext _configurator;
+
+        public ConfiguratorTests(HeadlessService service)
+        {
+            _configurator = service.Configurator;
+            _configurator.RemoveConfig();
+        }
+
+        private string[] StoredConfig() => _configurator.GetConfig().Configs.Select(config => config.Response).ToArray();
+
+        [Fact]
+        public void SetStoresProfileLinkAndCredentials()
+        {
+            var response = _configurator.SendConfiguration(new ConfigurationContract
+            {
+                ControllerUrl = ProfileLink, Username = "bob", Password = "pass"
+            });
+
+            Assert.All(response.Results, result => Assert.True(result.Success, result.Response));
+            Assert.Contains("Profile link: " + ProfileLink, StoredConfig());
+            Assert.Contains("Username: bob", StoredConfig());
+        }
+
+        [Fact]
+        public void SetRefusesLinkWithoutIdentityProvider()
+        {
+            var response = _configurator.SendConfiguration(new ConfigurationContract { ControllerUrl = "https://controller.example" });
+
+            Assert.False(response.Results.Single().Success);
+            Assert.Contains("No profile link is set.", StoredConfig());
+        }
+
+        [Fact]
+        public void StatusCarriesTheSignInError()
+        {
+            Assert.Empty(_configurator.FetchStatus().Errors);
+
+            _configurator.SendConfiguration(new ConfigurationContract { ControllerUrl = ProfileLink });
+
+            StatusContract status = null;
+            for (var i = 0; i < 50 && (status == null || status.Errors.Count == 0); i++)
+            {
+                Thread.Sleep(200);
+                status = _configurator.FetchStatus();
+            }
+
+            Assert.Contains(status.Errors, error => error.Contains("Connection refused"));
+        }
+
+        [Fact]
+        public void GetConfigShowsNothingWhenUnconfigured()
+        {
+            Assert.Equal(new[]
+            {
+                "No profile link is set.", "No identity provider is selected.", "No credentials are set.",
+                "No authentication certificate is set."
+            }, StoredConfig());
+        }
+
+        [Fact]
+        public void ResetConfigRemovesLinkAndCredentials()
+        {
+            _configurator.SendConfiguration(new ConfigurationContract { ControllerUrl = ProfileLink, Username = "bob", Password = "pass" });
+
+            Assert.True(_configurator.RemoveConfig().Success);
+
+            Assert.Contains("No profile link is set.", StoredConfig());
+            Assert.Contains("No credentials are set.", StoredConfig());
+        }
+
+        [Fact]
+        public void ResetServiceReloadsTheStoredConfiguration()
+        {
+            _configurator.SendConfiguration(new ConfigurationContract { ControllerUrl = ProfileLink });
+
+            Assert.True(_configurator.RequestReload().Success);
+
+            Assert.Contains("Profile link: " + ProfileLink, StoredConfig());
+        }
+    }
+}
