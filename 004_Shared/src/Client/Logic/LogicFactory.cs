@@ -18,8 +18,7 @@ using Shared.Communication;
 namespace Shared.Client.Logic
 {
     /// <summary>
-    /// Builds the business logic of an application with its component factories, all sharing one token provider,
-    /// certificate provider, device claims handler and Controller API.
+    /// Builds the business logic with its component factories, which share one set of providers and Controller API.
     /// </summary>
     public class LogicFactory
     {

@@ -25,7 +25,6 @@ namespace Shared.Client.Logic.Profile {
         public bool RememberMe { get; set; }
 
         /// <summary>Stores a new profile link; it becomes the selected profile.</summary>
-        /// <exception cref="FormatException">The link is no URL or names no identity provider.</exception>
         public void SetProfile(string profileLink) {
             var profile = new SetupProfile(new Uri(profileLink));
             Log.Info($"Storing profile link '{profile.Link}'");

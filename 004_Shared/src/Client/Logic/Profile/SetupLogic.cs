@@ -8,8 +8,7 @@ using Shared.Debug;
 
 namespace Shared.Client.Logic.Profile {
     /// <summary>
-    /// Keeps the profile that the stored profile link selects (the configurator or the UI sets it) and sets it up at the
-    /// controller: trusts the controller's CA by the link's fingerprint and finds the identity provider.
+    /// Keeps the profile the stored profile link selects and sets it up at the controller.
     /// </summary>
     public class SetupLogic {
         private readonly ISettingsManager _settingsManager;
@@ -33,8 +32,7 @@ namespace Shared.Client.Logic.Profile {
         /// <summary>A profile link is stored whose setup has not run yet: no need to ask the user for one.</summary>
         public bool WillMigrate => _setup.SelectedProfile != null && !_setup.Created;
 
-        /// <summary>Reads the stored profile link; a changed link replaces the selected profile.</summary>
-        /// <param name="onError">Told about an invalid link or the last failed setup.</param>
+        /// <summary>Reads the stored profile link; onError is told of an invalid link or failed setup.</summary>
         public Setup RetrieveSetup(Action<Exception> onError = null) {
             var link = _settingsManager.ControllerUrl;
             if (!Equals(link, _link)) {

@@ -5,12 +5,9 @@ using Shared.Client.Logic.IdentityProviders;
 
 namespace Shared.Client.Logic.Profile {
     /// <summary>
-    /// A profile link: the controller's URL with the identity provider and the SHA-256 fingerprint of the controller's
-    /// CA certificate, e.g. <c>https://controller.example.com:8443/?provider=local&amp;fingerprint=...</c>.
+    /// A profile link: the controller's URL with the identity provider and the SHA-256 fingerprint of its CA.
     /// </summary>
     public class SetupProfile {
-        /// <exception cref="FormatException">The link names no identity provider.</exception>
-        /// <exception cref="ArgumentException">The link names a parameter twice.</exception>
         public SetupProfile(Uri link) {
             var parameters = link.Query.TrimStart('?').Split(new[] {'&'}, StringSplitOptions.RemoveEmptyEntries)
                 .Select(parameter => parameter.Split(new[] {'='}, 2))

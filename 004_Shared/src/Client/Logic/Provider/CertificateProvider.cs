@@ -44,9 +44,7 @@ namespace Shared.Client.Logic.Provider
         }
 
         /// <summary>
-        /// Uses the stored CA certificate of the controller's host and returns null; without one, uses the CA
-        /// certificate the controller offers for this session and returns it for the caller to check (against the
-        /// profile's fingerprint) and to keep by setting <see cref="CaCertificate"/>.
+        /// Uses the stored CA certificate of the host and returns null; else returns the one the controller offers.
         /// </summary>
         public string RetrieveCaCertificate(ControllerUrl controllerUrl, ControllerCoreApi coreApi, ISecureStorage secureStorage)
         {

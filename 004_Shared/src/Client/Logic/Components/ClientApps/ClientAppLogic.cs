@@ -14,8 +14,7 @@ namespace Shared.Client.Logic.Components.ClientApps {
     using System.Linq;
 
     /// <summary>
-    /// Collects the app shortcuts the gateways announce, shows them and runs the app interactions the user starts.
-    /// UI events are queued and handled in <see cref="Process"/> on the logic thread.
+    /// Collects the app shortcuts the gateways announce and runs the app interactions the user starts.
     /// </summary>
     public class ClientAppLogic : IDisposable {
         private readonly SitesLogic _sitesLogic;

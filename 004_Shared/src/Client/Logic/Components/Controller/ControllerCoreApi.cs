@@ -25,9 +25,7 @@ using Shared.Utility.Json;
 namespace Shared.Client.Logic.Components.Controller
 {
     /// <summary>
-    /// The HTTPS REST client of the controller. Requests and answers are JSON; every request names the API version
-    /// (header "Api-Version"), the claims token goes as "Authorization: Bearer", and the server certificate must
-    /// chain to the controller's CA certificate. An error status throws the matching <see cref="HttpException"/>.
+    /// The HTTPS REST client of the controller; the server certificate must chain to the controller's CA certificate.
     /// </summary>
     public class ControllerCoreApi
     {
@@ -84,8 +82,7 @@ namespace Shared.Client.Logic.Components.Controller
         }
 
         /// <summary>
-        /// The CA certificate the controller offers, read without checking the server certificate: the caller
-        /// checks it against the fingerprint it was given.
+        /// The CA certificate the controller offers, read without checking the server certificate.
         /// </summary>
         public string GetCaCertificate(ControllerUrl controllerUrl)
         {

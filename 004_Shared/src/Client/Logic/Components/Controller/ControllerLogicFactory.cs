@@ -11,8 +11,7 @@ namespace Shared.Client.Logic.Components.Controller
         private readonly ICertificateProvider _certificateProvider;
         private readonly bool _isService;
 
-        // Needs LogicFactory's one ControllerApi (the login's), the token and certificate providers, and
-        // isService = clientType.IsService() (a service keeps retrying instead of signing out).
+        // needs LogicFactory's one ControllerApi, the token and certificate providers, and whether to keep retrying
         public ControllerLogicFactory(ControllerApi controllerApi, ITokenProvider tokenProvider,
             ICertificateProvider certificateProvider, bool isService)
         {

@@ -6,7 +6,6 @@ namespace Shared.Client.Logic.Components.Controller
 {
     /// <summary>
     /// Names the on-boarding cookies in the secure storage: "CA fingerprint/username@device".
-    /// A CA migration renames the cookies by their prefix.
     /// </summary>
     public static class ControllerOnBoarding
     {

@@ -6,8 +6,7 @@ using Shared.Debug;
 namespace Shared.Client.Logic.Components.Login
 {
     /// <summary>
-    /// Runs one sign-in at the controller the setup initialized: the identity provider's login handler, then
-    /// on-boarding with a one-time password if the controller asks for it (canceling it goes back to the provider's login).
+    /// Runs one sign-in: the identity provider's login handler, then on-boarding with an OTP if the controller asks.
     /// </summary>
     public class LoginLogic
     {

@@ -10,8 +10,7 @@ namespace Shared.Client.Logic.Components.Login
     {
         private readonly LoginHandlerFactory _loginHandlerFactory;
 
-        // Needs AppConfiguration (settings, secure storage), the ActionCenter and LogicFactory's one ControllerLoginApi
-        // (over the ControllerApi that ControllerLogicFactory gets too).
+        // needs AppConfiguration (settings, secure storage), the ActionCenter and LogicFactory's one ControllerLoginApi
         public LoginLogicFactory(AppConfiguration config, ActionCenter actionCenter, ControllerLoginApi controllerLoginApi)
         {
             // No FIDO2 authenticator channel exists on this platform.

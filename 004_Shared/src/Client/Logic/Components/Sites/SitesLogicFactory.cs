@@ -13,8 +13,7 @@ namespace Shared.Client.Logic.Components.Sites
         private readonly IUntrustedClaimsTokenConsumer _untrustedClaimsTokenConsumer;
         private readonly ICertificateProvider _certificateProvider;
 
-        // needs what the gateway logics need: the driver pipe factory, the settings' TimeoutSettings, the token provider,
-        // the untrusted claims (device claims) handler and the certificate provider
+        // needs what the gateway logics need: driver pipe, timeouts, token, device claims and certificate providers
         public SitesLogicFactory(ITextMessageCommunicationFactory vpnCommunicationFactory, TimeoutSettings timeoutSettings,
             ITokenProvider tokenProvider, IUntrustedClaimsTokenConsumer untrustedClaimsTokenConsumer, ICertificateProvider certificateProvider)
         {

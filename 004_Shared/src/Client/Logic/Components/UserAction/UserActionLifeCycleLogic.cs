@@ -24,8 +24,7 @@ using Action = Shared.Client.Logic.Components.Ui.Action;
 
 namespace Shared.Client.Logic.Components.UserAction {
     /// <summary>
-    /// Turns consumables (messages, remedies, token renewal, client update) into user actions in the ActionCenter and
-    /// sends their answers on. Consumables may come from any thread; they become actions in <see cref="Process"/>.
+    /// Turns consumables from any thread into user actions in <see cref="Process"/> and sends their answers on.
     /// </summary>
     public class UserActionLifeCycleLogic : IRemedyConsumer, IUserActionInteractionProvider {
         private readonly ActionCenter _actionCenter;

@@ -1,7 +1,6 @@
 using System;
 using Newtonsoft.Json.Linq;
 using Shared.Base.Stream.Interfaces;
-using Shared.Client.Logic.Components.VpnDriver.Contracts;
 using Shared.Client.Logic.Exceptions;
 using Shared.Communication;
 using Shared.Debug;
@@ -13,28 +12,21 @@ namespace Shared.Client.Logic.Components.VpnDriver
 {
     /// <summary>
     ///     The VPN driver as the device of the Sites: JSON-RPC over the `evsatixdriver` pipe.
-    ///     Requests: get-api-version -> int; deploy {deployment, p12, ca}; send-to-server {siteId, message} -> bool;
-    ///     logout {undeploy}. Notifications from the driver: site-status {sites, ip4, ip6};
-    ///     control-channel-message {siteId, message}; control-channel-error {siteId}.
     /// </summary>
     public class DriverVpnDevice : IVpnDevice, IDisposable
     {
-        public const int ApiVersion = 1;
+        private const int ApiVersion = 1;
         private const string DebugName = "VPN Driver";
 
         private readonly JsonRpc _rpc;
 
         public event OnProxySiteStatusChangedDelegate OnSiteStatusChanged;
-        public event OnProxyControlChannelMessageReceivedDelegate OnControlChannelMessageReceived;
-        public event OnProxyControlChannelErrorReceivedDelegate OnControlChannelErrorReceived;
 
         public DriverVpnDevice(ITextMessageCommunicationFactory communicationFactory)
         {
             var stream = communicationFactory.Create().AsStream(DebugName);
             _rpc = new JsonRpc(new NewLineDelimitedMessageHandler(stream, stream, new JsonMessageFormatter()));
             _rpc.AddLocalRpcMethod("site-status", new Action<Sites.Types.Sites, string, string>(SiteStatus));
-            _rpc.AddLocalRpcMethod("control-channel-message", new Action<string, JToken>(ControlChannelMessage));
-            _rpc.AddLocalRpcMethod("control-channel-error", new Action<string>(ControlChannelError));
             _rpc.StartListening();
 
             try
@@ -59,18 +51,10 @@ namespace Shared.Client.Logic.Components.VpnDriver
             Request<object>("deploy", new { deployment = JToken.Parse(deploymentJson), p12, ca });
         }
 
-        public void SendToServer(VpnDriverControlChannelMessageContract contract)
+        public void Logout()
         {
-            if (!Request<bool>("send-to-server", contract))
-            {
-                OnControlChannelErrorReceived?.Invoke(contract.SiteId);
-            }
-        }
-
-        public void Logout(bool undeploy = true)
-        {
-            Log.Info($"Logout undeploy={undeploy}");
-            Request<object>("logout", new { undeploy });
+            Log.Info("Logging out from the VPN driver.");
+            Request<object>("logout", new { undeploy = true });
         }
 
         public void Dispose()
@@ -90,16 +74,6 @@ namespace Shared.Client.Logic.Components.VpnDriver
         {
             Log.Debug($"{DebugName}: site status of {sites.Statuses.Count} sites, IPv4 '{ip4}', IPv6 '{ip6}'");
             OnSiteStatusChanged?.Invoke(sites, ip4, ip6);
-        }
-
-        private void ControlChannelMessage(string siteId, JToken message)
-        {
-            OnControlChannelMessageReceived?.Invoke(siteId, message);
-        }
-
-        private void ControlChannelError(string siteId)
-        {
-            OnControlChannelErrorReceived?.Invoke(siteId);
         }
     }
 }

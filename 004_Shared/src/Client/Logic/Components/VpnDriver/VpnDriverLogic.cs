@@ -17,9 +17,7 @@ using StreamJsonRpc;
 namespace Shared.Client.Logic.Components.VpnDriver
 {
     /// <summary>
-    ///     Deploys the Sites of the SiteStatusProvider, with the VPN certificate and the CA, to the VPN driver, and
-    ///     hands the Site statuses it reports back to the SiteStatusProvider and on as session details.
-    ///     Process runs on the logic thread; the driver's reports and the site configuration arrive on others.
+    ///     Deploys the Sites to the VPN driver and hands the Site statuses it reports back to the SiteStatusProvider.
     /// </summary>
     public class VpnDriverLogic : IDisposable
     {

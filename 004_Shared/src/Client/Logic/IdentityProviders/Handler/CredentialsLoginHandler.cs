@@ -14,8 +14,7 @@ using Shared.Debug;
 namespace Shared.Client.Logic.IdentityProviders.Handler
 {
     /// <summary>
-    /// Signs in with the user name and password of the login action, the stored credentials or, for a renewed
-    /// service configuration, the configured ones.
+    /// Signs in with the credentials of the login action, the stored ones or the service configuration's.
     /// </summary>
     public class CredentialsLoginHandler : ConnectLoginHandler<CredentialsLoginAction>
     {

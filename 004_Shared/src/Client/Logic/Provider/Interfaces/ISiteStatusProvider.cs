@@ -1,5 +1,3 @@
-using Shared.Client.Logic.Components.Sites.Types;
-
 namespace Shared.Client.Logic.Provider.Interfaces
 {
     /// <summary>
@@ -7,6 +5,5 @@ namespace Shared.Client.Logic.Provider.Interfaces
     /// </summary>
     public interface ISiteStatusProvider
     {
-        Sites Sites { get; }
     }
 }

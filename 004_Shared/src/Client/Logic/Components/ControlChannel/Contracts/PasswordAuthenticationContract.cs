@@ -7,14 +7,5 @@ namespace Shared.Client.Logic.Components.ControlChannel.Contracts
     {
         [DataMember(Name = "providerId")]
         public string ProviderId { get; set; }
-
-        [DataMember(Name = "message")]
-        public string Message { get; set; }
-
-        [DataMember(Name = "claimSuffix")]
-        public string ClaimSuffix { get; set; }
-
-        [DataMember(Name = "actionIdentifier")]
-        public string ActionIdentifier { get; set; }
     }
 }

@@ -5,13 +5,5 @@ namespace Shared.Client.Logic.Components.ControlChannel.Contracts
     [DataContract]
     public class ReasonContract : RemedyContract
     {
-        [DataMember(Name = "message")]
-        public string Message { get; set; }
-
-        [DataMember(Name = "claimSuffix")]
-        public string ClaimSuffix { get; set; }
-
-        [DataMember(Name = "actionIdentifier")]
-        public string ActionIdentifier { get; set; }
     }
 }

@@ -10,5 +10,14 @@ namespace Shared.Client.Logic.Components.ControlChannel.Contracts
 
         [DataMember(Name = "displayName")]
         public string DisplayName { get; set; }
+
+        [DataMember(Name = "message")]
+        public string Message { get; set; }
+
+        [DataMember(Name = "claimSuffix")]
+        public string ClaimSuffix { get; set; }
+
+        [DataMember(Name = "actionIdentifier")]
+        public string ActionIdentifier { get; set; }
     }
 }

@@ -17,8 +17,7 @@ using StreamJsonRpc;
 namespace Shared.Client.Logic.Components.ControlChannel.Factory
 {
     /**
-     * Opens the control channel of one gateway: a JSON-RPC connection over the VPN driver pipe, bound to the gateway
-     * with an 'open' request; the gateway's requests are served by a ControlChannelClientRpcService.
+     * Opens the control channel of one gateway: JSON-RPC over the VPN driver pipe, bound to it with an 'open' request.
      **/
     public class ControlChannelFactory : IControlChannelFactory
     {

@@ -17,10 +17,5 @@ namespace Shared.Client.Logic.Components.Controller.Contracts
 
         [DataMember(Name = "parameters")]
         public Dictionary<string, string> Parameters { get; set; } = new Dictionary<string, string>();
-
-        public override string ToString()
-        {
-            return $"{ClaimName} = {Command}({string.Join(", ", Parameters ?? new Dictionary<string, string>())})";
-        }
     }
 }

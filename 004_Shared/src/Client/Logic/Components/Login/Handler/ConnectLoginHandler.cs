@@ -11,8 +11,7 @@ using Shared.Http.Exceptions;
 namespace Shared.Client.Logic.Components.Login.Handler
 {
     /// <summary>
-    /// Shows its login action and, once it is answered, connects to the controller with the answer. A failure is shown
-    /// on the action, which is asked again; an on-boarding request of the controller ends this step.
+    /// Shows its login action and, once it is answered, connects to the controller with the answer.
     /// </summary>
     public abstract class ConnectLoginHandler<T> : ILoginHandler where T : LoginAction
     {

@@ -3,8 +3,7 @@ using Shared.Client.Logic.Components.Ui.Types;
 namespace Shared.Client.Logic.Components.Login.Handler
 {
     /// <summary>
-    /// One step of the sign-in: asks the user (or the service configuration) through a login action and signs in
-    /// with the answer.
+    /// One step of the sign-in: asks for the answer through a login action and signs in with it.
     /// </summary>
     public interface ILoginHandler
     {

@@ -8,8 +8,7 @@ using Shared.FIDO2;
 namespace Shared.Client.Logic.Components.Login.Handler
 {
     /// <summary>
-    /// On-boards the device with a FIDO2 security key. As for FIDO2 remedies, the controller verifies the key with its
-    /// challenge: the answer the user submits (the key's PIN, if any) goes to it as the one-time password.
+    /// On-boards the device with a FIDO2 security key; the controller verifies it, the user's answer goes as the OTP.
     /// </summary>
     public class OnBoardingOtpFIDO2LoginHandler : OnBoardingOtpLoginHandler
     {

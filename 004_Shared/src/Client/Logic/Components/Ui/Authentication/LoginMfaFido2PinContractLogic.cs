@@ -1,20 +1,8 @@
-using Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
-using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 using Shared.Client.Logic.Components.Ui.Authentication.Types;
-using Shared.Client.Logic.Components.Ui.Interfaces;
-using Shared.Client.Logic.Components.Ui.ProviderActions;
 
 namespace Shared.Client.Logic.Components.Ui.Authentication {
-    public class LoginMfaFido2PinContractLogic : ContractLogicBase {
-        private readonly LoginMfaCodeContract _contract;
-
-        public LoginMfaFido2PinContractLogic(LoginMfaCodeContract contract) => _contract = contract;
-
-        public override ResultContract Response(IActionCenterConsumer actionCenter) {
-            return RespondPendingAction<OnBoardingOtpAction>(actionCenter, action => {
-                action.Otp = _contract.Pin;
-                action.Submit();
-            });
+    public class LoginMfaFido2PinContractLogic : LoginMfaCodeContractLogic {
+        public LoginMfaFido2PinContractLogic(LoginMfaCodeContract contract) : base(contract) {
         }
     }
 }
