@@ -84,7 +84,7 @@ namespace EvsaTix.Tests
                 status = _configurator.FetchStatus();
             }
 
-            Assert.Contains(status.Errors, error => error.Contains("Connection refused"));
+            Assert.Contains(status.Errors, error => error.Contains("The connection failed."));
         }
 
         [Fact]

@@ -103,7 +103,7 @@ namespace Shared.Openssl
                 var targetHost = !string.IsNullOrEmpty(hostname) ? hostname : ipAddress;
                 var nameToCheck = IPAddress.TryParse(targetHost, out _) ? null : targetHost;
                 connection.Stream = new SslStream(network, false,
-                    (sender, certificate, chain, errors) => Validate(connection, caCertificates, nameToCheck, certificate, errors));
+                    (sender, certificate, chain, errors) => Validate(connection, caCertificates, nameToCheck, certificate));
                 Await(connection, connection.Stream.AuthenticateAsClientAsync(targetHost, clientCertificates, SslProtocols.Tls12, false),
                     deadline, "TLS handshake");
 
@@ -269,7 +269,7 @@ namespace Shared.Openssl
             }
         }
 
-        // The CA certificates in PEM text; none: the platform's trust decides
+        // The CA certificates in PEM text; none: any server certificate is accepted (its caller checks it)
         private static X509Certificate2Collection LoadCaCertificates(Connection connection, string caCertificate)
         {
             var certificates = new X509Certificate2Collection();
@@ -309,23 +309,22 @@ namespace Shared.Openssl
         }
 
         private static bool Validate(Connection connection, X509Certificate2Collection caCertificates, string nameToCheck,
-            X509Certificate certificate, SslPolicyErrors errors)
+            X509Certificate certificate)
         {
             if (certificate == null)
             {
                 return connection.Reject(SslErrorCode.ERR_CONNECT_CERT_ERR, "The server sent no certificate");
             }
 
+            if (caCertificates.Count == 0)
+            {
+                return true;
+            }
+
             var serverCertificate = new X509Certificate2(certificate);
             if (nameToCheck != null && !IsCertificateFor(serverCertificate, nameToCheck))
             {
                 return connection.Reject(SslErrorCode.ERR_CONNECT_NAME_ERROR, $"The server certificate is not for '{nameToCheck}'");
-            }
-
-            if (caCertificates.Count == 0)
-            {
-                return (errors & ~SslPolicyErrors.RemoteCertificateNameMismatch) == SslPolicyErrors.None
-                       || connection.Reject(SslErrorCode.ERR_CONNECT_CERT_INVALID, "The server certificate is not trusted");
             }
 
             using (var chain = new X509Chain())

@@ -1,4 +1,8 @@
+using System;
+using System.Collections.Generic;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Contracts;
@@ -11,7 +15,7 @@ using Shared.Client.Resources;
 namespace Shared.Client.Logic.IdentityProviders
 {
     /// <summary>
-    /// Signs in with a certificate of the Local Computer store, presented as TLS client certificate.
+    /// Signs in with a certificate of the Local Computer store: the authentication carries data signed with its private key.
     /// </summary>
     public class CertificateIdentityProvider : IdentityProvider
     {
@@ -31,6 +35,29 @@ namespace Shared.Client.Logic.IdentityProviders
         {
             return providerHandlerFactory.CreateCertificateLoginHandler(this, actionCenter, controllerLoginApi,
                 settingsManager as IConfiguratorManager, loginData);
+        }
+
+        /// <summary>
+        /// Adds "signedData": the provider name and the current unix time, signed with the certificate.
+        /// </summary>
+        public override Dictionary<string, object> CreateAuthenticationBody()
+        {
+            var body = base.CreateAuthenticationBody();
+            if (Certificate != null)
+            {
+                var data = $"{Name}:{DateTimeOffset.UtcNow.ToUnixTimeSeconds()}";
+                using (var key = Certificate.GetRSAPrivateKey() ?? throw new CryptographicException("The certificate has no RSA private key."))
+                {
+                    body["signedData"] = new SignedData
+                    {
+                        Certificate = Convert.ToBase64String(Certificate.RawData),
+                        Data = data,
+                        Signature = Convert.ToBase64String(key.SignData(Encoding.UTF8.GetBytes(data), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
+                    };
+                }
+            }
+
+            return body;
         }
     }
 }

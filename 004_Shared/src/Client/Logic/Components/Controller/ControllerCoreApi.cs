@@ -1,10 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Security;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Shared.Client.Logic.Components.Controller.Const;
 using Shared.Client.Logic.Components.Controller.Contracts;
@@ -13,19 +9,20 @@ using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
-using Shared.Client.Logic.Provider;
 using Shared.Client.Resources;
 using Shared.Client.Tokens;
-using Shared.Debug;
 using Shared.Http;
 using Shared.Http.Exceptions;
+using Shared.Http.Header;
+using Shared.Openssl;
 using Shared.Openssl.Exceptions;
 using Shared.Utility.Json;
 
 namespace Shared.Client.Logic.Components.Controller
 {
     /// <summary>
-    /// The HTTPS REST client of the controller; the server certificate must chain to the controller's CA certificate.
+    /// The HTTPS REST client of the controller (OpenSslSocket + HttpConnection, one connection per request); the server
+    /// certificate must chain to the controller's CA certificate.
     /// </summary>
     public class ControllerCoreApi
     {
@@ -34,7 +31,7 @@ namespace Shared.Client.Logic.Components.Controller
         private readonly int _connectionTimeout;
         private Uri _baseUri;
         private int _apiVersion = ClientApiVersion;
-        private X509Certificate2 _caCertificate;
+        private string _caCertificate;
 
         /// <param name="connectionTimeout">Seconds a request may take.</param>
         public ControllerCoreApi(int connectionTimeout)
@@ -54,7 +51,7 @@ namespace Shared.Client.Logic.Components.Controller
         {
             _baseUri = BaseUri(controllerUrl);
             _apiVersion = apiVersion;
-            _caCertificate = caCertificate == null ? null : new X509Certificate2(OpenSslProvider.GetCertificateBytes(caCertificate));
+            _caCertificate = caCertificate;
         }
 
         /// <summary>
@@ -86,7 +83,7 @@ namespace Shared.Client.Logic.Components.Controller
         /// </summary>
         public string GetCaCertificate(ControllerUrl controllerUrl)
         {
-            return Request<CertificateContract>("GET", new Uri(BaseUri(controllerUrl), ControllerPaths.CaCertificate), null, null, null, true).Certificate;
+            return Request<CertificateContract>("GET", new Uri(BaseUri(controllerUrl), ControllerPaths.CaCertificate), null, null, null).Certificate;
         }
 
         public string GetNextCaCertificate(ClaimsToken claimsToken)
@@ -119,19 +116,19 @@ namespace Shared.Client.Logic.Components.Controller
         {
             var body = AuthenticationBody(provider, deviceInfo);
             body["onBoardingCookie"] = onBoardingCookie;
-            return Call<AuthenticationResponse>("POST", ControllerPaths.Authentication, body, claimsToken, provider);
+            return Call<AuthenticationResponse>("POST", ControllerPaths.Authentication, body, claimsToken);
         }
 
         public AuthenticationResponse OnBoardWithOtp(IdentityProvider identityProvider, DeviceInfo deviceInfo, string otp, string oldState, int timeout)
         {
             var body = AuthenticationBody(identityProvider, deviceInfo);
             body["otp"] = CreateOtpContract("Otp", otp, oldState, timeout);
-            return Call<AuthenticationResponse>("POST", ControllerPaths.Authentication, body, null, identityProvider, timeout);
+            return Call<AuthenticationResponse>("POST", ControllerPaths.Authentication, body, null, timeout);
         }
 
         public IOtpSeed InitializeOnBoardingOtpSeed(IdentityProvider provider, DeviceInfo deviceInfo)
         {
-            return Call<OtpSeedContract>("POST", ControllerPaths.OnBoardingOtpSeed, AuthenticationBody(provider, deviceInfo), null, provider)?.ToOtpSeed();
+            return Call<OtpSeedContract>("POST", ControllerPaths.OnBoardingOtpSeed, AuthenticationBody(provider, deviceInfo), null)?.ToOtpSeed();
         }
 
         public IOtpSeed InitializeOtpSeed(ClaimsToken claimsToken, Guid providerId, string password)
@@ -194,115 +191,34 @@ namespace Shared.Client.Logic.Components.Controller
             return contract;
         }
 
-        /// <param name="provider">A certificate provider's certificate authenticates the TLS connection.</param>
-        private T Call<T>(string method, string path, object body, ClaimsToken claimsToken, IdentityProvider provider = null, int extraTimeout = 0)
+        private T Call<T>(string method, string path, object body, ClaimsToken claimsToken, int extraTimeout = 0)
         {
-            return Request<T>(method, new Uri(_baseUri, path), body, claimsToken,
-                (provider as CertificateIdentityProvider)?.Certificate, false, extraTimeout);
+            if (_caCertificate == null)
+            {
+                throw new CertificateInvalidException(I18NHelper.Localize("Exception.InvalidCert"));
+            }
+
+            return Request<T>(method, new Uri(_baseUri, path), body, claimsToken, _caCertificate, extraTimeout);
         }
 
-        private T Request<T>(string method, Uri uri, object body, ClaimsToken claimsToken, X509Certificate clientCertificate,
-            bool trustAnyServer, int extraTimeout = 0)
+        /// <param name="caCertificate">The CA the server certificate must chain to; null: any server.</param>
+        private T Request<T>(string method, Uri uri, object body, ClaimsToken claimsToken, string caCertificate, int extraTimeout = 0)
         {
-            Log.Debug($"Controller request: {method} {uri}");
-            var request = (HttpWebRequest) WebRequest.Create(uri);
-            request.Method = method;
-            request.Timeout = request.ReadWriteTimeout = (_connectionTimeout + extraTimeout) * 1000;
-            request.KeepAlive = false; // a connection is checked against the CA it was opened with
-            request.AllowAutoRedirect = false;
-            request.Accept = "application/json";
-            request.Headers["Api-Version"] = _apiVersion.ToString();
+            var headers = new HttpHeaderDictionary();
+            headers.Add("Accept", "application/json");
+            headers.Add("Api-Version", _apiVersion);
             if (claimsToken != null)
             {
-                request.Headers[HttpRequestHeader.Authorization] = "Bearer " + claimsToken.Token;
+                headers.Add("Authorization", "Bearer " + claimsToken.Token);
             }
 
-            if (clientCertificate != null)
+            var socket = new OpenSslSocket(uri, caCertificate, null, _connectionTimeout, "Controller");
+            socket.Connect();
+            using (var connection = new HttpConnection(socket, new HttpHostname(uri.Authority)))
             {
-                request.ClientCertificates.Add(clientCertificate);
-            }
-
-            SslPolicyErrors? rejected = null;
-            request.ServerCertificateValidationCallback = (sender, certificate, chain, errors) =>
-            {
-                if (trustAnyServer || IsIssuedByCa(certificate, errors))
-                {
-                    return true;
-                }
-
-                rejected = errors;
-                return false;
-            };
-
-            try
-            {
-                if (body != null)
-                {
-                    var data = Encoding.UTF8.GetBytes(body.ToJson());
-                    request.ContentType = "application/json";
-                    using (var stream = request.GetRequestStream())
-                    {
-                        stream.Write(data, 0, data.Length);
-                    }
-                }
-
-                return Read<T>((HttpWebResponse) request.GetResponse());
-            }
-            catch (WebException e) when (e.Response is HttpWebResponse response)
-            {
-                return Read<T>(response);
-            }
-            catch (WebException) when (rejected != null)
-            {
-                Log.Warn($"Server certificate of '{uri.Host}' rejected ({rejected}).");
-                throw rejected.Value.HasFlag(SslPolicyErrors.RemoteCertificateNameMismatch)
-                    ? new CertificateHostnameNotMatchedException()
-                    : new CertificateInvalidException(I18NHelper.Localize("Exception.InvalidCert"));
-            }
-            catch (WebException e)
-            {
-                throw new IOException(e.Message, e);
-            }
-        }
-
-        private static T Read<T>(HttpWebResponse response)
-        {
-            using (response)
-            using (var reader = new StreamReader(response.GetResponseStream() ?? Stream.Null, Encoding.UTF8))
-            {
-                var body = reader.ReadToEnd();
-                var code = new HttpResponseCode((int) response.StatusCode);
-                if (code.Code == 303)
-                {
-                    throw new HttpSeeOtherException(response.StatusDescription, body, response.Headers["Location"]);
-                }
-
-                if (!code.IsSuccess)
-                {
-                    throw code.ToException(new HttpResponseMessage(response.StatusDescription), null, body);
-                }
-
-                return Serializer.ToObject<T>(body);
-            }
-        }
-
-        /// <summary>
-        /// The server certificate is valid for the host and chains to the controller's CA certificate.
-        /// </summary>
-        private bool IsIssuedByCa(X509Certificate certificate, SslPolicyErrors errors)
-        {
-            if (_caCertificate == null || certificate == null || (errors & SslPolicyErrors.RemoteCertificateNameMismatch) != 0)
-            {
-                return false;
-            }
-
-            using (var chain = new X509Chain())
-            {
-                chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-                chain.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;
-                chain.ChainPolicy.ExtraStore.Add(_caCertificate);
-                return chain.Build(new X509Certificate2(certificate)) &&
-                       chain.ChainElements[chain.ChainElements.Count - 1].Certificate.Thumbprint == _caCertificate.Thumbprint;
+                var response = connection.Request(new HttpMethod(method), new HttpUri(uri.PathAndQuery), new HttpMimeType("application/json"),
+                    Encoding.UTF8.GetBytes(body?.ToJson() ?? ""), headers, extraTimeout);
+                return Serializer.ToObject<T>(response.Body);
             }
         }
     }
