@@ -44,7 +44,7 @@ namespace Windows.Updater.Service
 
             try
             {
-                if (!_process.GetProcess().WaitForExit(ExitTimeout))
+                if (!_process.GetProcess().WaitForExit(ExitTimeout * 1000))
                 {
                     Log.Debug("Terminate installer UI");
                     _process.TerminateProcess();

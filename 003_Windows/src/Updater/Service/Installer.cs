@@ -40,7 +40,6 @@ namespace Windows.Updater.Service
                     Log.Warn("An installation is already in progress");
                     return false;
                 }
-                _installationInProgress = true;
 
                 if (!RunAndVerifyInstaller(path, tempInstallerPath))
                 {
@@ -48,10 +47,10 @@ namespace Windows.Updater.Service
 
                     Log.Info("Auto-update failed.");
 
-                    _installationInProgress = false;
-
                     return false;
                 }
+
+                _installationInProgress = true;
             }
 
             global::Shared.Utility.Thread.LongThread.Run(() =>
