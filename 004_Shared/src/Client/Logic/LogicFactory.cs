@@ -58,7 +58,7 @@ namespace Shared.Client.Logic
 
             return new BusinessLogic(
                 new LoginLogicFactory(_config, _actionCenter, controllerLoginApi),
-                new VpnDriverLogicFactory(_clientFactory, certificateProvider),
+                new VpnDriverLogicFactory(_clientFactory, certificateProvider, controllerApi),
                 new UserActionLogicFactory(_actionCenter, controllerApi),
                 // Always-On keeps retrying the Controller like a service instead of signing out
                 new ControllerLogicFactory(controllerApi, tokenProvider, certificateProvider, _clientType.IsService() || _alwaysOn),
@@ -66,7 +66,7 @@ namespace Shared.Client.Logic
                 new SiteStatusProviderFactory(tokenProvider),
                 new ClientIdleLogicFactory(controllerApi),
                 new ClientAppsFactory(_actionCenter),
-                new SetupLogic(_config.SettingsManager, controllerLoginApi),
+                new SetupLogic(_config.SettingsManager, controllerLoginApi, certificateProvider),
                 _config, VersionUpdateLogic, tokenProvider, _actionCenter, certificateProvider, waitForReady, isPlap);
         }
     }

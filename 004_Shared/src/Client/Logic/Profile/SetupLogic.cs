@@ -4,6 +4,7 @@ using Shared.Base.Types;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Exceptions;
+using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Debug;
 
 namespace Shared.Client.Logic.Profile {
@@ -13,6 +14,7 @@ namespace Shared.Client.Logic.Profile {
     public class SetupLogic {
         private readonly ISettingsManager _settingsManager;
         private readonly ControllerLoginApi _controllerLoginApi;
+        private readonly ICertificateProvider _certificateProvider;
         private readonly Setup _setup;
         private readonly Timeout _retryTimeout = TimeoutSettings.CreateBackoffTimeout();
         private Uri _link;
@@ -21,10 +23,11 @@ namespace Shared.Client.Logic.Profile {
         public event Action OnSetupWillBeUpdated;
         public event Action OnSetupUpdated;
 
-        // Needs AppConfiguration.SettingsManager (stores the profile link) and LogicFactory's ControllerLoginApi (the one the login uses).
-        public SetupLogic(ISettingsManager settingsManager, ControllerLoginApi controllerLoginApi) {
+        // Needs AppConfiguration.SettingsManager (stores the profile link), LogicFactory's ControllerLoginApi and certificate provider (the login's).
+        public SetupLogic(ISettingsManager settingsManager, ControllerLoginApi controllerLoginApi, ICertificateProvider certificateProvider) {
             _settingsManager = settingsManager;
             _controllerLoginApi = controllerLoginApi;
+            _certificateProvider = certificateProvider;
             _setup = new Setup(settingsManager);
             _setup.OnStoredProfileChanged += () => RetrieveSetup();
         }
@@ -65,8 +68,9 @@ namespace Shared.Client.Logic.Profile {
             _retryTimeout.ActivateTimeout(currentTime, Timeout.Behavior.Normal);
             try {
                 _controllerLoginApi.InitializeController(profile.ControllerUrl, profile.CaFingerprint,
-                    profile.IdentityProviderName, out var identityProvider, out _);
+                    profile.IdentityProviderName, out var identityProvider, out var newCertificate);
                 profile.IdentityProvider = identityProvider;
+                if (newCertificate != null) _certificateProvider.CaCertificate = newCertificate;
             }
             catch (Exception e) when (e is ErrorMessageException || e is IOException) {
                 Log.Warn($"Setup of profile '{profile.ControllerUrl}' failed, will retry. {e.Message}");

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Shared.Base.Stream.Interfaces;
 using Shared.Base.Types;
+using Shared.Client.Logic.Components.Controller;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 using Shared.Client.Logic.Components.Sites;
 using Shared.Client.Logic.Exceptions;
@@ -23,6 +24,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
     {
         private readonly ITextMessageCommunicationFactory _driverCommunicationFactory;
         private readonly ICertificateProvider _certificateProvider;
+        private readonly ControllerApi _controllerApi;
         private readonly SiteStatusProvider _siteStatusProvider;
         private readonly object _reportLock = new object();
 
@@ -35,10 +37,11 @@ namespace Shared.Client.Logic.Components.VpnDriver
         private string _reportedIp6;
 
         public VpnDriverLogic(ITextMessageCommunicationFactory driverCommunicationFactory,
-            ICertificateProvider certificateProvider, SiteStatusProvider siteStatusProvider)
+            ICertificateProvider certificateProvider, ControllerApi controllerApi, SiteStatusProvider siteStatusProvider)
         {
             _driverCommunicationFactory = driverCommunicationFactory;
             _certificateProvider = certificateProvider;
+            _controllerApi = controllerApi;
             _siteStatusProvider = siteStatusProvider;
             _siteStatusProvider.OnSiteConfigUpdated += HandleSiteConfigUpdated;
         }
@@ -132,10 +135,14 @@ namespace Shared.Client.Logic.Components.VpnDriver
             _deployed = json + p12 + ca;
         }
 
-        // The entitlement tokens name each Site's gateways and their control channel URLs; the driver gets those.
+        // The entitlement tokens name each Site's gateways and their control channel URLs; the driver gets those and the Controller's DNS.
         private void HandleSiteConfigUpdated(List<SiteInfo> sites)
         {
-            var deployment = new VpnDeployment();
+            var dns = _controllerApi.DnsSettings;
+            var deployment = new VpnDeployment
+            {
+                DnsServers = dns.DnsServers ?? new List<string>(), SearchDomains = dns.DnsSearchDomains ?? new List<string>()
+            };
             foreach (var site in sites)
             {
                 var vpnSite = new VpnSite { Name = site.Name };

@@ -1,4 +1,5 @@
 using Shared.Base.Stream.Interfaces;
+using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Sites;
 using Shared.Client.Logic.Provider.Interfaces;
 
@@ -8,17 +9,20 @@ namespace Shared.Client.Logic.Components.VpnDriver
     {
         private readonly ITextMessageCommunicationFactory _driverCommunicationFactory;
         private readonly ICertificateProvider _certificateProvider;
+        private readonly ControllerApi _controllerApi;
 
-        // Needs the PipeClientFactory of the `evsatixdriver` pipe and the certificate provider (VPN certificate and CA).
-        public VpnDriverLogicFactory(ITextMessageCommunicationFactory driverCommunicationFactory, ICertificateProvider certificateProvider)
+        // Needs the PipeClientFactory of the `evsatixdriver` pipe, the certificate provider (VPN certificate and CA) and the ControllerApi (DNS settings).
+        public VpnDriverLogicFactory(ITextMessageCommunicationFactory driverCommunicationFactory, ICertificateProvider certificateProvider,
+            ControllerApi controllerApi)
         {
             _driverCommunicationFactory = driverCommunicationFactory;
             _certificateProvider = certificateProvider;
+            _controllerApi = controllerApi;
         }
 
         public VpnDriverLogic Create(SiteStatusProvider siteStatusProvider)
         {
-            return new VpnDriverLogic(_driverCommunicationFactory, _certificateProvider, siteStatusProvider);
+            return new VpnDriverLogic(_driverCommunicationFactory, _certificateProvider, _controllerApi, siteStatusProvider);
         }
     }
 }
