@@ -38,26 +38,34 @@ namespace Shared.Client.Logic.IdentityProviders
         }
 
         /// <summary>
-        /// Adds "signedData": the provider name and the current unix time, signed with the certificate.
+        /// Adds "signedData" (<see cref="CreateSignedData"/>).
         /// </summary>
         public override Dictionary<string, object> CreateAuthenticationBody()
         {
             var body = base.CreateAuthenticationBody();
             if (Certificate != null)
             {
-                var data = $"{Name}:{DateTimeOffset.UtcNow.ToUnixTimeSeconds()}";
-                using (var key = Certificate.GetRSAPrivateKey() ?? throw new CryptographicException("The certificate has no RSA private key."))
-                {
-                    body["signedData"] = new SignedData
-                    {
-                        Certificate = Convert.ToBase64String(Certificate.RawData),
-                        Data = data,
-                        Signature = Convert.ToBase64String(key.SignData(Encoding.UTF8.GetBytes(data), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
-                    };
-                }
+                body["signedData"] = CreateSignedData();
             }
 
             return body;
+        }
+
+        /// <summary>
+        /// The provider name and the current unix time, signed with the certificate (also the answer to enter-password remedies).
+        /// </summary>
+        public SignedData CreateSignedData()
+        {
+            var data = $"{Name}:{DateTimeOffset.UtcNow.ToUnixTimeSeconds()}";
+            using (var key = Certificate.GetRSAPrivateKey() ?? throw new CryptographicException("The certificate has no RSA private key."))
+            {
+                return new SignedData
+                {
+                    Certificate = Convert.ToBase64String(Certificate.RawData),
+                    Data = data,
+                    Signature = Convert.ToBase64String(key.SignData(Encoding.UTF8.GetBytes(data), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
+                };
+            }
         }
     }
 }

@@ -106,6 +106,10 @@ namespace Shared.Client.Logic.Components.UserAction {
             switch (consumable) {
                 case RemedyOtp remedy:
                     return StartOtp(remedy);
+                case RemedyEnterPassword remedy when _identityProvider is CertificateIdentityProvider certificateProvider:
+                    return Request(new EnterPasswordCertificateAction(remedy.ActionIdentifier, remedy.Message, remedy.RemedyProperties, certificateProvider.CreateSignedData),
+                        action => Task.Run(() => Complete(action,
+                            _remedyActionHandler.ValidateEnterPassword(new EnterPasswordInfo(action.RemedyProperties, null, null, action.CreateSignedDataFunction()), out var error), error)));
                 case RemedyEnterPassword remedy:
                     return Request(new EnterPasswordCredentialsAction(remedy.ActionIdentifier, remedy.Message, remedy.RemedyProperties),
                         action => Task.Run(() => Complete(action,

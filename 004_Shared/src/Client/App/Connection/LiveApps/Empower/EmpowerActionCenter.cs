@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 using Shared.Client.App.Connection.LiveApps.Empower.Types;
 using Shared.Client.App.Connection.LiveApps.Empower.View;
+using Shared.Client.Logic.Components.ClientApps.Types;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
@@ -38,6 +39,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower {
                 _actionCenter.OnSessionDetailsChanged += SendState;
                 _actionCenter.OnSettingsUpdated += HandleSettingsUpdated;
                 _actionCenter.OnSendCurrentState += SendState;
+                _actionCenter.OnAppShortcutsUpdated += HandleAppShortcutsUpdated;
             }
 
             if (_isMainConnection) _actionCenter.Ready(readyParams);
@@ -51,11 +53,14 @@ namespace Shared.Client.App.Connection.LiveApps.Empower {
             _actionCenter.OnSessionDetailsChanged -= SendState;
             _actionCenter.OnSettingsUpdated -= HandleSettingsUpdated;
             _actionCenter.OnSendCurrentState -= SendState;
+            _actionCenter.OnAppShortcutsUpdated -= HandleAppShortcutsUpdated;
         }
 
         private void HandleConnectionStatus(ConnectionStatus status) => SendState();
 
         private void HandleSettingsUpdated(AppSettings settings) => SendState();
+
+        private void HandleAppShortcutsUpdated(AppShortcutStore appShortcutStore) => SendState();
 
         private void SendState() {
             try {
@@ -66,6 +71,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower {
                     Status = _actionCenter.ConnectionStatus.ToString(),
                     Actions = actions.Select(ToContract).ToList(),
                     Sites = _actionCenter.Sites,
+                    AppShortcuts = _actionCenter.AppShortcutStore,
                     Session = _actionCenter.SessionDetails,
                     AutoStart = settings.AutoStart,
                     AutoSaml = settings.AutoSaml
@@ -82,12 +88,24 @@ namespace Shared.Client.App.Connection.LiveApps.Empower {
 
         private static ActionContract ToContract(IAction action) {
             var userAction = action as UserAction;
-            return new ActionContract {
+            var contract = new ActionContract {
                 Type = userAction?.Type ?? action.GetType().Name,
                 Id = (action as IUserAction)?.Id,
-                Message = userAction?.Message ?? (action as OtpAction)?.Message ?? (action as ProfileApprovalAction)?.Url,
+                Message = userAction?.Message ?? (action as OtpAction)?.Message ?? (action as OnBoardingOtpAction)?.Message ?? (action as ProfileApprovalAction)?.Url,
                 Error = (action as Logic.Components.Ui.Action)?.ErrorMessage?.Message
             };
+            switch (action) {
+                case OtpAction otp:
+                    (contract.Secret, contract.Barcode, contract.OtpUrl, contract.Push, contract.Fido2) = (otp.Secret, otp.Barcode, otp.OtpUrl, otp.Push, otp.FIDO2);
+                    break;
+                case OnBoardingOtpAction onBoarding:
+                    (contract.Secret, contract.Barcode, contract.OtpUrl, contract.Push) = (onBoarding.Secret, onBoarding.Barcode, onBoarding.OtpAuthUrl, onBoarding.Push);
+                    break;
+                case OtpSeedInformationAction seed:
+                    (contract.Secret, contract.Barcode, contract.OtpUrl) = (seed.Secret, seed.Barcode, seed.OtpAuthUrl);
+                    break;
+            }
+            return contract;
         }
     }
 }

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Shared.Client.App;
 using Shared.Client.App.Connection;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
+using Shared.Client.Logic.Components.ClientApps.Types;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Types;
 using Shared.Client.Vpn;
@@ -14,12 +15,14 @@ namespace Shared.Client.Logic.Components.Ui.Interfaces {
         event SessionDetailsChangedDelegate OnSessionDetailsChanged;
         event AppSettingsUpdatedDelegate OnSettingsUpdated;
         event SendCurrentStateDelegate OnSendCurrentState;
+        event AppShortcutsDelegate OnAppShortcutsUpdated;
 
         BiDirectionalDictionary<IUserAction> UserActionToId { get; }
         ConnectionStatus ConnectionStatus { get; }
         AppSettings AppSettings { get; }
         List<Site> Sites { get; }
         SessionDetailsContract SessionDetails { get; }
+        AppShortcutStore AppShortcutStore { get; }
 
         List<IAction> GetPendingConsumerActions();
         void RequestNewInput(IAction action);

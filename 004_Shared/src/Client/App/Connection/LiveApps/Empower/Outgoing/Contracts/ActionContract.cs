@@ -17,5 +17,20 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts {
 
         [DataMember(Name = "error", EmitDefaultValue = false)]
         public string Error { get; set; }
+
+        [DataMember(Name = "secret", EmitDefaultValue = false)]
+        public string Secret { get; set; }
+
+        [DataMember(Name = "barcode", EmitDefaultValue = false)]
+        public string Barcode { get; set; }
+
+        [DataMember(Name = "otpUrl", EmitDefaultValue = false)]
+        public string OtpUrl { get; set; }
+
+        [DataMember(Name = "push", EmitDefaultValue = false)]
+        public bool? Push { get; set; }
+
+        [DataMember(Name = "fido2", EmitDefaultValue = false)]
+        public bool? Fido2 { get; set; }
     }
 }

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using Shared.Client.Logic.Components.ClientApps.Types;
 using Shared.Client.Vpn;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts {
@@ -19,6 +20,9 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts {
 
         [DataMember(Name = "sites")]
         public List<Site> Sites { get; set; }
+
+        [DataMember(Name = "appShortcuts")]
+        public AppShortcutStore AppShortcuts { get; set; }
 
         [DataMember(Name = "session")]
         public SessionDetailsContract Session { get; set; }
