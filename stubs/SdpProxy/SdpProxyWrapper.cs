@@ -1,3 +1,4 @@
+// Stand-in for the native SDP proxy engine behind ProxyVpnDevice (SdpProxyWrapper's sdp_proxy_* library), not rebuilt here.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
