@@ -12,6 +12,7 @@ namespace EvsaTix.Tests
 {
     /// <summary>
     /// The headless service joined as HeadlessApplication does, on its own pipe, and the configurator's ServiceContext.
+    /// One for all tests: the service's storage is the machine's.
     /// </summary>
     public sealed class HeadlessService : IDisposable
     {
@@ -19,10 +20,12 @@ namespace EvsaTix.Tests
 
         internal ServiceContext Configurator { get; }
 
+        internal WindowsLogicConfiguration Configuration { get; }
+
         public HeadlessService()
         {
             var pipeName = "evsatix.test." + Guid.NewGuid().ToString("N");
-            var configuration = new HeadlessApplication().CreateConfiguration();
+            var configuration = Configuration = new HeadlessApplication().CreateConfiguration();
             _service = new ServiceApp(configuration.ActionCenter,
                 new PipeServerFactory(pipeName, PipeServerFactory.AdminAccessRule, pipeName),
                 configuration.ConfiguratorManager, configuration.AppConfiguration.PlatformTools, configuration.LogicFactory);
@@ -33,7 +36,13 @@ namespace EvsaTix.Tests
         public void Dispose() => _service.Dispose();
     }
 
-    public class ConfiguratorTests : IClassFixture<HeadlessService>
+    [CollectionDefinition(nameof(HeadlessService))]
+    public class HeadlessServiceCollection : ICollectionFixture<HeadlessService>
+    {
+    }
+
+    [Collection(nameof(HeadlessService))]
+    public class ConfiguratorTests
     {
         // Nothing listens on port 1: the sign-in fails at once
         private const string ProfileLink = "https://127.0.0.1:1/?provider=local&fingerprint=ab12";

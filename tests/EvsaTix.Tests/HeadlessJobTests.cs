@@ -1,0 +1,158 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using EvsaTixController;
+using EvsaTixVpnDriver;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Service.Configurator.Contracts;
+using WindowsServiceConfigurator;
+using Xunit;
+
+namespace EvsaTix.Tests
+{
+    /// <summary>
+    /// S1, F1 and F3: the headless service signs in to the Controller stand-in (stubs/Controller/controller.json) and
+    /// connects its Sites through the VPN driver stand-in, which prints what the gateways receive.
+    /// </summary>
+    [Collection(nameof(HeadlessService))]
+    public sealed class HeadlessJobTests : IDisposable
+    {
+        private const string DataDirectory = "/tmp/evsatix-controller";
+
+        private readonly HeadlessService _service;
+        private readonly ServiceContext _configurator;
+        private readonly ControllerServer _controller;
+        private readonly StringWriter _output = new StringWriter();
+        private readonly TextWriter _console = Console.Out;
+        private VpnDriverServer _driver;
+
+        public HeadlessJobTests(HeadlessService service)
+        {
+            _service = service;
+            _configurator = service.Configurator;
+            _configurator.RemoveConfig();
+            Console.SetOut(TextWriter.Synchronized(_output));
+            _controller = new ControllerServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../stubs/Controller/controller.json"));
+            _controller.Start();
+        }
+
+        public void Dispose()
+        {
+            _configurator.RemoveConfig();
+            _driver?.Dispose();
+            _controller.Dispose();
+            Console.SetOut(_console);
+        }
+
+        private string ProfileLink => "https://localhost:4443/?provider=local&fingerprint=" + _controller.CaFingerprint;
+
+        private string Output => _output.ToString();
+
+        private void StartDriver(string gateways, string controllerCa = DataDirectory + "/ca.pem")
+        {
+            var file = Path.GetTempFileName();
+            File.WriteAllText(file, $"{{\"controllerCa\": \"{controllerCa}\", \"ip4\": \"100.64.0.2\", \"gateways\": {gateways}}}");
+            _driver = new VpnDriverServer(file);
+            _driver.Start();
+        }
+
+        private void SignIn(string password, string profileLink = null)
+        {
+            _configurator.SendConfiguration(new ConfigurationContract { ControllerUrl = profileLink ?? ProfileLink, Username = "bob", Password = password });
+        }
+
+        private static bool WaitFor(Func<bool> condition, int seconds = 20)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.Elapsed.TotalSeconds > seconds)
+                {
+                    return false;
+                }
+
+                Thread.Sleep(200);
+            }
+
+            return true;
+        }
+
+        private bool WaitForStatus(string status) => WaitFor(() => _configurator.FetchStatus().Status == status);
+
+        [Fact]
+        public void SignsInAndConnectsEverySite()
+        {
+            StartDriver("{}");
+
+            SignIn("pass");
+
+            Assert.True(WaitForStatus("ConnectedAll"), _configurator.FetchStatus().Status);
+            Assert.Contains("gw-a1: login of 'bob'", Output);
+            Assert.Contains("gw-b1: login of 'bob'", Output);
+            Assert.True(_configurator.RemoveConfig().Success);
+            Assert.True(WaitForStatus("Idle"));
+            Assert.Contains("driver: logout", Output);
+        }
+
+        [Fact]
+        public void GatewayRemediesBecomeUserActions()
+        {
+            const string remedy = "\"claimSuffix\": \"{0}\", \"actionIdentifier\": \"{0}\", \"providerId\": \"4f1c2a10-0000-4000-8000-000000000001\"";
+            StartDriver("{\"gw-a1\": {\"remedies\": [" +
+                        "{\"claim\": \"otp\", \"method\": \"otp-authentication\", \"params\": {\"message\": \"OTP\", " + string.Format(remedy, "otp") + "}}," +
+                        "{\"claim\": \"pw\", \"method\": \"password-authentication\", \"params\": {\"message\": \"Password\", " + string.Format(remedy, "pw") + "}}," +
+                        "{\"claim\": \"why\", \"method\": \"reason\", \"params\": {\"message\": \"Why?\", " + string.Format(remedy, "why") + "}}," +
+                        "{\"claim\": \"seen\", \"method\": \"display-message\", \"params\": {\"message\": \"Monitored\", \"actionIdentifier\": \"seen\"}}]}}");
+
+            SignIn("pass");
+
+            var expected = new[] { nameof(OtpSeedInformationAction), nameof(EnterPasswordCredentialsAction), nameof(ReasonAction), nameof(DisplayMessageAction) };
+            Assert.True(WaitFor(() => !expected.Except(_service.Configuration.ActionCenter.GetPendingConsumerActions().Select(action => action.GetType().Name)).Any()),
+                string.Join(", ", _service.Configuration.ActionCenter.GetPendingConsumerActions().Select(action => action.GetType().Name)));
+        }
+
+        [Fact]
+        public void DeviceClaimsReachTheGateway()
+        {
+            StartDriver("{}");
+
+            SignIn("pass");
+
+            Assert.True(WaitFor(() => Output.Contains("gw-a1: device claims")), Output);
+            var claims = Output.Split('\n').First(line => line.Contains("gw-a1: device claims"));
+            Assert.Contains("\"clientType\":\"headless\"", claims);
+            Assert.Contains("\"hostsFile\":true", claims); // the Controller's on-demand claim: /etc/hosts exists
+        }
+
+        [Fact]
+        public void SignInFailuresEndInTheStatus()
+        {
+            // The Controller answers 401 to a wrong password
+            StartDriver("{}");
+            SignIn("wrong");
+            Assert.True(WaitFor(() => _configurator.FetchStatus().Errors.Contains("Invalid username or password.")));
+
+            // A profile link whose fingerprint is not the Controller's CA, with no CA stored yet
+            _configurator.RemoveConfig();
+            _service.Configuration.SecureStorage.Wipe();
+            SignIn("pass", ProfileLink.Replace("fingerprint=", "fingerprint=00"));
+            Assert.True(WaitFor(() => _configurator.FetchStatus().Errors.Contains("The certificate of the controller is not valid.")));
+
+            // A gateway that does not trust the Controller's signature refuses the claims token
+            _configurator.RemoveConfig();
+            _driver.Dispose();
+            StartDriver("{}", DataDirectory + "/server.pem");
+            SignIn("pass");
+            Assert.True(WaitFor(() => Output.Contains("refused (3): The token is not signed by the Controller.")), Output);
+            Assert.Equal("Connecting", _configurator.FetchStatus().Status);
+
+            // No VPN driver: the Sites never connect
+            _configurator.RemoveConfig();
+            _driver.Dispose();
+            SignIn("pass");
+            Assert.False(WaitFor(() => _configurator.FetchStatus().Status.StartsWith("Connected"), 12));
+        }
+    }
+}
