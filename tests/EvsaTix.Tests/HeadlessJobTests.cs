@@ -13,57 +13,45 @@ using Xunit;
 namespace EvsaTix.Tests
 {
     /// <summary>
-    /// S1, F1 and F3: the headless service signs in to the Controller stand-in (stubs/Controller/controller.json) and
-    /// connects its Sites through the VPN driver stand-in, which prints what the gateways receive.
+    /// The Controller stand-in (stubs/Controller/controller.json) and the VPN driver stand-in, in this process; what
+    /// they print is kept.
     /// </summary>
-    [Collection(nameof(HeadlessService))]
-    public sealed class HeadlessJobTests : IDisposable
+    public sealed class StandIns : IDisposable
     {
         private const string DataDirectory = "/tmp/evsatix-controller";
 
-        private readonly HeadlessService _service;
-        private readonly ServiceContext _configurator;
         private readonly ControllerServer _controller;
         private readonly StringWriter _output = new StringWriter();
         private readonly TextWriter _console = Console.Out;
         private VpnDriverServer _driver;
 
-        public HeadlessJobTests(HeadlessService service)
+        public StandIns()
         {
-            _service = service;
-            _configurator = service.Configurator;
-            _configurator.RemoveConfig();
             Console.SetOut(TextWriter.Synchronized(_output));
             _controller = new ControllerServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../stubs/Controller/controller.json"));
             _controller.Start();
         }
 
-        public void Dispose()
+        public string ProfileLink => "https://localhost:4443/?provider=local&fingerprint=" + _controller.CaFingerprint;
+
+        public string Output => _output.ToString();
+
+        public void StartDriver(string gateways, string controllerCa = DataDirectory + "/ca.pem")
         {
-            _configurator.RemoveConfig();
             _driver?.Dispose();
-            _controller.Dispose();
-            Console.SetOut(_console);
-        }
+            _driver = null;
+            if (gateways == null)
+            {
+                return;
+            }
 
-        private string ProfileLink => "https://localhost:4443/?provider=local&fingerprint=" + _controller.CaFingerprint;
-
-        private string Output => _output.ToString();
-
-        private void StartDriver(string gateways, string controllerCa = DataDirectory + "/ca.pem")
-        {
             var file = Path.GetTempFileName();
             File.WriteAllText(file, $"{{\"controllerCa\": \"{controllerCa}\", \"ip4\": \"100.64.0.2\", \"gateways\": {gateways}}}");
             _driver = new VpnDriverServer(file);
             _driver.Start();
         }
 
-        private void SignIn(string password, string profileLink = null)
-        {
-            _configurator.SendConfiguration(new ConfigurationContract { ControllerUrl = profileLink ?? ProfileLink, Username = "bob", Password = password });
-        }
-
-        private static bool WaitFor(Func<bool> condition, int seconds = 20)
+        public static bool WaitFor(Func<bool> condition, int seconds = 20)
         {
             var watch = Stopwatch.StartNew();
             while (!condition())
@@ -78,6 +66,51 @@ namespace EvsaTix.Tests
 
             return true;
         }
+
+        public void Dispose()
+        {
+            _driver?.Dispose();
+            _controller.Dispose();
+            Console.SetOut(_console);
+        }
+    }
+
+    /// <summary>
+    /// S1, F1 and F3: the headless service signs in to the Controller stand-in and connects its Sites through the VPN
+    /// driver stand-in, which prints what the gateways receive.
+    /// </summary>
+    [Collection(nameof(HeadlessService))]
+    public sealed class HeadlessJobTests : IDisposable
+    {
+        private readonly HeadlessService _service;
+        private readonly ServiceContext _configurator;
+        private readonly StandIns _standIns = new StandIns();
+
+        public HeadlessJobTests(HeadlessService service)
+        {
+            _service = service;
+            _configurator = service.Configurator;
+            _configurator.RemoveConfig();
+        }
+
+        public void Dispose()
+        {
+            _configurator.RemoveConfig();
+            _standIns.Dispose();
+        }
+
+        private string ProfileLink => _standIns.ProfileLink;
+
+        private string Output => _standIns.Output;
+
+        private void StartDriver(string gateways, string controllerCa = "/tmp/evsatix-controller/ca.pem") => _standIns.StartDriver(gateways, controllerCa);
+
+        private void SignIn(string password, string profileLink = null)
+        {
+            _configurator.SendConfiguration(new ConfigurationContract { ControllerUrl = profileLink ?? ProfileLink, Username = "bob", Password = password });
+        }
+
+        private static bool WaitFor(Func<bool> condition, int seconds = 20) => StandIns.WaitFor(condition, seconds);
 
         private bool WaitForStatus(string status) => WaitFor(() => _configurator.FetchStatus().Status == status);
 
@@ -142,15 +175,14 @@ namespace EvsaTix.Tests
 
             // A gateway that does not trust the Controller's signature refuses the claims token
             _configurator.RemoveConfig();
-            _driver.Dispose();
-            StartDriver("{}", DataDirectory + "/server.pem");
+            StartDriver("{}", "/tmp/evsatix-controller/server.pem");
             SignIn("pass");
             Assert.True(WaitFor(() => Output.Contains("refused (3): The token is not signed by the Controller.")), Output);
             Assert.Equal("Connecting", _configurator.FetchStatus().Status);
 
             // No VPN driver: the Sites never connect
             _configurator.RemoveConfig();
-            _driver.Dispose();
+            StartDriver(null);
             SignIn("pass");
             Assert.False(WaitFor(() => _configurator.FetchStatus().Status.StartsWith("Connected"), 12));
         }

@@ -37,8 +37,11 @@ namespace Stratus.WindowsClient.Application
                 Log.Level = logLevel;
             }
 
-            // There is no console logger: -c (stdout) like -f only leaves the log file out
-            if (!_options.NoLogToFile && !_options.LogToConsole)
+            if (_options.LogToConsole)
+            {
+                Log.Logger = new ConsoleLog();
+            }
+            else if (!_options.NoLogToFile)
             {
                 Log.Logger = new FileLog(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     ApplicationConstants.Id, "Logs"), "client");

@@ -21,8 +21,7 @@ namespace Shared.Debug
 
         public void Write(LogLevel level, string message)
         {
-            var line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [{level.ToString().ToUpperInvariant()}] " +
-                       $"[{Thread.CurrentThread.ManagedThreadId}] {message}{Environment.NewLine}";
+            var line = Line(level, message) + Environment.NewLine;
             lock (_lock)
             {
                 try
@@ -34,6 +33,11 @@ namespace Shared.Debug
                     // A log line must never break the caller.
                 }
             }
+        }
+
+        internal static string Line(LogLevel level, string message)
+        {
+            return $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [{level.ToString().ToUpperInvariant()}] [{Thread.CurrentThread.ManagedThreadId}] {message}";
         }
     }
 }
