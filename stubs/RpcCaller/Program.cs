@@ -3,11 +3,14 @@
 // updater's caller (evsatix.updater.service); with --serve, for the updater UI that the updater service calls
 // (evsatix.updater.ui). Prints every reply, error, notification and request.
 //   RpcCaller PIPE METHOD [JSON-PARAMS] [METHOD [JSON-PARAMS]] ...    (METHOD wait:N sleeps N seconds)
+//   RpcCaller --ws PORT METHOD [JSON-PARAMS] ...                      (the UI of `client -w`: loopback TCP port PORT)
 //   RpcCaller --serve PIPE [--answer JSON]                            (JSON: the user's choice for error_with_input)
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
+using System.Linq;
+using System.Net.Sockets;
 using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -27,16 +30,18 @@ namespace RpcCaller
 
         private static int Call(string[] args)
         {
-            var pipe = new NamedPipeClientStream(".", args[0], PipeDirection.InOut, PipeOptions.Asynchronous);
+            Stream pipe;
             try
             {
-                pipe.Connect(5000);
+                pipe = args[0] == "--ws" ? new TcpClient("127.0.0.1", int.Parse(args[1])).GetStream() : Connect(args[0]);
             }
-            catch (Exception e) when (e is TimeoutException || e is IOException)
+            catch (Exception e) when (e is TimeoutException || e is IOException || e is SocketException)
             {
                 Console.WriteLine($"{args[0]} !! {e.Message}");
                 return 2;
             }
+
+            args = args[0] == "--ws" ? args.Skip(1).ToArray() : args;
 
             var writer = new StreamWriter(pipe) { AutoFlush = true, NewLine = "\n" };
             new Thread(() => Read(new StreamReader(pipe), null, null)) { IsBackground = true }.Start();
@@ -82,6 +87,13 @@ namespace RpcCaller
 
             Thread.Sleep(wait * 1000);
             return failed ? 1 : 0;
+        }
+
+        private static Stream Connect(string name)
+        {
+            var pipe = new NamedPipeClientStream(".", name, PipeDirection.InOut, PipeOptions.Asynchronous);
+            pipe.Connect(5000);
+            return pipe;
         }
 
         private static int Serve(string[] args)

@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.IO.Pipes;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Stratus.WindowsClient.Application;
@@ -25,35 +27,113 @@ namespace EvsaTix.Tests
 
             [JsonRpcMethod("state", UseSingleObjectParameterDeserialization = true)]
             public void OnState(JObject state) => State = state;
+
+            public Func<bool> Shows(string action) => () => State["actions"]?.ToString().Contains(action) == true;
+        }
+
+        // Starts the client as `client -u PIPEARGS [-w]` does and connects the UI to it.
+        private (JsonRpc Rpc, Ui Ui, Task Run) StartClient(bool websocket)
+        {
+            var pipeArgs = websocket ? "47123" : Guid.NewGuid().ToString("N");
+            var configuration = new ClientApplication(new ClientOptions()).CreateConfiguration();
+            var client = new ClientApp(configuration.LogicFactory, configuration.ActionCenter, pipeArgs, websocket);
+            var run = Task.Run(client.Run);
+
+            Stream stream = null;
+            if (websocket)
+            {
+                StandIns.WaitFor(() =>
+                {
+                    try
+                    {
+                        stream = new TcpClient("127.0.0.1", 47123).GetStream();
+                    }
+                    catch (SocketException)
+                    {
+                    }
+
+                    return stream != null;
+                }, 5);
+            }
+            else
+            {
+                var pipe = new NamedPipeClientStream(".", "evsatix.ui." + pipeArgs, PipeDirection.InOut, PipeOptions.Asynchronous);
+                pipe.Connect(5000);
+                stream = pipe;
+            }
+
+            var ui = new Ui();
+            var rpc = new JsonRpc(new NewLineDelimitedMessageHandler(stream, stream, new JsonMessageFormatter()));
+            rpc.AddLocalRpcTarget(ui);
+            rpc.StartListening();
+            rpc.InvokeAsync("ready").Wait();
+            return (rpc, ui, run);
+        }
+
+        private static JObject Call(JsonRpc rpc, string method, params object[] arguments) => rpc.InvokeAsync<JObject>(method, arguments).Result;
+
+        private void SignIn(JsonRpc rpc, Ui ui)
+        {
+            Assert.True((bool)Call(rpc, "setProfile", _standIns.ProfileLink)["success"]);
+            Assert.True(StandIns.WaitFor(ui.Shows("CredentialsLoginAction")), ui.State.ToString());
+            Assert.True((bool)Call(rpc, "loginCredentials", "bob", "pass")["success"]);
+            Assert.True(StandIns.WaitFor(() => (string)ui.State["status"] == "ConnectedAll"), ui.State.ToString());
         }
 
         [Fact]
         public void UiSignsInAndOutThroughTheClient()
         {
             _standIns.StartDriver("{}");
-            var pipeArgs = Guid.NewGuid().ToString("N");
-            var configuration = new ClientApplication(new ClientOptions()).CreateConfiguration();
-            var client = new ClientApp(configuration.LogicFactory, configuration.ActionCenter, pipeArgs, false);
-            var run = Task.Run(client.Run);
+            var (rpc, ui, run) = StartClient(false);
 
-            var pipe = new NamedPipeClientStream(".", "evsatix.ui." + pipeArgs, PipeDirection.InOut, PipeOptions.Asynchronous);
-            pipe.Connect(5000);
-            var ui = new Ui();
-            var rpc = new JsonRpc(new NewLineDelimitedMessageHandler(pipe, pipe, new JsonMessageFormatter()));
-            rpc.AddLocalRpcTarget(ui);
-            rpc.StartListening();
-            string Status() => (string)ui.State["status"];
-            bool LoginAsked() => ui.State["actions"]?.ToString().Contains("CredentialsLoginAction") == true;
-
-            rpc.InvokeAsync("ready").Wait();
-            Assert.True((bool)rpc.InvokeAsync<JObject>("setProfile", _standIns.ProfileLink).Result["success"]);
-            Assert.True(StandIns.WaitFor(LoginAsked), ui.State.ToString());
-            Assert.True((bool)rpc.InvokeAsync<JObject>("loginCredentials", "bob", "pass").Result["success"]);
-            Assert.True(StandIns.WaitFor(() => Status() == "ConnectedAll"), ui.State.ToString());
+            SignIn(rpc, ui);
             Assert.Equal("100.64.0.2", (string)ui.State["session"]["ip4"]);
 
             rpc.InvokeAsync("logout").Wait();
-            Assert.True(StandIns.WaitFor(() => _standIns.Output.Contains("driver: logout") && LoginAsked()), ui.State.ToString());
+            Assert.True(StandIns.WaitFor(() => _standIns.Output.Contains("driver: logout") && ui.Shows("CredentialsLoginAction")()), ui.State.ToString());
+            rpc.InvokeAsync("quit").Wait();
+            Assert.True(run.Wait(20000));
+        }
+
+        [Fact]
+        public void UiConnectsOverTheLoopbackSocket()
+        {
+            var (rpc, ui, run) = StartClient(true);
+
+            Assert.True(StandIns.WaitFor(() => (string)ui.State["view"] != null), ui.State.ToString());
+            Assert.True((bool)Call(rpc, "setProfile", _standIns.ProfileLink)["success"]);
+            rpc.InvokeAsync("quit").Wait();
+            Assert.True(run.Wait(20000));
+        }
+
+        [Fact]
+        public void GatewayAppsReachTheUiAndTheirRemediesComeBack()
+        {
+            _standIns.StartDriver("{\"gw-a1\": {\"notifications\": [{\"method\": \"app-update\", \"params\": {" +
+                                  "\"wiki\": {\"displayName\": \"Wiki\", \"uri\": \"https://wiki.evsatix.test\"}," +
+                                  "\"payroll\": {\"displayName\": \"Payroll\", \"uri\": \"https://payroll.evsatix.test\", \"blocked\": true, \"remedies\": " +
+                                  "[{\"type\": \"Reason\", \"active\": true, \"params\": {\"actionIdentifier\": \"payroll-why\", \"message\": \"Why?\"}}]}}}]}}");
+            var (rpc, ui, run) = StartClient(false);
+            SignIn(rpc, ui);
+
+            Assert.True(StandIns.WaitFor(() => ui.State["appShortcuts"]?.ToString().Contains("site-a/payroll") == true), ui.State.ToString());
+            Assert.Contains("site-a/wiki", ui.State["appShortcuts"].ToString());
+            Assert.True((bool)Call(rpc, "appTriggered", "site-a/payroll")["success"]);
+            Assert.True(StandIns.WaitFor(ui.Shows("payroll-why")), ui.State.ToString());
+            Assert.True((bool)Call(rpc, "respondReason", "payroll-why", "month end")["success"]);
+            Assert.True(StandIns.WaitFor(() => !ui.Shows("payroll-why")()), ui.State.ToString());
+            rpc.InvokeAsync("quit").Wait();
+            Assert.True(run.Wait(20000));
+        }
+
+        [Fact]
+        public void UiMistakesAreAnsweredWithTheirError()
+        {
+            var (rpc, ui, run) = StartClient(false);
+
+            Assert.Contains("Invalid profile link", (string)Call(rpc, "setProfile", "not a link")["error"]);
+            Assert.Equal("No pending CredentialsLoginAction", (string)Call(rpc, "loginCredentials", "bob", "pass")["error"]);
+            Assert.Equal("No pending ReasonAction with id 'nope'", (string)Call(rpc, "respondReason", "nope", "x")["error"]);
             rpc.InvokeAsync("quit").Wait();
             Assert.True(run.Wait(20000));
         }
