@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Stratus.WindowsClient.Application;
 using Stratus.WindowsClient.Options;
+using Windows.Shared.Pipe;
 using StreamJsonRpc;
 using Xunit;
 
@@ -136,6 +137,24 @@ namespace EvsaTix.Tests
             Assert.Equal("No pending ReasonAction with id 'nope'", (string)Call(rpc, "respondReason", "nope", "x")["error"]);
             rpc.InvokeAsync("quit").Wait();
             Assert.True(run.Wait(20000));
+        }
+
+        [Fact]
+        public void LimitedListenerRefusesMainConnectionCalls()
+        {
+            // PLAP's per-user listener (evsatix.plap.ui) serves the limited RPC: its connections are not the main one
+            var pipeName = "evsatix.test." + Guid.NewGuid().ToString("N");
+            var configuration = new ClientApplication(new ClientOptions()).CreateConfiguration();
+            using var listener = new PipeServiceListenerFactory(pipeName, false, configuration.ActionCenter, pipeName, true).CreateServiceListener();
+            listener.Start();
+            var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+            pipe.Connect(5000);
+            var rpc = new JsonRpc(new NewLineDelimitedMessageHandler(pipe, pipe, new JsonMessageFormatter()));
+            rpc.StartListening();
+
+            var refused = Assert.Throws<AggregateException>(() => Call(rpc, "setProfile", "https://localhost:4443/")).InnerException as RemoteInvocationException;
+            Assert.Equal(-10, refused?.ErrorCode);
+            Assert.True((bool)Call(rpc, "setLocale", "en")["success"]);
         }
     }
 }

@@ -327,7 +327,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower {
 		private void OnlyAllowMainConnection() {
 			if (_isMainConnection) { return; }
 			Log.Warn("API requires main connection");
-			throw new RemoteInvocationException($"API can only be called from main connection", -10, (object)null);
+			throw new LocalRpcException($"API can only be called from main connection") { ErrorCode = -10 }; // StreamJsonRpc answers -32000 to other exceptions
 		}
 	}
 }
