@@ -372,7 +372,7 @@ namespace Shared.Client.Logic
 
             if (internalState is LoggingInState)
             {
-                _loginLogic.Dispose(); // its login action ends with it
+                _loginLogic?.Dispose(); // its login action ends with it
                 _loginLogic = null;
             }
 
