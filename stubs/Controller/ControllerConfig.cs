@@ -26,11 +26,11 @@ namespace EvsaTixController
     }
 
     // Password: credentials user; Subject and P12Password: certificate user (<username>.p12); OtpSecret: base32;
-    // OnBoarding: a device needs an OTP first; Entitlements: site -> names; FailWith: request path -> status instead
+    // OnBoarding: a device needs an OTP first; Push: OTPs are pushes, which the user's device (this stand-in) confirms; Entitlements: site -> names; FailWith: request path -> status instead
     internal sealed class UserConfig
     {
         public string Username, Password, Subject, P12Password, OtpSecret;
-        public bool OnBoarding;
+        public bool OnBoarding, Push;
         public JObject Claims = new JObject();
         public Dictionary<string, List<string>> Entitlements = new Dictionary<string, List<string>>();
         public Dictionary<string, int> FailWith = new Dictionary<string, int>();

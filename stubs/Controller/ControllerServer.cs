@@ -18,6 +18,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using QRCoder;
 
 namespace EvsaTixController
 {
@@ -218,8 +219,9 @@ namespace EvsaTixController
                 {
                     throw new HttpError(412, $"Device '{deviceId}' is not on-boarded for '{user.Username}'.", new JObject
                     {
-                        ["otpRequired"] = user.OtpSecret != null, ["username"] = user.Username,
-                        ["otpMessage"] = "Enter the one-time password of your authenticator app to on-board this device."
+                        ["otpRequired"] = user.OtpSecret != null || user.Push, ["username"] = user.Username,
+                        ["otpMessage"] = user.Push ? "Confirm the push on your registered device to on-board this device."
+                            : "Enter the one-time password of your authenticator app to on-board this device."
                     });
                 }
 
@@ -336,18 +338,31 @@ namespace EvsaTixController
             return _ca.Sign(payload);
         }
 
-        private static JObject Seed(UserConfig user) => user.OtpSecret == null
-            ? new JObject { ["type"] = "none" }
-            : new JObject
+        // "barcode": the otpauth URL as a QR code, base64 PNG
+        private static JObject Seed(UserConfig user)
+        {
+            if (user.OtpSecret == null)
             {
-                ["type"] = "secret", ["secret"] = user.OtpSecret,
-                ["otpAuthUrl"] = $"otpauth://totp/EvsaTix:{Uri.EscapeDataString(user.Username)}?secret={user.OtpSecret}&issuer=EvsaTix"
+                return new JObject { ["type"] = user.Push ? "push" : "none", ["timeout"] = 30 };
+            }
+
+            var url = $"otpauth://totp/EvsaTix:{Uri.EscapeDataString(user.Username)}?secret={user.OtpSecret}&issuer=EvsaTix";
+            return new JObject
+            {
+                ["type"] = "secret", ["secret"] = user.OtpSecret, ["otpAuthUrl"] = url,
+                ["barcode"] = Convert.ToBase64String(PngByteQRCodeHelper.GetQRCode(url, QRCodeGenerator.ECCLevel.M, 4))
             };
+        }
 
         // "otp": {"otp"}: RFC 6238 TOTP of the user's base32 secret (HMAC-SHA-1, 30 s, 6 digits), one step of skew
         private static void CheckOtp(UserConfig user, JObject body)
         {
             var otp = ((string) body.SelectToken("otp.otp"))?.Trim();
+            if (user.Push && otp == "push")
+            {
+                return; // the user's registered device confirms the push
+            }
+
             var key = new List<byte>();
             int buffer = 0, bits = 0;
             foreach (var value in (user.OtpSecret ?? "").ToUpperInvariant().TrimEnd('=').Select(c => "ABCDEFGHIJKLMNOPQRSTUVWXYZ234567".IndexOf(c)))
