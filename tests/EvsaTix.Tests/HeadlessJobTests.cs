@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using EvsaTixController;
 using EvsaTixVpnDriver;
@@ -105,9 +106,9 @@ namespace EvsaTix.Tests
 
         private void StartDriver(string gateways, string controllerCa = "/tmp/evsatix-controller/ca.pem") => _standIns.StartDriver(gateways, controllerCa);
 
-        private void SignIn(string password, string profileLink = null)
+        private void SignIn(string password, string profileLink = null, string username = "bob")
         {
-            _configurator.SendConfiguration(new ConfigurationContract { ControllerUrl = profileLink ?? ProfileLink, Username = "bob", Password = password });
+            _configurator.SendConfiguration(new ConfigurationContract { ControllerUrl = profileLink ?? ProfileLink, Username = username, Password = password });
         }
 
         private static bool WaitFor(Func<bool> condition, int seconds = 20) => StandIns.WaitFor(condition, seconds);
@@ -179,6 +180,13 @@ namespace EvsaTix.Tests
             SignIn("pass");
             Assert.True(WaitFor(() => Output.Contains("refused (3): The token is not signed by the Controller.")), Output);
             Assert.Equal("Connecting", _configurator.FetchStatus().Status);
+
+            // A device to on-board with an OTP, which no one can enter here: asked once, not again
+            _configurator.RemoveConfig();
+            SignIn("pass", null, "dave");
+            Assert.True(WaitFor(() => _configurator.FetchStatus().Errors.Contains("On-boarding this device is not supported by the headless service.")));
+            Thread.Sleep(2000);
+            Assert.Single(Regex.Matches(Output, "POST /api/v1/authentication 412"));
 
             // No VPN driver: the Sites never connect
             _configurator.RemoveConfig();

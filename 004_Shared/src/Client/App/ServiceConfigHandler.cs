@@ -121,6 +121,12 @@ namespace Shared.Client.App
             {
                 loginAction.ServiceResponse(_configuratorManager);
             }
+            catch (OnboardingProviderNotSupportedException)
+            {
+                // Signing in again would only ask again: wait for a new configuration
+                _loginError = "On-boarding this device is not supported by the headless service.";
+                Log.Warn(_loginError);
+            }
             catch (ProviderNotSupportedException)
             {
                 _loginError = "The identity provider is not supported by the headless service.";

@@ -1,3 +1,6 @@
+using Shared.Client.App.Interfaces;
+using Shared.Service.Exceptions;
+
 namespace Shared.Client.Logic.Components.Ui.ProviderActions {
     /// <summary>Sign-in step that on-boards this device with a one-time password (code or push).</summary>
     public class OnBoardingOtpAction : LoginAction {
@@ -13,5 +16,9 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions {
             Message = message;
             Push = push;
         }
+
+        /// <summary>A service has no one to enter the one-time password.</summary>
+        public override void ServiceResponse(IConfiguratorManager configurationManager) =>
+            throw new OnboardingProviderNotSupportedException();
     }
 }
