@@ -16,12 +16,19 @@ namespace Stratus.WindowsClient
         {
             var exitCode = -1;
 
+#if PROXY_CLIENT
+            // Both name the verb `client`: the proxy build runs the proxy client
+            var clientOptions = typeof(ProxyOptions);
+#else
+            var clientOptions = typeof(ClientOptions);
+#endif
             WindowsCommandLineParser.Parse(args, Console.Out, typeof(HeadlessOptions), typeof(PlapOptions),
-                    typeof(PlapBackwardCompatibilityOptions), typeof(UtilityOptions), typeof(ClientOptions))
+                    typeof(PlapBackwardCompatibilityOptions), typeof(UtilityOptions), clientOptions)
                 .WithParsed<HeadlessOptions>(options => exitCode = Run(new HeadlessApplication(), options))
                 .WithParsed<PlapOptions>(options => exitCode = Run(new PlapApplication(), options))
                 .WithParsed<UtilityOptions>(options => exitCode = UtilityCommands.Run(options))
-                .WithParsed<ClientOptions>(options => exitCode = Run(new ClientApplication(options), options));
+                .WithParsed<ClientOptions>(options => exitCode = Run(new ClientApplication(options), options))
+                .WithParsed<ProxyOptions>(options => exitCode = Run(new ClientApplication(options), options));
 
             return exitCode;
         }

@@ -8,6 +8,7 @@
 //                             "claims" lack "claim" (otp-authentication, password-authentication, reason, display-message)
 //   "notifications": [{"method", "params", "afterSeconds"}]   sent once a session, "$tokenId" in params is the
 //                             session's claims token id (token-renewal-notification, token-revocation, session-removed, app-update)
+//   "port": N                 the gateway's end of the proxy client's tunnels on 127.0.0.1:N (see GatewayTunnel.cs)
 // It prints what it receives, the device claims of the untrusted claims token among it.
 using System;
 using System.Collections.Generic;
@@ -36,6 +37,7 @@ namespace EvsaTixVpnDriver
         private readonly CancellationTokenSource _stop = new CancellationTokenSource();
         private readonly List<JsonRpc> _connections = new List<JsonRpc>();
         private NamedPipeServerStream _listening;
+        private readonly List<System.Net.Sockets.TcpListener> _tunnels = new List<System.Net.Sockets.TcpListener>();
 
         public VpnDriverServer(string configurationFile, string pipeName = "evsatixdriver")
         {
@@ -50,12 +52,20 @@ namespace EvsaTixVpnDriver
         public void Start()
         {
             Task.Run(AcceptAsync);
+            foreach (var gateway in (Configuration["gateways"] as JObject ?? new JObject()).Properties())
+            {
+                if (gateway.Value["port"] != null && gateway.Value["down"]?.Value<bool>() != true)
+                {
+                    _tunnels.Add(GatewayTunnel.Listen(this, gateway.Name, (int)gateway.Value["port"]));
+                }
+            }
         }
 
         public void Dispose()
         {
             _stop.Cancel();
             _listening?.Dispose();
+            _tunnels.ForEach(tunnel => tunnel.Stop());
             lock (_connections)
             {
                 _connections.ForEach(connection => connection.Dispose());
@@ -167,6 +177,9 @@ namespace EvsaTixVpnDriver
         private JObject _entitlement;
         private int _session;
 
+        // The gateway whose tunnel carries this control channel; none: the driver pipe's connection
+        public string TunnelGateway { get; set; }
+
         public Connection(VpnDriverServer server, JsonRpc rpc)
         {
             _server = server;
@@ -212,7 +225,7 @@ namespace EvsaTixVpnDriver
         public void Open(string siteId, string gatewayName, string controlChannelUrl, int version)
         {
             VpnDriverServer.Print($"{gatewayName}: open control channel {controlChannelUrl} of site '{siteId}', version {version}");
-            var deployed = _server.Deployment?["sites"]?.Any(site => (string)site["name"] == siteId
+            var deployed = TunnelGateway != null ? TunnelGateway == gatewayName : _server.Deployment?["sites"]?.Any(site => (string)site["name"] == siteId
                                                                     && site["gateways"].Any(gateway => (string)gateway["id"] == gatewayName)) == true;
             if (!deployed || _server.Gateway(gatewayName)["down"]?.Value<bool>() == true)
             {

@@ -6,9 +6,13 @@ using Shared.Client.Logic;
 using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Communication;
 using Shared.Debug;
+using Shared.Proxy;
+using Shared.Vpn;
 using Stratus.WindowsClient.Application.Interfaces;
 using Stratus.WindowsClient.Options;
+using Stratus.WindowsClient.Proxy;
 using Stratus.WindowsClient.SettingsManagement;
 using Windows.Shared.Logs;
 using Windows.Shared.Pipe;
@@ -22,9 +26,9 @@ namespace Stratus.WindowsClient.Application
     /// </summary>
     public class ClientApplication : IWindowsApplication
     {
-        private readonly ClientOptions _options;
+        private readonly SharedServiceOptions _options;
 
-        public ClientApplication(ClientOptions options)
+        public ClientApplication(SharedServiceOptions options)
         {
             _options = options;
         }
@@ -69,7 +73,15 @@ namespace Stratus.WindowsClient.Application
             var settingsManager = new ServiceSettingsManager(secureStorage, keychain) { IsService = false };
 
             var actionCenter = new ActionCenter(new DummyShortcutHandler(), ClientType.Client);
-            var clientFactory = new PipeClientFactory(ServiceConstants.VpnPipeName, settingsManager.TimeoutSettings.ConnectionTimeout);
+#if PROXY_CLIENT
+            // The local proxy in place of the VPN driver; the user's proxy settings name its PAC script until logout
+            WindowsProxyAutoConfig.SaveCurrentInternetConfiguration();
+            var vpnDevice = new ProxyVpnDevice(new WindowsProxyAutoConfig());
+            ITextCommunicationFactory clientFactory = new ProxyControlChannelFactory(vpnDevice);
+#else
+            IVpnDevice vpnDevice = null;
+            ITextCommunicationFactory clientFactory = new PipeClientFactory(ServiceConstants.VpnPipeName, settingsManager.TimeoutSettings.ConnectionTimeout);
+#endif
             var config = new AppConfiguration(settingsManager, secureStorage)
             {
                 SystemInformationProvider = new SystemInformation.SystemInformationProvider(new SystemInformation.DeviceId.RegistryFirstWmicBackup()),
@@ -85,7 +97,7 @@ namespace Stratus.WindowsClient.Application
             {
                 ActionCenter = actionCenter,
                 AppConfiguration = config,
-                LogicFactory = new LogicFactory(config, clientFactory, actionCenter, new NullVersionUpdateLogic(), ClientType.Client, false)
+                LogicFactory = new LogicFactory(config, clientFactory, actionCenter, new NullVersionUpdateLogic(), ClientType.Client, false, vpnDevice)
             };
         }
 

@@ -1,3 +1,5 @@
+using Shared.Proxy;
+
 namespace Shared.Vpn
 {
     /// <summary>
@@ -5,5 +7,10 @@ namespace Shared.Vpn
     /// </summary>
     public interface IVpnDevice
     {
+        event OnProxySiteStatusChangedDelegate OnSiteStatusChanged;
+
+        void Deploy(string deploymentJson, string p12, string ca);
+
+        void Logout(bool undeploy = true);
     }
 }

@@ -14,6 +14,7 @@ using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Logic.Profile;
 using Shared.Client.Logic.Provider;
 using Shared.Communication;
+using Shared.Vpn;
 
 namespace Shared.Client.Logic
 {
@@ -27,13 +28,16 @@ namespace Shared.Client.Logic
         private readonly ActionCenter _actionCenter;
         private readonly ClientType _clientType;
         private readonly bool _alwaysOn;
+        private readonly IVpnDevice _vpnDevice;
 
         public IVersionUpdateLogic VersionUpdateLogic { get; }
 
         /// <param name="clientFactory">the `evsatixdriver` pipe, for the driver and the gateways' control channels</param>
+        /// <param name="vpnDevice">the proxy client's device in place of the driver (clientFactory: its control channels)</param>
         public LogicFactory(AppConfiguration config, ITextCommunicationFactory clientFactory, ActionCenter actionCenter,
-            IVersionUpdateLogic versionUpdateLogic, ClientType clientType, bool alwaysOn)
+            IVersionUpdateLogic versionUpdateLogic, ClientType clientType, bool alwaysOn, IVpnDevice vpnDevice = null)
         {
+            _vpnDevice = vpnDevice;
             _config = config;
             _clientFactory = clientFactory;
             _actionCenter = actionCenter;
@@ -58,7 +62,7 @@ namespace Shared.Client.Logic
 
             return new BusinessLogic(
                 new LoginLogicFactory(_config, _actionCenter, controllerLoginApi),
-                new VpnDriverLogicFactory(_clientFactory, certificateProvider, controllerApi),
+                new VpnDriverLogicFactory(_clientFactory, certificateProvider, controllerApi, _vpnDevice),
                 new UserActionLogicFactory(_actionCenter, controllerApi),
                 // Always-On keeps retrying the Controller like a service instead of signing out
                 new ControllerLogicFactory(controllerApi, tokenProvider, certificateProvider, _clientType.IsService() || _alwaysOn),

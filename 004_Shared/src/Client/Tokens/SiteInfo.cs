@@ -18,6 +18,13 @@ namespace Shared.Client.Tokens
         [DataMember(Name = "apiVersion")]
         public int ApiVersion { get; private set; }
 
+        // The client's address in the Site and the networks behind it, for the proxy client's deployment
+        [DataMember(Name = "ip4")]
+        public string Ip4 { get; private set; }
+
+        [DataMember(Name = "routes")]
+        public List<string> Routes { get; private set; }
+
         [DataMember(Name = "gateways")]
         public List<SiteInfoGateway> Gateways { get; private set; } = new List<SiteInfoGateway>();
     }

@@ -51,10 +51,10 @@ namespace Shared.Client.Logic.Components.VpnDriver
             Request<object>("deploy", new { deployment = JToken.Parse(deploymentJson), p12, ca });
         }
 
-        public void Logout()
+        public void Logout(bool undeploy = true)
         {
             Log.Info("Logging out from the VPN driver.");
-            Request<object>("logout", new { undeploy = true });
+            Request<object>("logout", new { undeploy });
         }
 
         public void Dispose()

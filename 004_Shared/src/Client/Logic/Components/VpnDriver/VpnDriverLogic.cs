@@ -28,7 +28,9 @@ namespace Shared.Client.Logic.Components.VpnDriver
         private readonly SiteStatusProvider _siteStatusProvider;
         private readonly object _reportLock = new object();
 
-        private DriverVpnDevice _device;
+        private readonly IVpnDevice _vpnDevice;
+
+        private IVpnDevice _device;
         private VpnDeployment _deployment;
         private string _deployed;
         private bool _incompatible;
@@ -37,8 +39,9 @@ namespace Shared.Client.Logic.Components.VpnDriver
         private string _reportedIp6;
 
         public VpnDriverLogic(ITextMessageCommunicationFactory driverCommunicationFactory,
-            ICertificateProvider certificateProvider, ControllerApi controllerApi, SiteStatusProvider siteStatusProvider)
+            ICertificateProvider certificateProvider, ControllerApi controllerApi, SiteStatusProvider siteStatusProvider, IVpnDevice vpnDevice)
         {
+            _vpnDevice = vpnDevice;
             _driverCommunicationFactory = driverCommunicationFactory;
             _certificateProvider = certificateProvider;
             _controllerApi = controllerApi;
@@ -62,10 +65,10 @@ namespace Shared.Client.Logic.Components.VpnDriver
                 if (_device == null)
                 {
                     Log.Info("Connecting to the VPN driver.");
-                    _device = new DriverVpnDevice(_driverCommunicationFactory);
+                    _device = _vpnDevice ?? new DriverVpnDevice(_driverCommunicationFactory);
                     _device.OnSiteStatusChanged += HandleSiteStatusChanged;
                 }
-                else if (!_device.IsConnected)
+                else if (_device is DriverVpnDevice driver && !driver.IsConnected)
                 {
                     throw new IOException("The connection to the VPN driver was lost.");
                 }
@@ -145,12 +148,12 @@ namespace Shared.Client.Logic.Components.VpnDriver
             };
             foreach (var site in sites)
             {
-                var vpnSite = new VpnSite { Name = site.Name };
+                var vpnSite = new VpnSite { Name = site.Name, Ip4 = site.Ip4, Routes = site.Routes ?? new List<string>() };
                 foreach (var gateway in site.Gateways)
                 {
                     if (Uri.TryCreate(gateway.ControlChannelUrl, UriKind.Absolute, out var url))
                     {
-                        vpnSite.Gateways.Add(new VpnGateway { Id = gateway.Name, Hostname = url.Host, Port = url.Port, Protocol = "tls", Weight = 1 });
+                        vpnSite.Gateways.Add(new VpnGateway { Id = gateway.Name, Hostname = url.Host, Port = url.Port, Protocol = url.Scheme == "dtls" ? "dtls" : "tls", Weight = 1 });
                     }
                     else
                     {
@@ -209,7 +212,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
             }
 
             _device.OnSiteStatusChanged -= HandleSiteStatusChanged;
-            _device.Dispose();
+            (_device as IDisposable)?.Dispose();
             _device = null;
             _deployed = null;
         }

@@ -2,6 +2,7 @@ using Shared.Base.Stream.Interfaces;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Sites;
 using Shared.Client.Logic.Provider.Interfaces;
+using Shared.Vpn;
 
 namespace Shared.Client.Logic.Components.VpnDriver
 {
@@ -10,11 +11,13 @@ namespace Shared.Client.Logic.Components.VpnDriver
         private readonly ITextMessageCommunicationFactory _driverCommunicationFactory;
         private readonly ICertificateProvider _certificateProvider;
         private readonly ControllerApi _controllerApi;
+        private readonly IVpnDevice _vpnDevice;
 
-        // Needs the PipeClientFactory of the `evsatixdriver` pipe, the certificate provider (VPN certificate and CA) and the ControllerApi (DNS settings).
+        // Needs the PipeClientFactory of the `evsatixdriver` pipe (or the ProxyVpnDevice, which then stands in for the driver), the certificate provider (VPN certificate and CA) and the ControllerApi (DNS settings).
         public VpnDriverLogicFactory(ITextMessageCommunicationFactory driverCommunicationFactory, ICertificateProvider certificateProvider,
-            ControllerApi controllerApi)
+            ControllerApi controllerApi, IVpnDevice vpnDevice)
         {
+            _vpnDevice = vpnDevice;
             _driverCommunicationFactory = driverCommunicationFactory;
             _certificateProvider = certificateProvider;
             _controllerApi = controllerApi;
@@ -22,7 +25,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
 
         public VpnDriverLogic Create(SiteStatusProvider siteStatusProvider)
         {
-            return new VpnDriverLogic(_driverCommunicationFactory, _certificateProvider, _controllerApi, siteStatusProvider);
+            return new VpnDriverLogic(_driverCommunicationFactory, _certificateProvider, _controllerApi, siteStatusProvider, _vpnDevice);
         }
     }
 }
