@@ -1,0 +1,134 @@
+using System;
+using System.IO;
+using System.IO.Pipes;
+using System.Linq;
+using System.Net;
+using System.Threading.Tasks;
+using Microsoft.Win32;
+using Newtonsoft.Json.Linq;
+using Shared.Client.DeviceClaims;
+using Shared.Client.Logic;
+using Shared.Client.Logic.Components.AutoUpdate;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Openssl;
+using Shared.Proxy;
+using Stratus.WindowsClient.Application;
+using Stratus.WindowsClient.Options;
+using Stratus.WindowsClient.Proxy;
+using StreamJsonRpc;
+using Xunit;
+
+namespace EvsaTix.Tests
+{
+    /// <summary>
+    /// S4: the proxy client as the proxy build's `client -u` joins it (ProxyVpnDevice with WindowsProxyAutoConfig in
+    /// place of the driver), its Sites' tunnels ended by the gateway stand-in.
+    /// </summary>
+    [Collection(nameof(HeadlessService))]
+    public sealed class ProxyClientJobTests : IDisposable
+    {
+        private const string InternetSettings = @"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Internet Settings";
+        private readonly StandIns _standIns = new StandIns();
+
+        public void Dispose()
+        {
+            Registry.SetValue(InternetSettings, "AutoConfigURL", "");
+            _standIns.Dispose();
+        }
+
+        private sealed class Ui
+        {
+            public JObject State { get; private set; } = new JObject();
+
+            [JsonRpcMethod("state", UseSingleObjectParameterDeserialization = true)]
+            public void OnState(JObject state) => State = state;
+        }
+
+        [Fact]
+        public void SitesComeUpThroughTunnelsAndThePacUrlIsRestored()
+        {
+            _standIns.StartDriver("{\"gw-a1\": {\"port\": 4501}, \"gw-b1\": {\"port\": 4502}}");
+            Registry.SetValue(InternetSettings, "AutoConfigURL", "http://pac.example/before.pac");
+
+            // as ClientApplication.CreateConfiguration does in the proxy build
+            var configuration = new ClientApplication(new ProxyOptions()).CreateConfiguration();
+            var device = new ProxyVpnDevice(new WindowsProxyAutoConfig());
+            var logicFactory = new LogicFactory(configuration.AppConfiguration, new ProxyControlChannelFactory(device), configuration.ActionCenter,
+                new NullVersionUpdateLogic(), ClientType.Client, false, device);
+            var pipeArgs = Guid.NewGuid().ToString("N");
+            var client = new ClientApp(logicFactory, configuration.ActionCenter, pipeArgs, false);
+            var run = Task.Run(client.Run);
+
+            var pipe = new NamedPipeClientStream(".", "evsatix.ui." + pipeArgs, PipeDirection.InOut, PipeOptions.Asynchronous);
+            pipe.Connect(5000);
+            var ui = new Ui();
+            var rpc = new JsonRpc(new NewLineDelimitedMessageHandler(pipe, pipe, new JsonMessageFormatter()));
+            rpc.AddLocalRpcTarget(ui);
+            rpc.StartListening();
+            rpc.InvokeAsync("ready").Wait();
+            Assert.True(rpc.InvokeAsync<JObject>("setProfile", _standIns.ProfileLink).Result["success"].Value<bool>());
+            Assert.True(StandIns.WaitFor(() => ui.State["actions"]?.ToString().Contains("CredentialsLoginAction") == true), ui.State.ToString());
+            rpc.InvokeAsync<JObject>("loginCredentials", "bob", "pass").Wait();
+
+            Assert.True(StandIns.WaitFor(() => (string)ui.State["status"] == "ConnectedAll"), ui.State.ToString() + _standIns.Output);
+            Assert.Contains("gw-a1: login of 'bob'", _standIns.Output);
+            var pacUrl = (string)Registry.GetValue(InternetSettings, "AutoConfigURL", null);
+            Assert.Matches("^http://localhost:[0-9]+/proxy.pac$", pacUrl);
+            var pac = new WebClient().DownloadString(pacUrl.Replace("localhost", "127.0.0.1"));
+            var proxy = pac.Split('"').First(part => part.StartsWith("PROXY ")).Substring(6).Replace("localhost", "127.0.0.1");
+            Assert.Contains("isInNet(ip, \"10.20.0.0\", \"255.255.0.0\")", pac);
+            var answer = new WebClient { Proxy = new WebProxy("http://" + proxy) }.DownloadString("http://10.20.0.10/wiki");
+            Assert.Equal("gw-a1 got 'GET http://10.20.0.10/wiki HTTP/1.1' for 10.20.0.10:80\n", answer);
+
+            rpc.InvokeAsync("logout").Wait();
+            Assert.True(StandIns.WaitFor(() => _standIns.Output.Contains("gw-a1: tunnel closed")), _standIns.Output);
+            Assert.True(StandIns.WaitFor(() => (string)Registry.GetValue(InternetSettings, "AutoConfigURL", null) == "http://pac.example/before.pac"));
+            rpc.InvokeAsync("quit").Wait();
+            Assert.True(run.Wait(20000));
+        }
+
+        // A VPN certificate of bob's from the Controller stand-in, as the client gets it
+        private static string VpnCertificate()
+        {
+            ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
+            var web = new WebClient();
+            web.Headers["Api-Version"] = "4";
+            web.Headers["Content-Type"] = "application/json";
+            var claims = JObject.Parse(web.UploadString("https://localhost:4443/api/v1/authentication", "{\"providerName\": \"local\", \"username\": \"bob\", \"password\": \"pass\"}"));
+            web.Headers["Authorization"] = "Bearer " + claims["claimsToken"];
+            return (string)JObject.Parse(web.UploadString("https://localhost:4443/api/v1/certificates/vpn", "{}"))["certificate"];
+        }
+
+        [Fact]
+        public void SiteFailsOverToAGatewayThatIsUpAndRefusesDtls()
+        {
+            _standIns.StartDriver("{\"gw-f1\": {\"port\": 4511, \"down\": true}, \"gw-f2\": {\"port\": 4512}}");
+            var device = new ProxyVpnDevice(null, "localhost", 3150, 3199);
+            var statuses = new JObject();
+            device.OnSiteStatusChanged += (sites, ip4, ip6) =>
+            {
+                lock (statuses)
+                {
+                    sites.Statuses.ToList().ForEach(status => statuses[status.Key] = JObject.FromObject(status.Value));
+                }
+            };
+            Func<string, int, string, JObject> gateway = (id, port, protocol) => new JObject { ["id"] = id, ["hostname"] = "127.0.0.1", ["port"] = port, ["protocol"] = protocol, ["weight"] = 1 };
+            var deployment = new JObject
+            {
+                ["sites"] = new JArray(
+                    new JObject { ["name"] = "site-f", ["ip4"] = "100.64.0.2", ["gateways"] = new JArray(gateway("gw-f1", 4511, "tls"), gateway("gw-f2", 4512, "tls")) },
+                    new JObject { ["name"] = "site-d", ["ip4"] = "100.64.0.2", ["gateways"] = new JArray(gateway("gw-d", 4512, "dtls")) })
+            };
+
+            device.Deploy(deployment.ToString(), VpnCertificate(), File.ReadAllText("/tmp/evsatix-controller/ca.pem"));
+
+            Func<string, string> status = site => { lock (statuses) { return statuses[site]?.ToString(); } };
+            Assert.True(StandIns.WaitFor(() => status("site-f")?.Contains("\"up\"") == true), status("site-f"));
+            Assert.Contains("\"gatewayId\": \"gw-f2\"", status("site-f"));
+            Assert.True(StandIns.WaitFor(() => _standIns.Output.Contains("gw-f2: PONG")), _standIns.Output);
+            Assert.Contains($"\"errorCode\": {(int)SslErrorCode.ERR_CONNECT_FAILED}", status("site-d"));
+            Assert.DoesNotContain("gw-f1: tunnel", _standIns.Output);
+            device.Logout();
+        }
+    }
+}
