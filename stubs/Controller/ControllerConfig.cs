@@ -11,6 +11,7 @@ namespace EvsaTixController
         public int Port, ClaimsTokenLifetimeSeconds, InactivityTimeoutMinutes;
         public int[] ApiVersions; // [min, max]
         public string DataDirectory, MessageOfTheDay, ClientUpdateUrl;
+        public string UpdateFile; // served over plain HTTP on loopback at clientUpdateUrl's port and path
         public List<string> DnsServers = new List<string>(), DnsSearchDomains = new List<string>();
         public List<ProviderConfig> Providers = new List<ProviderConfig>();
         public List<JObject> Sites = new List<JObject>(); // the siteInfo of their entitlement tokens

@@ -1,7 +1,8 @@
 // Stand-in for the EvsaTix Controller (an outside server that commands other machines; not the product). It plays the
 // HTTPS API that ControllerCoreApi calls: identity providers, authentication (credentials, certificate-signed data,
 // on-boarding OTP) -> claims token, refresh and remedy answers, authorization -> entitlement tokens, VPN certificate,
-// OTP seeds, device scripts. Its CA signs the tokens. Answers come from the request and the JSON configuration.
+// OTP seeds, device scripts. Its CA signs the tokens. With clientUpdateUrl and updateFile it also serves that file at the
+// URL (plain HTTP on loopback: the client's FileDownloader trusts only the machine's CAs). Answers come from the request and the JSON configuration.
 // Run: mono EvsaTixController.exe controller.json (until killed).
 using System;
 using System.Collections.Generic;
@@ -30,12 +31,13 @@ namespace EvsaTixController
         private readonly ControllerConfig _config;
         private readonly CertificateAuthority _ca;
         private readonly Dictionary<string, string> _scripts;
-        private TcpListener _listener;
+        private readonly string _folder;
+        private TcpListener _listener, _updates;
 
         public ControllerServer(string configurationPath)
         {
             _config = JsonConvert.DeserializeObject<ControllerConfig>(File.ReadAllText(configurationPath));
-            var folder = Path.GetDirectoryName(Path.GetFullPath(configurationPath));
+            var folder = _folder = Path.GetDirectoryName(Path.GetFullPath(configurationPath));
             _scripts = _config.DeviceScripts.ToDictionary(script => script.Key, script => File.ReadAllText(Path.Combine(folder, script.Value)));
             _ca = new CertificateAuthority(Path.Combine(folder, _config.DataDirectory));
             foreach (var user in _config.Users.Where(user => user.Subject != null))
@@ -67,9 +69,53 @@ namespace EvsaTixController
             }
 
             _listener.BeginAcceptTcpClient(Accept, null);
+            if (_config.UpdateFile != null && Uri.TryCreate(_config.ClientUpdateUrl, UriKind.Absolute, out var url) && url.Scheme == "http")
+            {
+                _updates = new TcpListener(IPAddress.Loopback, url.Port);
+                _updates.Start();
+                _updates.BeginAcceptTcpClient(AcceptDownload, url);
+            }
         }
 
-        public void Dispose() => _listener?.Stop();
+        public void Dispose()
+        {
+            _listener?.Stop();
+            _updates?.Stop();
+        }
+
+        // GET of clientUpdateUrl's path: updateFile's bytes; anything else 404
+        private void AcceptDownload(IAsyncResult result)
+        {
+            try
+            {
+                var url = (Uri) result.AsyncState;
+                using (var client = _updates.EndAcceptTcpClient(result))
+                using (var stream = client.GetStream())
+                {
+                    _updates.BeginAcceptTcpClient(AcceptDownload, url);
+                    var head = "";
+                    while (!head.EndsWith("\r\n\r\n", StringComparison.Ordinal))
+                    {
+                        var octet = stream.ReadByte();
+                        head += octet >= 0 ? (char) octet : throw new IOException("The request ended early.");
+                    }
+
+                    var request = head.Substring(0, head.IndexOf('\r'));
+                    var file = Path.Combine(_folder, _config.UpdateFile);
+                    var found = request.StartsWith("GET ") && request.Split(' ')[1].Split('?')[0] == url.AbsolutePath && File.Exists(file);
+                    var content = found ? File.ReadAllBytes(file) : Encoding.UTF8.GetBytes($"Nothing at {request}.");
+                    var answer = Encoding.UTF8.GetBytes($"HTTP/1.1 {(found ? "200 OK" : "404 Not Found")}\r\nContent-Type: application/octet-stream\r\n" +
+                                                        $"Content-Length: {content.Length}\r\nConnection: close\r\n\r\n");
+                    stream.Write(answer, 0, answer.Length);
+                    stream.Write(content, 0, content.Length);
+                    Console.WriteLine($"{DateTime.Now:HH:mm:ss} {request} {(found ? 200 : 404)} {content.Length} bytes");
+                }
+            }
+            catch (Exception e) when (e is ObjectDisposedException || e is SocketException || e is IOException)
+            {
+                // Stopped, or the connection broke
+            }
+        }
 
         private void Accept(IAsyncResult result)
         {
