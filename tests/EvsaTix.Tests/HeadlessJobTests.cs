@@ -23,18 +23,30 @@ namespace EvsaTix.Tests
         private readonly ControllerServer _controller;
         private readonly StringWriter _output = new StringWriter();
         private readonly TextWriter _console = Console.Out;
+        private readonly TextWriter _writer;
         private VpnDriverServer _driver;
 
-        public StandIns()
+        public static readonly string ControllerJson = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../stubs/Controller/controller.json");
+
+        public StandIns(string controllerJson = null)
         {
-            Console.SetOut(TextWriter.Synchronized(_output));
-            _controller = new ControllerServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../stubs/Controller/controller.json"));
+            Console.SetOut(_writer = TextWriter.Synchronized(_output));
+            _controller = new ControllerServer(controllerJson ?? ControllerJson);
             _controller.Start();
         }
 
         public string ProfileLink => "https://localhost:4443/?provider=local&fingerprint=" + _controller.CaFingerprint;
 
-        public string Output => _output.ToString();
+        public string Output
+        {
+            get
+            {
+                lock (_writer) // the lock of TextWriter.Synchronized's writes
+                {
+                    return _output.ToString();
+                }
+            }
+        }
 
         public void StartDriver(string gateways, string controllerCa = DataDirectory + "/ca.pem")
         {
