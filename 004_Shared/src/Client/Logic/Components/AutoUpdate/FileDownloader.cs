@@ -9,7 +9,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate {
     /// Download a file using HTTPClient.
     /// </summary>
     public class FileDownloader {
-        private static readonly HttpClient Client = new HttpClient();
+        private static readonly HttpClient Client = new HttpClient { MaxResponseContentBufferSize = 150_000_000L };
 
         private readonly string _downloadDestinationPath;
 
@@ -22,7 +22,6 @@ namespace Shared.Client.Logic.Components.AutoUpdate {
         /// <param name="downloadDestinationPath">Path to the folder the downloaded file will be stored in.</param>
         public FileDownloader(string downloadDestinationPath) {
             _downloadDestinationPath = downloadDestinationPath;
-            Client.MaxResponseContentBufferSize = 150_000_000L;
         }
 
         public virtual void SetFolderPermission(string path) { }
