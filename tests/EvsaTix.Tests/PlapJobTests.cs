@@ -110,6 +110,9 @@ namespace EvsaTix.Tests
             Assert.True(WaitFor("get-login-status", "Error"));
             Assert.Contains("The one-time password is not valid", (string) Call("get-login-status")["error"]);
 
+            // The logon screen starts over: the sign-in asks for on-boarding again
+            LogIn("dave", "pass");
+            Assert.True(WaitFor("get-login-status", "OnboardingRequired"), Call("get-login-status").ToString());
             Assert.True((bool) Call("request-onboarding", Totp("KRSXG5CTMVRXEZLU"))["success"]);
             Assert.True(WaitFor("get-login-status", "Success"), Call("get-login-status").ToString());
         }

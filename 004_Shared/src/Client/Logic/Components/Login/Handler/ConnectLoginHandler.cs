@@ -30,7 +30,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
 
         public bool OnBoardingRequired { get; private set; }
 
-        public bool Canceled => Action.State == ActionState.Cancelled;
+        public virtual bool Canceled => Action.State == ActionState.Cancelled;
 
         public virtual void Start(ErrorMessage logoutErrorMessage, bool autoLogin)
         {

@@ -21,6 +21,9 @@ namespace Shared.Client.Logic.Components.Login.Handler
         {
         }
 
+        /// <summary>A renewed service configuration (SubmitWithLinks) ends the on-boarding: the sign-in starts again.</summary>
+        public override bool Canceled => base.Canceled || Action.ConfigRenewed;
+
         private static OnBoardingOtpAction CreateAction(LoginData loginData, bool push)
         {
             var message = RadiusChallenge.ReplaceRadiusMessagePlaceholder(loginData.OnBoardingOtpMessage ?? "", loginData.OnBoardingOtpSeed);
