@@ -5,7 +5,8 @@
 // Controller's CA (ca.pem). What each gateway does comes from its JSON configuration (driver.json):
 //   "down": true              the gateway cannot be reached (its Site is down, `open` fails)
 //   "remedies": [{"method", "params", "claim"}]   (params: the one argument of the method) sent after each login/update-tokens while the claims token's
-//                             "claims" lack "claim" (otp-authentication, password-authentication, reason, display-message)
+//                             "claims" lack "claim" (otp-authentication, password-authentication, reason, display-message);
+//                             a reason remedy while the device claims (untrusted claims token) lack "reason", the user's answer
 //   "notifications": [{"method", "params", "afterSeconds"}]   sent once a session, "$tokenId" in params is the
 //                             session's claims token id (token-renewal-notification, token-revocation, session-removed, app-update)
 //   "port": N                 the gateway's end of the proxy client's tunnels on 127.0.0.1:N (see GatewayTunnel.cs)
@@ -175,6 +176,7 @@ namespace EvsaTixVpnDriver
         private string _gatewayName;
         private JObject _claims;
         private JObject _entitlement;
+        private JObject _device;
         private int _session;
 
         // The gateway whose tunnel carries this control channel; none: the driver pipe's connection
@@ -289,6 +291,7 @@ namespace EvsaTixVpnDriver
 
             _claims = claims;
             _entitlement = entitlement;
+            _device = device ?? _device;
             VpnDriverServer.Print($"{_gatewayName}: {method} of '{claims["username"]}' [{claims["tokenId"]}], claims {claims["claims"]?.ToString(Formatting.None)}, " +
                                   $"entitlements {entitlement["siteEntitlements"]?.ToString(Formatting.None)}");
             if (device != null)
@@ -298,7 +301,7 @@ namespace EvsaTixVpnDriver
 
             foreach (var remedy in _server.Gateway(_gatewayName)["remedies"] ?? new JArray())
             {
-                if (claims["claims"]?[(string)remedy["claim"]] == null)
+                if ((string)remedy["method"] == "reason" ? _device?["reason"] == null : claims["claims"]?[(string)remedy["claim"]] == null)
                 {
                     var session = _session;
                     Task.Run(() => Send(remedy, session));

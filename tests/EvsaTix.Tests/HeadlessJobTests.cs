@@ -157,6 +157,15 @@ namespace EvsaTix.Tests
             var expected = new[] { nameof(OtpSeedInformationAction), nameof(EnterPasswordCredentialsAction), nameof(ReasonAction), nameof(DisplayMessageAction) };
             Assert.True(WaitFor(() => !expected.Except(_service.Configuration.ActionCenter.GetPendingConsumerActions().Select(action => action.GetType().Name)).Any()),
                 string.Join(", ", _service.Configuration.ActionCenter.GetPendingConsumerActions().Select(action => action.GetType().Name)));
+
+            // The reason goes to every gateway in the device claims, and is not asked for again
+            var reason = _service.Configuration.ActionCenter.GetPendingConsumerActions().OfType<ReasonAction>().Single();
+            reason.Reason = "patching";
+            reason.Submit();
+            string Answered() => Output.Substring(Output.IndexOf("\"reason\":\"patching\"", StringComparison.Ordinal));
+            Assert.True(WaitFor(() => Output.Contains("\"reason\":\"patching\"")), Output);
+            Assert.True(WaitFor(() => Answered().Contains("gw-a1: -> display-message")), Output);
+            Assert.DoesNotContain("gw-a1: -> reason", Answered());
         }
 
         [Fact]

@@ -78,6 +78,19 @@ namespace Shared.Client.DeviceClaims {
             lock (_lock) _untrustedClaimsToken = new UntrustedClaimsToken();
         }
 
+        /// <summary>
+        /// The user's answer to a reason remedy: the claims carry it as "reason" (kept at each renewal) in a new published token.
+        /// </summary>
+        public void AddReason(string reason) {
+            var token = new UntrustedClaimsToken();
+            foreach (var claim in UntrustedClaimsToken.Plain) {
+                token.AddClaim(claim.Key, claim.Value);
+            }
+
+            token.AddClaim("reason", reason);
+            Publish(token);
+        }
+
         protected virtual void StartDeviceClaimsUpdate(UntrustedClaimsToken oldUntrustedClaimsToken, List<OnDemandClaimContract> onDemandClaims,
                                                        List<DeviceScriptChecksumContract> deviceScriptChecksums,
                                                        Func<IEnumerable<string>, List<DeviceScriptFileContract>> downloadFunction) {

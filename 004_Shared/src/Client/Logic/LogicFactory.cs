@@ -63,7 +63,7 @@ namespace Shared.Client.Logic
             return new BusinessLogic(
                 new LoginLogicFactory(_config, _actionCenter, controllerLoginApi),
                 new VpnDriverLogicFactory(_clientFactory, certificateProvider, controllerApi, _vpnDevice),
-                new UserActionLogicFactory(_actionCenter, controllerApi),
+                new UserActionLogicFactory(_actionCenter, controllerApi, untrustedClaimsHandler),
                 // Always-On keeps retrying the Controller like a service instead of signing out
                 new ControllerLogicFactory(controllerApi, tokenProvider, certificateProvider, _clientType.IsService() || _alwaysOn),
                 new SitesLogicFactory(_clientFactory, timeoutSettings, tokenProvider, untrustedClaimsHandler, certificateProvider),

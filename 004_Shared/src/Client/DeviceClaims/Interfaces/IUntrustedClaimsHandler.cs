@@ -11,5 +11,7 @@ namespace Shared.Client.DeviceClaims.Interfaces {
                                    Func<IEnumerable<string>, List<DeviceScriptFileContract>> downloadFunction);
 
         void CleanUp();
+
+        void AddReason(string reason);
     }
 }

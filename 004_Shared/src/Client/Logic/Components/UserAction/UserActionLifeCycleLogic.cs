@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.AutoUpdate.Types;
 using Shared.Client.Logic.Components.ClientApps;
 using Shared.Client.Logic.Components.ClientApps.Interfaces;
@@ -31,15 +32,18 @@ namespace Shared.Client.Logic.Components.UserAction {
         private readonly IRemedyActionHandler _remedyActionHandler;
         private readonly IdentityProvider _identityProvider;
         private readonly OtpRemedyHandler _otpRemedyHandler;
+        private readonly IUntrustedClaimsHandler _untrustedClaimsHandler;
         private readonly ConcurrentQueue<System.Action> _pending = new ConcurrentQueue<System.Action>();
         private readonly List<IAction> _actions = new List<IAction>();
         private TokenRenewalAction _tokenRenewalAction;
         private System.Action _renewToken;
         private Action _appInteraction;
 
-        public UserActionLifeCycleLogic(ActionCenter actionCenter, IRemedyActionHandler remedyActionHandler, IdentityProvider identityProvider) {
+        public UserActionLifeCycleLogic(ActionCenter actionCenter, IRemedyActionHandler remedyActionHandler, IUntrustedClaimsHandler untrustedClaimsHandler,
+                                        IdentityProvider identityProvider) {
             _actionCenter = actionCenter;
             _remedyActionHandler = remedyActionHandler;
+            _untrustedClaimsHandler = untrustedClaimsHandler;
             _identityProvider = identityProvider;
             _otpRemedyHandler = new OtpRemedyHandler(actionCenter, remedyActionHandler, identityProvider);
         }
@@ -117,6 +121,7 @@ namespace Shared.Client.Logic.Components.UserAction {
                 case RemedyReason remedy:
                     return Request(new ReasonAction(remedy.ActionIdentifier, remedy.Message), action => {
                         Log.Info($"Reason for '{action.Id}' ({remedy.RemedyProperties.ClaimSuffix}): '{action.Reason}'");
+                        _untrustedClaimsHandler.AddReason(action.Reason);
                         _actionCenter.RemoveRequest(action);
                     });
                 case RemedyDisplayMessage remedy:
