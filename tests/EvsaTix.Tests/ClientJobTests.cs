@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Net.Sockets;
@@ -110,8 +111,12 @@ namespace EvsaTix.Tests
         [Fact]
         public void GatewayAppsReachTheUiAndTheirRemediesComeBack()
         {
+            // The wiki app is a local script: the client opens it in its own session
+            var opened = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            File.WriteAllText(opened + ".sh", $"#!/bin/sh\ntouch {opened}\n");
+            Process.Start("chmod", $"+x {opened}.sh").WaitForExit();
             _standIns.StartDriver("{\"gw-a1\": {\"notifications\": [{\"method\": \"app-update\", \"params\": {" +
-                                  "\"wiki\": {\"displayName\": \"Wiki\", \"uri\": \"https://wiki.evsatix.test\"}," +
+                                  $"\"wiki\": {{\"displayName\": \"Wiki\", \"uri\": \"{opened}.sh\"}}," +
                                   "\"payroll\": {\"displayName\": \"Payroll\", \"uri\": \"https://payroll.evsatix.test\", \"blocked\": true, \"remedies\": " +
                                   "[{\"type\": \"Reason\", \"active\": true, \"params\": {\"actionIdentifier\": \"payroll-why\", \"message\": \"Why?\"}}]}}}]}}");
             var (rpc, ui, run) = StartClient(false);
@@ -123,6 +128,8 @@ namespace EvsaTix.Tests
             Assert.True(StandIns.WaitFor(ui.Shows("payroll-why")), ui.State.ToString());
             Assert.True((bool)Call(rpc, "respondReason", "payroll-why", "month end")["success"]);
             Assert.True(StandIns.WaitFor(() => !ui.Shows("payroll-why")()), ui.State.ToString());
+            Assert.True((bool)Call(rpc, "appTriggered", "site-a/wiki")["success"]);
+            Assert.True(StandIns.WaitFor(() => File.Exists(opened)));
             rpc.InvokeAsync("quit").Wait();
             Assert.True(run.Wait(20000));
         }

@@ -5,7 +5,6 @@ using Shared.Client.DeviceClaims;
 using Shared.Client.Logic;
 using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Components.Ui;
-using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Communication;
 using Shared.Debug;
 using Shared.Proxy;
@@ -14,6 +13,7 @@ using Stratus.WindowsClient.Application.Interfaces;
 using Stratus.WindowsClient.Options;
 using Stratus.WindowsClient.Proxy;
 using Stratus.WindowsClient.SettingsManagement;
+using Stratus.WindowsClient.Utility;
 using Windows.Shared.Logs;
 using Windows.Shared.Pipe;
 using Windows.Shared.Resources;
@@ -72,7 +72,7 @@ namespace Stratus.WindowsClient.Application
             // Not a service: device scripts go to the user's local application data
             var settingsManager = new ServiceSettingsManager(secureStorage, keychain) { IsService = false };
 
-            var actionCenter = new ActionCenter(new DummyShortcutHandler(), ClientType.Client);
+            var actionCenter = new ActionCenter(new UtilityShortcutHandler(), ClientType.Client);
 #if PROXY_CLIENT
             // The local proxy in place of the VPN driver; the user's proxy settings name its PAC script until logout
             WindowsProxyAutoConfig.SaveCurrentInternetConfiguration();
