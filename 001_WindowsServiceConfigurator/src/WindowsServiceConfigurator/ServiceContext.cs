@@ -54,7 +54,8 @@ namespace WindowsServiceConfigurator
             {
                 Log.Info("Connecting to the headless service.");
 
-                var communication = _configuratorCommunicationFactory.Create().AsStream("ConfiguratorServiceRpc");
+                // Closed here before the answer is returned: JsonRpc closes it later on a pool thread, which Mono's exit can leave hanging
+                using var communication = _configuratorCommunicationFactory.Create().AsStream("ConfiguratorServiceRpc");
 
                 using var rpc = new JsonRpc(new NewLineDelimitedMessageHandler(communication, communication, new JsonMessageFormatter()));
 

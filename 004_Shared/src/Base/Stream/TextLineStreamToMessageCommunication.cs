@@ -101,13 +101,17 @@ namespace Shared.Base.Stream
 
             public override void SetLength(long value) => throw new NotSupportedException();
 
+            // A second Dispose waits until the first has closed the connection
             protected override void Dispose(bool disposing)
             {
-                if (disposing && !_disposed)
+                lock (_communication)
                 {
-                    _disposed = true;
-                    Log.Debug(_debugName.CreateCallerLog("Closing connection."));
-                    _communication.Dispose();
+                    if (disposing && !_disposed)
+                    {
+                        _disposed = true;
+                        Log.Debug(_debugName.CreateCallerLog("Closing connection."));
+                        _communication.Dispose();
+                    }
                 }
 
                 base.Dispose(disposing);
