@@ -38,6 +38,7 @@ namespace EvsaTix.Tests
         {
             var pipeArgs = websocket ? "47123" : Guid.NewGuid().ToString("N");
             var configuration = new ClientApplication(new ClientOptions()).CreateConfiguration();
+            configuration.AppConfiguration.SecureStorage.Wipe();
             var client = new ClientApp(configuration.LogicFactory, configuration.ActionCenter, pipeArgs, websocket);
             var run = Task.Run(client.Run);
 

@@ -26,6 +26,7 @@ namespace EvsaTix.Tests
         {
             var pipeName = "evsatix.test." + Guid.NewGuid().ToString("N");
             var configuration = Configuration = new HeadlessApplication().CreateConfiguration();
+            configuration.SecureStorage.Wipe(); // e.g. another Controller's CA from a manual run
             _service = new ServiceApp(configuration.ActionCenter,
                 new PipeServerFactory(pipeName, PipeServerFactory.AdminAccessRule, pipeName),
                 configuration.ConfiguratorManager, configuration.AppConfiguration.PlatformTools, configuration.LogicFactory);

@@ -32,6 +32,9 @@ namespace EvsaTix.Tests
         public StandIns(string controllerJson = null)
         {
             Console.SetOut(_writer = TextWriter.Synchronized(_output));
+            // The Controller and the gateways, other processes elsewhere, share this one's thread pool, and their blocking
+            // reads hold its threads (Mono's SslStream reads on one); Mono starts it with a thread a core and adds one every few seconds
+            ThreadPool.SetMinThreads(32, 32);
             _controller = new ControllerServer(controllerJson ?? ControllerJson);
             _controller.Start();
         }

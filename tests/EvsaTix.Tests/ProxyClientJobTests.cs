@@ -52,6 +52,7 @@ namespace EvsaTix.Tests
 
             // as ClientApplication.CreateConfiguration does in the proxy build
             var configuration = new ClientApplication(new ProxyOptions()).CreateConfiguration();
+            configuration.AppConfiguration.SecureStorage.Wipe();
             var device = new ProxyVpnDevice(new WindowsProxyAutoConfig());
             var logicFactory = new LogicFactory(configuration.AppConfiguration, new ProxyControlChannelFactory(device), configuration.ActionCenter,
                 new NullVersionUpdateLogic(), ClientType.Client, false, device);
