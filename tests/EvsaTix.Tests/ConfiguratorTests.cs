@@ -1,7 +1,9 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Shared.Client.App;
+using Shared.Debug;
 using Shared.Service.Configurator.Contracts;
 using Stratus.WindowsClient.Application;
 using Windows.Shared.Pipe;
@@ -56,6 +58,21 @@ namespace EvsaTix.Tests
             _configurator.RemoveConfig();
         }
 
+        /// <summary>The configurator's Main, talking to this fixture's service.</summary>
+        private int Configurator(params string[] args)
+        {
+            typeof(Program).GetField("ServiceContext", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, _configurator);
+            var logger = Log.Logger;
+            try
+            {
+                return (int) typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { args });
+            }
+            finally
+            {
+                Log.Logger = logger;
+            }
+        }
+
         private string[] StoredConfig() => _configurator.GetConfig().Configs.Select(config => config.Response).ToArray();
 
         [Fact]
@@ -78,6 +95,7 @@ namespace EvsaTix.Tests
 
             Assert.False(response.Results.Single().Success);
             Assert.Contains("No profile link is set.", StoredConfig());
+            Assert.Equal(78, Configurator("set", "-o", "https://controller.example"));
         }
 
         [Fact]

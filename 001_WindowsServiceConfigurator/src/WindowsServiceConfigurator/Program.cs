@@ -155,7 +155,7 @@ namespace WindowsServiceConfigurator
                 ContractPrinter.Print(console);
             }
 
-            var isError = console.Sections.Exists(output => output.Name == "Error" || output.Name == "Errors" && output.Items.Count > 0);
+            var isError = console.Sections.Exists(output => output.Name == "Error" || output.Name == "Failure" || output.Name == "Errors" && output.Items.Count > 0);
 
             return isError ? 78 : 0;
         }

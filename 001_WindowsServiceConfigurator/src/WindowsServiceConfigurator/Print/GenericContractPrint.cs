@@ -19,7 +19,7 @@ namespace WindowsServiceConfigurator.Print
                     new ConsoleOutputSection
                     {
                         PrintMode = ConsoleOutputSection.SectionPrintMode.Bullets,
-                        Name = "Success",
+                        Name = contract.Success ? "Success" : "Failure",
                         Items = new List<string>() {successMessage}
                     }
                 },
