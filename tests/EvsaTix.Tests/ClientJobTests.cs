@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Net.Sockets;
+using System.Security.Principal;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Stratus.WindowsClient.Application;
@@ -150,15 +151,22 @@ namespace EvsaTix.Tests
         [Fact]
         public void LimitedListenerRefusesMainConnectionCalls()
         {
-            // PLAP's per-user listener (evsatix.plap.ui) serves the limited RPC: its connections are not the main one
+            // PLAP's per-user listener (evsatix.plap.ui) serves the limited RPC to its user: its connections are not the main one
             var pipeName = "evsatix.test." + Guid.NewGuid().ToString("N");
             var configuration = new ClientApplication(new ClientOptions()).CreateConfiguration();
-            using var listener = new PipeServiceListenerFactory(pipeName, false, configuration.ActionCenter, pipeName, true).CreateServiceListener();
+            using var listener = new PipeServiceListener(configuration.ActionCenter, pipeName, false, pipeName, true, WindowsIdentity.GetCurrent().Name);
             listener.Start();
+
+            // Another account's UI is refused (here the socket's mode lets it connect) and the user is served after it
+            Process.Start("chmod", "666 /tmp/CoreFxPipe_" + pipeName)?.WaitForExit();
+            var rpcCaller = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../RpcCaller/RpcCaller.exe");
+            var other = Process.Start(new ProcessStartInfo("runuser", $"-u nobody -- mono {rpcCaller} {pipeName} ready") { UseShellExecute = false, RedirectStandardOutput = true });
+            Assert.Contains("ready !! connection closed", other?.StandardOutput.ReadToEnd());
             var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
             pipe.Connect(5000);
             var rpc = new JsonRpc(new NewLineDelimitedMessageHandler(pipe, pipe, new JsonMessageFormatter()));
             rpc.StartListening();
+            Assert.True(rpc.InvokeAsync<JObject>("setLocale", "en").Wait(10000));
 
             var refused = Assert.Throws<AggregateException>(() => Call(rpc, "setProfile", "https://localhost:4443/")).InnerException as RemoteInvocationException;
             Assert.Equal(-10, refused?.ErrorCode);

@@ -47,7 +47,7 @@ namespace Windows.Shared.Pipe
             _cancellationTokenSource.Cancel();
             _pipeServer.Dispose();
             Log.Trace(_debugName.CreateCallerLog("Waiting for worker thread to end."));
-            _workerTask.Wait();
+            _workerTask?.Wait();
             Log.Debug(_debugName.CreateCallerLog("Stopped."));
         }
 
@@ -90,7 +90,11 @@ namespace Windows.Shared.Pipe
                                 Log.Debug(_debugName.CreateCallerLog($"Pipe error occurred. Error: {e.GetType().Name} - '{e.Message}'"));
                             }
 
-                            break;
+                            // A refused user was disconnected: wait for the next connection
+                            if (IsDisposed || !(e is SecurityException))
+                            {
+                                break;
+                            }
                         }
                     }
                 }
@@ -114,7 +118,7 @@ namespace Windows.Shared.Pipe
             firstReadByte = (byte)_pipeServer.ReadByte();
 
             WindowsIdentity remoteIdentity = null;
-            var resetEvent = new AutoResetEvent(false);
+            using var resetEvent = new AutoResetEvent(false);
             _pipeServer.RunAsClient(new PipeStreamImpersonationWorker(() =>
             {
                 remoteIdentity = WindowsIdentity.GetCurrent();

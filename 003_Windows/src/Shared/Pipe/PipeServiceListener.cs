@@ -32,6 +32,7 @@ namespace Windows.Shared.Pipe
             if (liveApp == null)
             {
                 octetCommunication.Dispose();
+                return;
             }
 
             if (octetCommunication is PipeCommunication pipeCommunication)
