@@ -131,6 +131,14 @@ namespace EvsaTix.Tests
                 Assert.Throws<NotImplementedException>(SelfUpdate.Update);
                 Assert.True(File.Exists(Path.Combine(install, "EvsaTix.Tests.dll")));
                 Assert.Equal("1", RegistryManager.ReadRegValue(RegistryQueries.RegistryUpdaterUpgradedQuery));
+
+                // A copy that fails every try (InstallLocation is a file) marks no upgrade
+                var file = Path.Combine(_folder, "file");
+                File.WriteAllText(file, "");
+                RegistryManager.WriteRegValue(RegistryQueries.RegistryUpdaterInstallLocationQuery, file);
+                RegistryManager.WriteRegValue(RegistryQueries.RegistryUpdaterUpgradedQuery, 0);
+                Assert.Throws<NotImplementedException>(SelfUpdate.Update);
+                Assert.Equal("0", RegistryManager.ReadRegValue(RegistryQueries.RegistryUpdaterUpgradedQuery));
             }
             finally
             {

@@ -55,6 +55,7 @@ namespace Windows.Updater.Service
                 Log.Warn(e.Message);
             }
 
+            _jsonRpc?.Dispose();
             _process = null;
         }
 
@@ -77,7 +78,7 @@ namespace Windows.Updater.Service
 
             Log.Debug("Starting client connection");
             StartClientConnection();
-            return true;
+            return _jsonRpc != null;
         }
 
         private void StartClientConnection()

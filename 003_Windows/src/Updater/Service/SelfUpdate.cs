@@ -35,7 +35,8 @@ namespace Windows.Updater.Service
                 // Nothing to do but try again
             }
 
-            for (var i = 0; i < MaxTriesGetStatus; i++)
+            int copyTries;
+            for (copyTries = 0; copyTries < MaxTriesGetStatus; copyTries++)
             {
                 try
                 {
@@ -45,14 +46,23 @@ namespace Windows.Updater.Service
                 catch (Exception e)
                 {
                     Log.Info($"Failed to copy upgrade files - reason '{e.Message}'");
+                    // Give the stopped service some time to release its files
+                    Thread.Sleep(StatusRetrySleepTime);
                     continue;
                 }
 
                 break;
             }
 
-            Log.Info("Upgrade complete, write to register");
-            RegistryManager.WriteRegValue(RegistryQueries.RegistryUpdaterUpgradedQuery, 1);
+            if (copyTries == MaxTriesGetStatus)
+            {
+                Log.Error("Could not copy upgrade files, upgrade not marked");
+            }
+            else
+            {
+                Log.Info("Upgrade complete, write to register");
+                RegistryManager.WriteRegValue(RegistryQueries.RegistryUpdaterUpgradedQuery, 1);
+            }
 
             int tries;
             for (tries = 0; tries < MaxTriesGetStatus; tries++)
@@ -109,7 +119,7 @@ namespace Windows.Updater.Service
                 Thread.Sleep(StatusRetrySleepTime);
             }
 
-            if (i == MaxTriesService)
+            if (status != ServiceState.NotInstalled)
             {
                 Log.Warn("Service was never fully removed");
                 return false;
