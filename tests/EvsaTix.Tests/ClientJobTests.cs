@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Net.Sockets;
-using System.Security.Principal;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Stratus.WindowsClient.Application;
@@ -151,22 +150,26 @@ namespace EvsaTix.Tests
         [Fact]
         public void LimitedListenerRefusesMainConnectionCalls()
         {
-            // PLAP's per-user listener (evsatix.plap.ui) serves the limited RPC to its user: its connections are not the main one
+            // PLAP's per-user listener (evsatix.plap.ui) serves the limited RPC: its connections are not the main one
             var pipeName = "evsatix.test." + Guid.NewGuid().ToString("N");
             var configuration = new ClientApplication(new ClientOptions()).CreateConfiguration();
-            using var listener = new PipeServiceListener(configuration.ActionCenter, pipeName, false, pipeName, true, WindowsIdentity.GetCurrent().Name);
+            using var listener = new PipeServiceListenerFactory(pipeName, false, configuration.ActionCenter, pipeName, true).CreateServiceListener();
             listener.Start();
-
-            // Another account's UI is refused (here the socket's mode lets it connect) and the user is served after it
-            Process.Start("chmod", "666 /tmp/CoreFxPipe_" + pipeName)?.WaitForExit();
-            var rpcCaller = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../RpcCaller/RpcCaller.exe");
-            var other = Process.Start(new ProcessStartInfo("runuser", $"-u nobody -- mono {rpcCaller} {pipeName} ready") { UseShellExecute = false, RedirectStandardOutput = true });
-            Assert.Contains("ready !! connection closed", other?.StandardOutput.ReadToEnd());
             var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
             pipe.Connect(5000);
             var rpc = new JsonRpc(new NewLineDelimitedMessageHandler(pipe, pipe, new JsonMessageFormatter()));
             rpc.StartListening();
-            Assert.True(rpc.InvokeAsync<JObject>("setLocale", "en").Wait(10000));
+
+            // One for another account refuses this one's UI, and goes on checking the connections after it
+            using var other = new PipeServiceListener(configuration.ActionCenter, pipeName + ".other", false, pipeName, true, "nobody");
+            other.Start();
+            for (var i = 0; i < 2; i++)
+            {
+                using var refusedPipe = new NamedPipeClientStream(".", pipeName + ".other", PipeDirection.InOut, PipeOptions.Asynchronous);
+                refusedPipe.Connect(5000);
+                refusedPipe.WriteByte(0);
+                Assert.True(refusedPipe.ReadAsync(new byte[1], 0, 1).Wait(5000), $"connection {i} was not checked");
+            }
 
             var refused = Assert.Throws<AggregateException>(() => Call(rpc, "setProfile", "https://localhost:4443/")).InnerException as RemoteInvocationException;
             Assert.Equal(-10, refused?.ErrorCode);
