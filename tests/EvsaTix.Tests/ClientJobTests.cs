@@ -160,6 +160,17 @@ namespace EvsaTix.Tests
             var rpc = new JsonRpc(new NewLineDelimitedMessageHandler(pipe, pipe, new JsonMessageFormatter()));
             rpc.StartListening();
 
+            // One for another account refuses this one's UI, and goes on checking the connections after it
+            using var other = new PipeServiceListener(configuration.ActionCenter, pipeName + ".other", false, pipeName, true, "nobody");
+            other.Start();
+            for (var i = 0; i < 2; i++)
+            {
+                using var refusedPipe = new NamedPipeClientStream(".", pipeName + ".other", PipeDirection.InOut, PipeOptions.Asynchronous);
+                refusedPipe.Connect(5000);
+                refusedPipe.WriteByte(0);
+                Assert.True(refusedPipe.ReadAsync(new byte[1], 0, 1).Wait(5000), $"connection {i} was not checked");
+            }
+
             var refused = Assert.Throws<AggregateException>(() => Call(rpc, "setProfile", "https://localhost:4443/")).InnerException as RemoteInvocationException;
             Assert.Equal(-10, refused?.ErrorCode);
             Assert.True((bool)Call(rpc, "setLocale", "en")["success"]);
