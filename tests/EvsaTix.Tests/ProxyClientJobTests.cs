@@ -30,10 +30,25 @@ namespace EvsaTix.Tests
         private const string InternetSettings = @"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Internet Settings";
         private readonly StandIns _standIns = new StandIns();
 
+        // The user's own settings: a PAC script and a manual proxy per protocol, both on (connection flags 0x07)
+        private const string UserSettings = "http://127.0.0.1:9/before.pac Int32:1 http=127.0.0.1:3999;https=127.0.0.1:3999 7";
+
         public void Dispose()
         {
-            Registry.SetValue(InternetSettings, "AutoConfigURL", "");
+            var settings = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings");
+            settings.SetValue("AutoConfigURL", "");
+            settings.DeleteValue("ProxyEnable", false);
+            settings.DeleteValue("ProxyServer", false);
+            settings.DeleteSubKeyTree("Connections", false);
             _standIns.Dispose();
+        }
+
+        // AutoConfigURL, ProxyEnable's type and value, ProxyServer and the flags of DefaultConnectionSettings
+        private static string Settings()
+        {
+            var proxyEnable = Registry.GetValue(InternetSettings, "ProxyEnable", null);
+            var connection = (byte[])Registry.GetValue(InternetSettings + @"\Connections", "DefaultConnectionSettings", null);
+            return $"{Registry.GetValue(InternetSettings, "AutoConfigURL", null)} {proxyEnable?.GetType().Name}:{proxyEnable} {Registry.GetValue(InternetSettings, "ProxyServer", null)} {connection?[8]}";
         }
 
         private sealed class Ui
@@ -48,7 +63,10 @@ namespace EvsaTix.Tests
         public void SitesComeUpThroughTunnelsAndThePacUrlIsRestored()
         {
             _standIns.StartDriver("{\"gw-a1\": {\"port\": 4501}, \"gw-b1\": {\"port\": 4502}}");
-            Registry.SetValue(InternetSettings, "AutoConfigURL", "http://pac.example/before.pac");
+            Registry.SetValue(InternetSettings, "AutoConfigURL", "http://127.0.0.1:9/before.pac");
+            Registry.SetValue(InternetSettings, "ProxyEnable", 1, RegistryValueKind.DWord);
+            Registry.SetValue(InternetSettings, "ProxyServer", "http=127.0.0.1:3999;https=127.0.0.1:3999");
+            Registry.SetValue(InternetSettings + @"\Connections", "DefaultConnectionSettings", new byte[] { 0x46, 0, 0, 0, 2, 0, 0, 0, 0x07, 0, 0, 0 });
 
             // as ClientApplication.CreateConfiguration does in the proxy build
             var configuration = new ClientApplication(new ProxyOptions()).CreateConfiguration();
@@ -75,6 +93,7 @@ namespace EvsaTix.Tests
             Assert.Contains("gw-a1: login of 'bob'", _standIns.Output);
             var pacUrl = (string)Registry.GetValue(InternetSettings, "AutoConfigURL", null);
             Assert.Matches("^http://localhost:[0-9]+/proxy.pac$", pacUrl);
+            Assert.True(StandIns.WaitFor(() => Settings() == pacUrl + " Int32:0 http=127.0.0.1:3999;https=127.0.0.1:3999 5"), Settings());
             var pac = new WebClient().DownloadString(pacUrl.Replace("localhost", "127.0.0.1"));
             var proxy = pac.Split('"').First(part => part.StartsWith("PROXY ")).Substring(6).Replace("localhost", "127.0.0.1");
             Assert.Contains("isInNet(ip, \"10.20.0.0\", \"255.255.0.0\")", pac);
@@ -83,7 +102,7 @@ namespace EvsaTix.Tests
 
             rpc.InvokeAsync("logout").Wait();
             Assert.True(StandIns.WaitFor(() => _standIns.Output.Contains("gw-a1: tunnel closed")), _standIns.Output);
-            Assert.True(StandIns.WaitFor(() => (string)Registry.GetValue(InternetSettings, "AutoConfigURL", null) == "http://pac.example/before.pac"));
+            Assert.True(StandIns.WaitFor(() => Settings() == UserSettings), Settings());
             rpc.InvokeAsync("quit").Wait();
             Assert.True(run.Wait(20000));
         }

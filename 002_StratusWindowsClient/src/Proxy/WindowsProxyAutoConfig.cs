@@ -45,16 +45,22 @@ namespace Stratus.WindowsClient.Proxy
                         connStr[8] = 0x01;
                     }
 
+                    if (config.HttpProxy.IsEnabled)
+                    {
+                        connStr[8] |= 0x02;
+                    }
+
                     Registry.SetValue(
                         @"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Internet Settings\Connections",
                         "DefaultConnectionSettings", connStr);
                 }
 
+                Registry.SetValue(
+                    @"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Internet Settings",
+                    "ProxyEnable", config.HttpProxy.IsEnabled ? 1 : 0, RegistryValueKind.DWord);
+
                 if (config.HttpProxy.IsEnabled)
                 {
-                    Registry.SetValue(
-                        @"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Internet Settings",
-                        "ProxyEnable", config.HttpProxy.IsEnabled);
                     Registry.SetValue(
                         @"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Internet Settings",
                         "ProxyServer", proxy);
@@ -108,7 +114,7 @@ namespace Stratus.WindowsClient.Proxy
 
                 if (proxyServerString != string.Empty)
                 {
-                    var proxyServer = proxyServerString.Split(':');
+                    var proxyServer = proxyServerString.Split(new[] { ':' }, 2);
                     if (proxyServer.Length > 1)
                     {
                         config.HttpProxy.IsEnabled = proxyEnabled;
@@ -119,7 +125,7 @@ namespace Stratus.WindowsClient.Proxy
 
                 if (connStr != null && connStr.Length > 8)
                 {
-                    config.IsAutoConfigUrlEnabled = connStr[8] == 0x05 || connStr[8] == 0x0D;
+                    config.IsAutoConfigUrlEnabled = (connStr[8] & 0x04) != 0;
                 }
 
                 return config;
