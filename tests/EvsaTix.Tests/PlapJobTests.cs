@@ -6,15 +6,19 @@ using System.Security.Cryptography;
 using System.Threading;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
+using Shared.Client.Logic.Provider;
 using Shared.Service.Configurator.Contracts;
 using Stratus.WindowsClient.Application;
 using Stratus.WindowsClient.Options;
 using Stratus.WindowsClient.Plap;
+using Stratus.WindowsClient.Plap.Configuration;
+using Stratus.WindowsClient.Plap.Factory;
 using Stratus.WindowsClient.Plap.Login;
 using Stratus.WindowsClient.Plap.RpcService;
 using Stratus.WindowsClient.Utility;
 using StreamJsonRpc;
 using Windows.Shared.Pipe;
+using Windows.Shared.UserSessionInfo;
 using WindowsServiceConfigurator;
 using Xunit;
 
@@ -29,6 +33,7 @@ namespace EvsaTix.Tests
     {
         private readonly StandIns _standIns = new StandIns();
         private readonly WindowsLogicConfiguration _configuration;
+        private readonly UserLoginContextHandler _sessions;
         private readonly PlapService _service;
         private readonly ServiceContext _configurator;
         private readonly JsonRpc _provider;
@@ -39,7 +44,9 @@ namespace EvsaTix.Tests
             Registry.LocalMachine.CreateSubKey(@"SOFTWARE\EvsaTix").SetValue("UiExecutable", "/bin/true");
             var configuration = _configuration = new PlapApplication().CreateConfiguration();
             var pipeName = "evsatix.test." + Guid.NewGuid().ToString("N");
-            var sessions = new UserLoginContextHandler(configuration.ActionCenter, new UserLoginContextFactory(null, "/bin/true", "/bin/true"),
+            var listeners = new PlapPipeServiceListenerFactory(pipeName + ".ui", false, configuration.ActionCenter,
+                PlapUntrustedClaimsHandler.CreateUntrustedClaimsHandler(configuration.ActionCenter, configuration.AppConfiguration, new TokenProvider()));
+            var sessions = _sessions = new UserLoginContextHandler(configuration.ActionCenter, new UserLoginContextFactory(listeners, "/bin/true", "/bin/true"),
                 configuration.AppConfiguration.SettingsManager);
             _service = new PlapService(configuration.ActionCenter, configuration.ConfiguratorManager,
                 new PipeServerFactory(pipeName, PipeServerFactory.AdminAccessRule, pipeName), configuration.LogicFactory, sessions);
@@ -91,6 +98,8 @@ namespace EvsaTix.Tests
             Assert.False((bool) Call("check-ldap-connection", false)["success"]);
             Thread.Sleep(1000);
             Assert.False((bool) Call("check-ldap-connection", false)["success"]);
+            // bob's Windows logon: his UI cannot start here (no user session under Mono), so no PLAP session is active
+            _sessions.NewSessionUser(new WindowsUser("bob", "EVSATIX"));
             Assert.True((bool) Call("request-logout")["success"]);
             Assert.True(StandIns.WaitFor(() => _standIns.Output.Contains("driver: logout")));
         }

@@ -84,6 +84,12 @@ namespace Stratus.WindowsClient.Plap.Configuration
         private void OnPipeStreamOpen(PipeCommunication pipeCommunication)
         {
             Log.Debug("ImpersonateStreamOpen");
+            if (_pipeCommunication != null)
+            {
+                // remove handler on old pipe
+                _pipeCommunication.OnDisconnected -= PipeCommunicationOnDisconnected;
+            }
+
             _pipeCommunication = pipeCommunication;
             _pipeCommunication.OnDisconnected += PipeCommunicationOnDisconnected;
             Log.Info("Renew claims token in user context");
@@ -100,9 +106,10 @@ namespace Stratus.WindowsClient.Plap.Configuration
         {
             try
             {
-                if (_pipeCommunication != null)
+                var pipeCommunication = _pipeCommunication;
+                if (pipeCommunication != null)
                 {
-                    _pipeCommunication.Impersonate(scope);
+                    pipeCommunication.Impersonate(scope);
                 }
                 else
                 {

@@ -81,7 +81,10 @@ namespace Stratus.WindowsClient.Plap.Login
 
             try
             {
-                await Task.Run(StartClient, _clientCancellationToken.Token);
+                if (!await Task.Run(StartClient, _clientCancellationToken.Token))
+                {
+                    return false;
+                }
             }
             catch (Exception e)
             {

@@ -92,6 +92,7 @@ namespace Stratus.WindowsClient.Plap.Login
         {
             _userLoginContext?.Dispose();
             _userLoginContext = null;
+            UserPlapSessionIsActive = false;
             PlapUser = null;
             _actionCenter.Logout(null, true);
             _settingsManager.IsService = true;
