@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
 using System.Net;
+using System.Reflection;
+using System.Text;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
@@ -10,8 +13,10 @@ using Shared.Client.DeviceClaims;
 using Shared.Client.Logic;
 using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Debug;
 using Shared.Openssl;
 using Shared.Proxy;
+using Shared.Vpn;
 using Stratus.WindowsClient.Application;
 using Stratus.WindowsClient.Options;
 using Stratus.WindowsClient.Proxy;
@@ -129,6 +134,56 @@ namespace EvsaTix.Tests
             Assert.True(StandIns.WaitFor(() => _standIns.Output.Contains("gw-f2: PONG")), _standIns.Output);
             Assert.Contains($"\"errorCode\": {(int)SslErrorCode.ERR_CONNECT_FAILED}", status("site-d"));
             Assert.DoesNotContain("gw-f1: tunnel", _standIns.Output);
+            device.Logout();
+        }
+
+        [Fact]
+        public void BadDeploymentsReturnAndControlMessagesReachTheirChannel()
+        {
+            var device = new ProxyVpnDevice(null, "localhost", 3160, 3210);
+            var received = new List<JObject>();
+            device.OnControlChannelMessageReceived += (site, json) => received.Add((JObject)json);
+            Log.Logger = new ConsoleLog();
+            try
+            {
+                device.Deploy("{}", "bob's VPN certificate", null);
+            }
+            finally
+            {
+                Log.Logger = null;
+            }
+
+            Assert.DoesNotContain("bob's VPN certificate", _standIns.Output);
+
+            // the only site fails for good (no certificate in the CA text): Deploy returns
+            var deployment = "{\"sites\": [{\"name\": \"site-x\", \"gateways\": [{\"id\": \"gw-x\", \"hostname\": \"127.0.0.1\", \"port\": 4519, \"protocol\": \"tls\", \"weight\": 1}]}]}";
+            Assert.True(Task.Run(() => device.Deploy(deployment, "", "no certificate")).Wait(10000));
+
+            // a control message over 64 KB in fragments as VpnProxySite.SendTo cuts them, the last one of 3 octets
+            var data = Encoding.UTF8.GetBytes("{\"method\": \"note\", \"params\": [\"" + new string('x', 65498) + "\"]}");
+            var proxySite = new VpnProxySite(new VpnSite { Name = "site-x" }, device);
+            for (var pos = 0; pos < data.Length; pos += 65529)
+            {
+                int length = Math.Min(65529, data.Length - pos), remaining = data.Length - pos - length;
+                var packet = new byte[] { 250, 8, (byte)((length + 6) >> 8), (byte)(length + 6), 7, 0, (byte)(remaining >> 24), (byte)(remaining >> 16), (byte)(remaining >> 8), (byte)remaining }
+                    .Concat(data.Skip(pos).Take(length)).ToArray();
+                proxySite.HandleControlPacket(packet, packet.Length, true);
+            }
+
+            Assert.Equal(65498, ((string)received.Single()["params"][0]).Length);
+
+            // two channels on the site: the first one's request id is the second one's id in the tunnel
+            var lastId = (long)typeof(ProxyControlChannelFactory).GetField("_lastId", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var factory = new ProxyControlChannelFactory(device);
+            var first = factory.Create().AsStream("first");
+            var second = factory.Create().AsStream("second");
+            Action<Stream, long> request = (channel, id) => Assert.Throws<IOException>(() => new StreamWriter(channel) { AutoFlush = true }
+                .Write($"{{\"jsonrpc\": \"2.0\", \"method\": \"ping\", \"params\": {{\"siteId\": \"site-x\"}}, \"id\": {id}}}\n"));
+            request(second, 1);
+            request(first, lastId + 1);
+            device.SendTo("site-x", $"{{\"jsonrpc\": \"2.0\", \"id\": {lastId + 2}, \"result\": \"first\"}}");
+            device.SendTo("site-x", $"{{\"jsonrpc\": \"2.0\", \"id\": {lastId + 1}, \"result\": \"second\"}}");
+            Assert.Equal("{\"jsonrpc\":\"2.0\",\"id\":1,\"result\":\"second\"}", new StreamReader(second).ReadLine());
             device.Logout();
         }
     }

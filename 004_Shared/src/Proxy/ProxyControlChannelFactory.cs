@@ -107,6 +107,7 @@ namespace Shared.Proxy
                         return;
                     }
 
+                    message = (JObject)message.DeepClone(); // the other channels get the same message
                     message["id"] = id;
                 }
 

@@ -47,6 +47,7 @@ namespace Shared.Proxy
         private string _ca;
         private readonly object _redeployLock = new object();
         private volatile bool _keepConnecting = true;
+        private int _connectingSites;
 
 
         private string _ip4;
@@ -227,7 +228,7 @@ namespace Shared.Proxy
         {
             if (deploymentJson == null || p12 == null || ca == null)
             {
-                Log.Warn("Got bad deployment " + deploymentJson + " " + p12 + " " + ca);
+                Log.Warn("Got bad deployment: the deployment, VPN certificate or CA certificate is missing");
                 return;
             }
 
@@ -273,7 +274,7 @@ namespace Shared.Proxy
             var safeMsg = Regex.Replace(msg, (@"""(claimsToken|entitlementToken|untrustedClaimsToken)""[^""]*""[^""]*"""), @"""$1"":""*""");
 
             var result = false;
-            lock (_vpnDeployment.Sites)
+            lock (_vpnProxySites)
             {
                 var proxyVpnSite = _vpnProxySites[contract.SiteId];
                 Log.Debug("SendToServer / " + proxyVpnSite.Name + " : " + safeMsg);
@@ -344,7 +345,7 @@ namespace Shared.Proxy
                 _ip4 = null;
                 _ip6 = null;
                 _keepConnecting = false;
-                lock (deployment?.Sites)
+                lock (_vpnProxySites)
                 {
                     Log.Debug("Sites Logout");
                     foreach (var site in deployment?.Sites ?? new List<VpnSite>())
@@ -368,7 +369,10 @@ namespace Shared.Proxy
                 lock (_sites)
                 {
                     _sites.Statuses.Clear();
-                    _vpnProxySites.Clear();
+                    lock (_vpnProxySites)
+                    {
+                        _vpnProxySites.Clear();
+                    }
                 }
 
             }
@@ -418,10 +422,13 @@ namespace Shared.Proxy
                    ip6 = null;
 
             _keepConnecting = true;
-            if (_vpnProxySites.Count > 0)
+            lock (_vpnProxySites)
             {
-                SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
-                _vpnProxySites.Clear();
+                if (_vpnProxySites.Count > 0)
+                {
+                    SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
+                    _vpnProxySites.Clear();
+                }
             }
 
             foreach (var site in _vpnDeployment.Sites)
@@ -447,13 +454,13 @@ namespace Shared.Proxy
 
             Log.Info("Allocated IPv4: " + _ip4 + " IPv6: " + _ip6);
 
-            // Wait fot VpnProxySite Connection
+            // Wait fot VpnProxySite Connection, while a site is still connecting
             var waiting = true;
             while (waiting)
             {
                 lock (_vpnProxySites)
                 {
-                    waiting = _vpnProxySites.Count == 0;
+                    waiting = _vpnProxySites.Count == 0 && _connectingSites > 0;
                 }
                 Thread.Sleep(500);
             }
@@ -487,9 +494,17 @@ namespace Shared.Proxy
                             {
                                 dns_dot++;
                             }
-                            dnss = dnssd.Substring(dnss_start_1 + 1);
-                            Log.Info("DNS Server: " + dnssd.Substring(dnss_start, dnss_start_1 - dnss_start)
-                                                                         + " will be used for DNS Search Domain: " + dnss);
+                            if (dnss_start_1 == -1)
+                            {
+                                dnss = string.Empty;
+                                Log.Warn("Invalid DNS Search Domain: " + dnssd);
+                            }
+                            else
+                            {
+                                dnss = dnssd.Substring(dnss_start_1 + 1);
+                                Log.Info("DNS Server: " + dnssd.Substring(dnss_start, dnss_start_1 - dnss_start)
+                                                                             + " will be used for DNS Search Domain: " + dnss);
+                            }
                         }
                         else
                         {
@@ -540,7 +555,12 @@ namespace Shared.Proxy
                 Log.Info("Reconnecting to Site: '" + site.Name + "'");
             }
 
-            var th = new Thread(() => ConnectSite(site)) { IsBackground = true };
+            Interlocked.Increment(ref _connectingSites);
+            var th = new Thread(() =>
+            {
+                ConnectSite(site);
+                Interlocked.Decrement(ref _connectingSites);
+            }) { IsBackground = true };
             th.Start();
             Thread.Sleep(50); //there's a delay for initial connection, this is to avoid races
         }
@@ -657,7 +677,7 @@ namespace Shared.Proxy
                 var ret = SdpProxyWrapper.sdp_proxy_run(_proxyPtr);
                 if (ret != 0)
                 {
-                    throw new ApplicationException("SdpProxy Aborted!");
+                    Log.Error("SdpProxy Aborted!");
                 }
             }
             _proxyRunning = false;

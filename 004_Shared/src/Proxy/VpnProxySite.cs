@@ -606,7 +606,7 @@ namespace Shared.Proxy
 
                 case VpnSubTypeFragment:
                     {
-                        if (payload_length <= (CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE))
+                        if (payload_length <= CTRL_FRAGMENT_HDR_SIZE)
                         {
                             Log.Debug(LogExtensions.CreateCallerLog(_debugName, "Too short fragment"));
                             this.fragmentPacketPos = 0;
@@ -615,7 +615,7 @@ namespace Shared.Proxy
                         }
 
                         uint remaining = GetUInt32(packet, CTRL_MSG_HDR_SIZE + 2);
-                        uint fragmentDataPayload = (uint)(payload_length - CTRL_MSG_HDR_SIZE - CTRL_FRAGMENT_HDR_SIZE);
+                        uint fragmentDataPayload = (uint)(payload_length - CTRL_FRAGMENT_HDR_SIZE);
 
                         if (remaining > (uint)(int.MaxValue - CTRL_MSG_HDR_SIZE - CTRL_COMPRESSION_HDR_SIZE) - fragmentDataPayload)
                         {
@@ -815,7 +815,7 @@ namespace Shared.Proxy
                     packet_out[3] = (byte)((fd_length_out + 6) % 256);
 
                     packet_out[4] = VpnSubTypeJsonRpc; // Type fragmented
-                    packet_out[5] = ZlibCompression; // Compression type
+                    packet_out[5] = message[4]; // Compression type
 
                     int remaining = length - pos - fd_length_out;
                     packet_out[6] = (byte)((remaining >> 24) & 0xff);
