@@ -5,6 +5,7 @@ using System.IO.Pipes;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
+using Shared.Openssl;
 using Stratus.WindowsClient.Application;
 using Stratus.WindowsClient.Options;
 using Windows.Shared.Pipe;
@@ -107,6 +108,9 @@ namespace EvsaTix.Tests
             Assert.True((bool)Call(rpc, "setProfile", _standIns.ProfileLink)["success"]);
             rpc.InvokeAsync("quit").Wait();
             Assert.True(run.Wait(20000));
+
+            // the same socket communication towards a loopback port where nothing listens
+            Assert.Throws<IOException>(() => new SocketCommunication(new Uri("tcp://127.0.0.1:47124"), 5, "refused").Connect());
         }
 
         [Fact]

@@ -70,11 +70,15 @@ namespace Shared.Openssl
 
             try
             {
-                _socket.EndConnect(asyncResult);
+                if (timeoutTriggered)
+                {
+                    _socket.EndConnect(asyncResult);
+                }
             }
             catch (SocketException e)
             {
                 Log.Debug("Connect [" + _debugName + "] Exception: " + e.Message);
+                throw new IOException("Connection failed.", e);
             }
 
             if (!timeoutTriggered)
@@ -91,11 +95,12 @@ namespace Shared.Openssl
                 try
                 {
                     _socket.Shutdown(SocketShutdown.Both);
-                    _socket.Close();
                 }
                 catch
                 {
                 }
+
+                _socket.Close();
 
                 _socket = null;
             }

@@ -83,6 +83,7 @@ namespace Shared.Openssl.Server
                             }
 
                             Log.Warn(_name.CreateCallerLog("Listener stopped working unexpectedly: '" + e.Message + "'."));
+                            _tcpListener.Stop();
                             StartNewListener();
                         }
                     }
@@ -96,7 +97,7 @@ namespace Shared.Openssl.Server
             {
                 Log.Debug(_name.CreateCallerLog("Prepare listening."));
                 _tcpListener = new TcpListener(new IPEndPoint(IPAddress.Loopback, _port));
-                _tcpListener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, 1);
+                _tcpListener.Server.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.IpTimeToLive, 1);
 
                 _tcpListener.Start();
                 Log.Debug(_name.CreateCallerLog("Started listening."));
