@@ -51,19 +51,20 @@ namespace Shared.Service
                 }
 
                 _connections.Add(rpc);
-            }
 
-            rpc.Disconnected += (sender, args) =>
-            {
-                Log.Debug($"Service connection closed: '{args.Description}'");
-                lock (_lock)
+                // under the lock: Dispose must not dispose it before it listens
+                rpc.Disconnected += (sender, args) =>
                 {
-                    _connections.Remove(rpc);
-                }
+                    Log.Debug($"Service connection closed: '{args.Description}'");
+                    lock (_lock)
+                    {
+                        _connections.Remove(rpc);
+                    }
 
-                rpc.Dispose();
-            };
-            rpc.StartListening();
+                    rpc.Dispose();
+                };
+                rpc.StartListening();
+            }
         }
 
         public void Dispose()
