@@ -23,6 +23,7 @@ namespace EvsaTix.Tests
     public sealed class UpdaterJobTests : IDisposable
     {
         private const string UpdateUrl = "http://127.0.0.1:4480/EvsaTixInstaller.exe";
+        private const string Updates = "/usr/share/EvsaTix/Updates";
         private static readonly string Bin = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..");
         private static readonly string InstallerFile = Path.GetFullPath(Path.Combine(Bin, "EvsaTixInstaller/EvsaTixInstaller.exe"));
 
@@ -52,11 +53,11 @@ namespace EvsaTix.Tests
         private string Output => _standIns.Output;
 
         // The Controller stand-in (it also keeps the console output) with this update URL; with a URL bob signs in
-        private void Start(string updateUrl)
+        private void Start(string updateUrl, string updateFile = null)
         {
             var controller = JObject.Parse(File.ReadAllText(StandIns.ControllerJson));
             controller["clientUpdateUrl"] = updateUrl;
-            controller["updateFile"] = updateUrl == UpdateUrl ? InstallerFile : null; // else nothing serves it
+            controller["updateFile"] = updateUrl == UpdateUrl ? InstallerFile : updateFile; // null: nothing serves it; a missing file: 404
             controller["deviceScripts"] = new JObject();
             File.WriteAllText(Path.Combine(_folder, "controller.json"), controller.ToString());
             _standIns = new StandIns(Path.Combine(_folder, "controller.json"));
@@ -72,6 +73,7 @@ namespace EvsaTix.Tests
         [Fact]
         public void DownloadsTheUpdateAndHandsItToTheUpdateService()
         {
+            Directory.Delete(Updates, true); // the download creates it again
             Start(UpdateUrl);
 
             NewClientUpdateAction Update() => _service.Configuration.ActionCenter.GetPendingConsumerActions().OfType<NewClientUpdateAction>().FirstOrDefault();
@@ -85,6 +87,13 @@ namespace EvsaTix.Tests
             Assert.Equal("The update could not be started.", Update().ErrorMessage.Message);
             Assert.Contains("Received update request with contract: '{\"path\":\"/usr/share/EvsaTix/Updates/EvsaTixInstaller.exe\"}'", Output);
             Assert.Contains("Permission failure", Output);
+
+            // An update state after the sign-out, before the next sign-in
+            Assert.True(StandIns.WaitFor(() => _service.Configurator.FetchStatus().Status == "ConnectedAll"), Output);
+            _service.Configurator.RemoveConfig();
+            Assert.True(StandIns.WaitFor(() => _service.Configurator.FetchStatus().Status == "Idle"), Output);
+            _service.Configuration.LogicFactory.VersionUpdateLogic.TriggerVersionUpdate(UpdateUrl);
+            Assert.True(StandIns.WaitFor(() => Output.Split(new[] { "Download completed" }, StringSplitOptions.None).Length == 3), Output);
         }
 
         [Fact]
@@ -107,14 +116,28 @@ namespace EvsaTix.Tests
             Assert.Contains("is bigger than '158' MB", Output);
         }
 
-        [Fact]
-        public void FailedDownloadReportsAnError()
+        [Theory]
+        [InlineData("http://127.0.0.1:1/Unreachable.exe", null)] // nothing listens
+        [InlineData("http://127.0.0.1:4480/Missing.exe", "none.exe")] // the Controller answers 404
+        [InlineData("http://127.0.0.1:4480/Taken.exe", "taken")] // served, but a folder holds the file's place
+        public void FailedDownloadReportsAnError(string url, string? updateFile)
         {
-            Start("http://127.0.0.1:1/Unreachable.exe");
+            var file = Path.Combine(Updates, Path.GetFileName(url));
+            if (updateFile == "taken")
+            {
+                Directory.CreateDirectory(file);
+                updateFile = InstallerFile;
+            }
+
+            Start(url, updateFile);
 
             Assert.True(StandIns.WaitFor(() => Output.Contains("Client update state 'Error'")), Output);
             Assert.Contains("Error during file download.", Output);
-            Assert.False(File.Exists("/usr/share/EvsaTix/Updates/Unreachable.exe"));
+            Assert.False(File.Exists(file));
+            if (Directory.Exists(file))
+            {
+                Directory.Delete(file);
+            }
         }
 
         [Fact]

@@ -404,7 +404,7 @@ namespace Shared.Client.Logic
                 _clientAppLogic.Dispose();
                 _clientAppLogic = null;
 
-                _loginData = null;
+                _loginData = new LoginData();
             }
         }
 

@@ -47,13 +47,14 @@ namespace Shared.Client.Logic.Components.AutoUpdate {
 
                 // Download response and then copy the result to a filestream
                 var response = await Client.GetAsync(url);
+                response.EnsureSuccessStatusCode();
                 using (var fs = new FileStream(filePath, FileMode.CreateNew)) {
                     await response.Content.CopyToAsync(fs);
                 }
 
                 Log.Info($"Download completed, file is in '{filePath}'");
                 OnDownloadCompleted?.Invoke(filePath);
-            } catch (HttpRequestException e) {
+            } catch (Exception e) when (e is HttpRequestException || e is OperationCanceledException || e is IOException || e is UnauthorizedAccessException) {
                 _downloading = false;
                 Log.Error($"Error during file download. {e.Message}");
 
@@ -82,7 +83,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate {
 
             // Create directories in the installer path if needed
             var installerPath = _downloadDestinationPath;
-            var directoryInfo = Directory.GetParent(installerPath);
+            var directoryInfo = new DirectoryInfo(installerPath);
             if (!directoryInfo.Exists) {
                 directoryInfo.Create();
                 SetFolderPermission(directoryInfo.FullName);

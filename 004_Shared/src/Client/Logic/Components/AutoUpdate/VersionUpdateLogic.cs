@@ -64,6 +64,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate {
                 try {
                     File.Delete(filePath);
                 } catch (DirectoryNotFoundException) { }  // Nothing to delete
+                UpdateStateChanged?.Invoke(new UpdateClientResult(UpdateClientState.Error));
                 return;
             }
 
