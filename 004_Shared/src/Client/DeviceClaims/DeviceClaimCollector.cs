@@ -135,7 +135,7 @@ namespace Shared.Client.DeviceClaims {
                 }
             }
             catch (NetworkInformationException e) {
-                Log.Error($"Unable to get client IPs for device claims: {e.InnerException.Message}");
+                Log.Error($"Unable to get client IPs for device claims: {(e.InnerException ?? e).Message}");
             }
 
             return new ComparableList(unicastIpInformation.Distinct().ToList());
@@ -148,7 +148,7 @@ namespace Shared.Client.DeviceClaims {
                     .Select(nic => nic.GetPhysicalAddress().ToString()).Distinct().ToList());
             }
             catch (NetworkInformationException e) {
-                Log.Error($"Unable to collect Mac address for device claims: {e.InnerException.Message}");
+                Log.Error($"Unable to collect Mac address for device claims: {(e.InnerException ?? e).Message}");
             }
 
             return new ComparableList();
@@ -207,7 +207,7 @@ namespace Shared.Client.DeviceClaims {
                     if (uri.IsWellFormedOriginalString() && settingsManager.ControllerUrl != uri) {
                         settingsManager.ControllerUrl = uri;
                     }
-                    else {
+                    else if (!uri.IsWellFormedOriginalString()) {
                         Log.Error($"Invalid controller url in app config: {controllerUrl}");
                     }
                 }

@@ -70,6 +70,8 @@ namespace Shared.Client.DeviceClaims {
                         Log.Warn($"Device claims update failed. Reason: {e.Message}");
                     }
                 }
+
+                cancellation.Dispose(); // cancelled by StopUpdates, which no longer holds it
             }, "DeviceClaimsUpdate");
         }
 
