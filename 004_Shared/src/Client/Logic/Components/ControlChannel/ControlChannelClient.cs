@@ -120,13 +120,14 @@ namespace Shared.Client.Logic.Components.ControlChannel
 
             try
             {
-                using (var cancellationToken = CommunicationHelper.GetTimeoutTokenSource(null))
-                {
-                    return _rpc.InvokeWithParameterObjectAsync<T>(
-                        method,
-                        contract,
-                        cancellationToken.Token);
-                }
+                // the timeout runs until the request ends
+                var cancellationToken = CommunicationHelper.GetTimeoutTokenSource(null);
+                var task = _rpc.InvokeWithParameterObjectAsync<T>(
+                    method,
+                    contract,
+                    cancellationToken.Token);
+                task.ContinueWith(_ => cancellationToken.Dispose(), CancellationToken.None, TaskContinuationOptions.None, TaskScheduler.Default);
+                return task;
             }
             catch (RpcException ver)
             {
@@ -153,7 +154,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
                 return new IOException();
             }
 
-            return null;
+            return new OperationFailedException(LogExtensions.CreateCallerLog(_debugName, $"Something is not right. {e.Message}."), e);
         }
 
         private Exception ConvertFromErrorCode(ControlChannelErrorCodes code, Exception e)

@@ -349,7 +349,7 @@ namespace Shared.Client.Logic.Components.Gateway
         {
             if (_loginRequestHandler == null && !CreateLoginRequest(controlChannelClient, out _loginRequestHandler))
             {
-                return ProcessResult.Success;
+                return ProcessResult.Continue; // no claims token yet: the login waits for it
             }
 
             if (!_loginRequestHandler.ResultCollected())
