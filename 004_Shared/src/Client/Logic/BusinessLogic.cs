@@ -161,10 +161,8 @@ namespace Shared.Client.Logic
 
         private void SetupWillBeUpdated()
         {
-            if (_internalState is SetupState == false)
-            {
-                _queuedState = new SetupState(this);
-            }
+            // also in setup: its running setup may already be taking the dropped profile to the login
+            _queuedState = new SetupState(this);
 
             _shouldAutoLogin = false;
         }
@@ -238,8 +236,15 @@ namespace Shared.Client.Logic
 
             Shutdown();
 
+            _actionCenterProvider.OnShutdown -= HandleOnShutdown;
             _actionCenterProvider.OnLogout -= HandleOnLogout;
             _actionCenterProvider.OnReady -= HandleOnReady;
+            _actionCenterProvider.OnWipeData -= HandleOnWipeData;
+            _actionCenterProvider.OnSettingsUpdated -= HandleOnSettingsUpdate;
+            _actionCenterProvider.OnLocaleInvoked -= HandleOnLocaleInvoked;
+            _actionCenterProvider.OnAppShortcutLaunched -= HandleAppShortcutLaunched;
+            _actionCenterProvider.OnCleanUpState -= ActionCenterProviderOnCleanUpState;
+            _versionUpdateLogic.UpdateStateChanged -= HandleUpdateStateChanged;
             Log.Debug("Dispose finished");
         }
 
