@@ -73,7 +73,11 @@ namespace EvsaTix.Tests
         [Fact]
         public void DownloadsTheUpdateAndHandsItToTheUpdateService()
         {
-            Directory.Delete(Updates, true); // the download creates it again
+            if (Directory.Exists(Updates))
+            {
+                Directory.Delete(Updates, true); // the download creates it again
+            }
+
             Start(UpdateUrl);
 
             NewClientUpdateAction Update() => _service.Configuration.ActionCenter.GetPendingConsumerActions().OfType<NewClientUpdateAction>().FirstOrDefault();
