@@ -18,12 +18,12 @@ namespace Stratus.WindowsClient
 
 #if PROXY_CLIENT
             // Both name the verb `client`: the proxy build runs the proxy client
-            var clientOptions = typeof(ProxyOptions);
+            var clientOptionsType = typeof(ProxyOptions);
 #else
-            var clientOptions = typeof(ClientOptions);
+            var clientOptionsType = typeof(ClientOptions);
 #endif
             WindowsCommandLineParser.Parse(args, Console.Out, typeof(HeadlessOptions), typeof(PlapOptions),
-                    typeof(PlapBackwardCompatibilityOptions), typeof(UtilityOptions), clientOptions)
+                    typeof(PlapBackwardCompatibilityOptions), typeof(UtilityOptions), clientOptionsType)
                 .WithParsed<HeadlessOptions>(options => exitCode = Run(new HeadlessApplication(), options))
                 .WithParsed<PlapOptions>(options => exitCode = Run(new PlapApplication(), options))
                 .WithParsed<UtilityOptions>(options => exitCode = UtilityCommands.Run(options))

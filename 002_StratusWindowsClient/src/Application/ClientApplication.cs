@@ -101,7 +101,7 @@ namespace Stratus.WindowsClient.Application
             };
         }
 
-        public bool CheckUpdateAvailable(IVersionUpdateLogic windowsConfig)
+        public bool CheckUpdateAvailable(IVersionUpdateLogic versionUpdateLogic)
         {
             return false;
         }

@@ -41,7 +41,7 @@ namespace Stratus.WindowsClient.Application
                 Log.Level = logLevel;
             }
 
-            Log.Logger = new FileLog(ProgramPaths.GetProgramDataPath("EvsaTix"), "service");
+            Log.Logger = new FileLog(ProgramPaths.GetProgramDataPath(ApplicationConstants.Id), "service");
         }
 
         public bool UpgradeRequired()
@@ -65,12 +65,12 @@ namespace Stratus.WindowsClient.Application
                 new Script.PowerShellScriptExtension(),
                 new Script.VbScriptExtension()
             };
-            var keychain = new Keychain("EvsaTixService:");
-            var secureStorage = new SecureStorage(new CertificateManager("EvsaTix"), keychain);
+            var keychain = new Keychain(ServiceConstants.ServiceKeychainTargetPrefix);
+            var secureStorage = new SecureStorage(new CertificateManager(ApplicationConstants.CertificateStoreName), keychain);
             var settingsManager = new ServiceSettingsManager(secureStorage, keychain);
 
             var actionCenter = new ActionCenter(new Shared.Client.Logic.Components.Ui.Interfaces.DummyShortcutHandler(), Shared.Client.DeviceClaims.ClientType.Headless);
-            var clientFactory = new PipeClientFactory("evsatixdriver", settingsManager.TimeoutSettings.ConnectionTimeout);
+            var clientFactory = new PipeClientFactory(ServiceConstants.VpnPipeName, settingsManager.TimeoutSettings.ConnectionTimeout);
 
             var config = new AppConfiguration(settingsManager, secureStorage)
             {
@@ -79,28 +79,28 @@ namespace Stratus.WindowsClient.Application
                 DeviceScriptHandler = new DeviceScriptHandler(settingsManager, scriptExtensionHandlers)
             };
 
-            IVersionUpdateLogic updaterConfig = new WindowsHeadlessVersionUpdateLogic();
+            IVersionUpdateLogic versionUpdateLogic = new WindowsHeadlessVersionUpdateLogic();
 
             var alwaysOn = RegistryManager.ReadRegValueInt(RegistryQueries.RegistryApplicationAlwaysOn, RegistryView.Default) != 0;
             if (alwaysOn)
             {
                 Log.Info("Running in Always-On mode.");
                 config.PlatformTools = new AlwaysOnHeadlessPlatformTools();
-                updaterConfig = new WindowsAlwaysOnVersionUpdateLogic();
+                versionUpdateLogic = new WindowsAlwaysOnVersionUpdateLogic();
             }
 
             return new WindowsLogicConfiguration
             {
                 ActionCenter = actionCenter,
                 AppConfiguration = config,
-                LogicFactory = new LogicFactory(config, clientFactory, actionCenter, updaterConfig,
+                LogicFactory = new LogicFactory(config, clientFactory, actionCenter, versionUpdateLogic,
                                                 Shared.Client.DeviceClaims.ClientType.Headless, alwaysOn),
                 ConfiguratorManager = settingsManager,
                 SecureStorage = secureStorage
             };
         }
 
-        public bool CheckUpdateAvailable(IVersionUpdateLogic windowsConfig)
+        public bool CheckUpdateAvailable(IVersionUpdateLogic versionUpdateLogic)
         {
             return false;
         }
@@ -110,8 +110,8 @@ namespace Stratus.WindowsClient.Application
             var access = new List<PipeAccessRule> { PipeServerFactory.AdminAccessRule };
             WindowsService.Start(new ServiceApp(
                 windowsConfig.ActionCenter,
-                new PipeServerFactory("evsatix.headless.service", access, 
-                    "evsatix.headless.service"), windowsConfig.ConfiguratorManager,
+                new PipeServerFactory(ServiceConstants.PipeServiceName, access, 
+                    ServiceConstants.PipeServiceName), windowsConfig.ConfiguratorManager,
                 windowsConfig.AppConfiguration.PlatformTools,
                 windowsConfig.LogicFactory));
         }

@@ -37,7 +37,7 @@ namespace Stratus.WindowsClient.Application
         {
             Log.Level = parsedLogLevel;
 
-            Log.Logger = new Shared.Debug.FileLog(ProgramPaths.GetProgramDataPath("EvsaTix"), "service");
+            Log.Logger = new Shared.Debug.FileLog(ProgramPaths.GetProgramDataPath(ApplicationConstants.Id), "service");
             if (LogUtil.ReadLogLevelRegistry(out var logLevel))
             {
                 Log.Level = logLevel;
@@ -77,31 +77,31 @@ namespace Stratus.WindowsClient.Application
                 new Script.PowerShellScriptExtension(),
                 new Script.VbScriptExtension()
             };
-            var keychain = new Keychain("EvsaTixService:");
-            var secureStorage = new PlapSecureStorage(new CertificateManager("EvsaTix"), keychain);
+            var keychain = new Keychain(ServiceConstants.ServiceKeychainTargetPrefix);
+            var secureStorage = new PlapSecureStorage(new CertificateManager(ApplicationConstants.CertificateStoreName), keychain);
             var settingsManager = new ServiceSettingsManager(secureStorage, keychain);
 
             var actionCenter = new ActionCenter(new PlapShortcutLauncher(_clientPath), Shared.Client.DeviceClaims.ClientType.HeadlessPlap);
-            var clientFactory = new PipeClientFactory("evsatixdriver", settingsManager.TimeoutSettings.ConnectionTimeout);
+            var clientFactory = new PipeClientFactory(ServiceConstants.VpnPipeName, settingsManager.TimeoutSettings.ConnectionTimeout);
             var config = new AppConfiguration(settingsManager, secureStorage)
             {
                 SystemInformationProvider = new SystemInformation.SystemInformationProvider(new SystemInformation.DeviceId.RegistryFirstWmicBackup()),
                 DemandClaimProvider = new SystemInformation.OnDemandClaimProvider(),
                 DeviceScriptHandler = new DeviceScriptHandler(settingsManager, scriptExtensionHandlers)
             };
-            var updaterConfig = new Updater.WindowsPlapVersionUpdateLogic();
+            var versionUpdateLogic = new Updater.WindowsPlapVersionUpdateLogic();
 
             return new WindowsLogicConfiguration
             {
                 ActionCenter = actionCenter,
                 AppConfiguration = config,
-                LogicFactory = new LogicFactory(config, clientFactory, actionCenter, updaterConfig, Shared.Client.DeviceClaims.ClientType.HeadlessPlap, false),
+                LogicFactory = new LogicFactory(config, clientFactory, actionCenter, versionUpdateLogic, Shared.Client.DeviceClaims.ClientType.HeadlessPlap, false),
                 ConfiguratorManager = settingsManager,
                 SecureStorage = secureStorage
             };
         }
 
-        public bool CheckUpdateAvailable(IVersionUpdateLogic windowsConfig)
+        public bool CheckUpdateAvailable(IVersionUpdateLogic versionUpdateLogic)
         {
             return false;
         }
@@ -111,7 +111,7 @@ namespace Stratus.WindowsClient.Application
             var tokenProvider = new Shared.Client.Logic.Provider.TokenProvider();
             var untrustedClaimsHandler = PlapUntrustedClaimsHandler.CreateUntrustedClaimsHandler(windowsConfig.ActionCenter, windowsConfig.AppConfiguration, tokenProvider);
 
-            var plapServiceListenerFactory = new Plap.Factory.PlapPipeServiceListenerFactory("evsatix.plap.ui", false, windowsConfig.ActionCenter, untrustedClaimsHandler, "evsatix.plap.ui");
+            var plapServiceListenerFactory = new Plap.Factory.PlapPipeServiceListenerFactory(ServiceConstants.UiPlapPipeServiceName, false, windowsConfig.ActionCenter, untrustedClaimsHandler, ServiceConstants.UiPlapPipeServiceName);
             var userLoginContextFactory = new Plap.Login.UserLoginContextFactory(plapServiceListenerFactory, _uiPath, _clientPath);
             var userLoginContextHandler = new Plap.Login.UserLoginContextHandler(windowsConfig.ActionCenter, userLoginContextFactory, windowsConfig.AppConfiguration.SettingsManager);
 
@@ -119,7 +119,7 @@ namespace Stratus.WindowsClient.Application
             WindowsService.Start(new PlapWindowsService(new PlapService(
                                                             windowsConfig.ActionCenter,
                                                             windowsConfig.ConfiguratorManager,
-                                                            new PipeServerFactory("evsatix.plap.service", access, "evsatix.plap.service"),
+                                                            new PipeServerFactory(ServiceConstants.PlapPipeServiceName, access, ServiceConstants.PlapPipeServiceName),
                                                             windowsConfig.LogicFactory, userLoginContextHandler),
                                                         userLoginContextHandler));
         }

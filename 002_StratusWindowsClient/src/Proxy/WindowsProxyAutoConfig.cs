@@ -16,7 +16,7 @@ namespace Stratus.WindowsClient.Proxy
         private static bool _settingsReturn, _refreshReturn;
 
         // Key of the saved proxy configuration in the AppDomain.
-        public const string _currentInternetConfiguration = "7D75AFAB-832C-4A55-AAE6-0EF634A6586F";
+        public const string CurrentInternetConfigurationKey = "7D75AFAB-832C-4A55-AAE6-0EF634A6586F";
 
         [DllImport("wininet.dll", EntryPoint = "InternetSetOption")]
         public static extern bool InternetSetOption(IntPtr hInternet, int dwOption, IntPtr lpBuffer, int dwBufferLength);
@@ -30,29 +30,29 @@ namespace Stratus.WindowsClient.Proxy
                 Registry.SetValue(@"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Internet Settings",
                     "AutoConfigURL", config.AutoConfigUrl);
 
-                var connStr = (byte[]) Registry.GetValue(
+                var connectionSettings = (byte[]) Registry.GetValue(
                     @"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Internet Settings\Connections",
                     "DefaultConnectionSettings", null);
 
-                if (connStr != null && connStr.Length > 8)
+                if (connectionSettings != null && connectionSettings.Length > 8)
                 {
                     if (config.IsAutoConfigUrlEnabled)
                     {
-                        connStr[8] = 0x05;
+                        connectionSettings[8] = 0x05;
                     }
                     else
                     {
-                        connStr[8] = 0x01;
+                        connectionSettings[8] = 0x01;
                     }
 
                     if (config.HttpProxy.IsEnabled)
                     {
-                        connStr[8] |= 0x02;
+                        connectionSettings[8] |= 0x02;
                     }
 
                     Registry.SetValue(
                         @"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Internet Settings\Connections",
-                        "DefaultConnectionSettings", connStr);
+                        "DefaultConnectionSettings", connectionSettings);
                 }
 
                 Registry.SetValue(
@@ -89,7 +89,7 @@ namespace Stratus.WindowsClient.Proxy
                     @"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Internet Settings",
                     "AutoConfigURL", "");
 
-                var connStr = (byte[]) Registry.GetValue(
+                var connectionSettings = (byte[]) Registry.GetValue(
                     @"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Internet Settings\Connections",
                     "DefaultConnectionSettings", null);
 
@@ -123,9 +123,9 @@ namespace Stratus.WindowsClient.Proxy
                     }
                 }
 
-                if (connStr != null && connStr.Length > 8)
+                if (connectionSettings != null && connectionSettings.Length > 8)
                 {
-                    config.IsAutoConfigUrlEnabled = (connStr[8] & 0x04) != 0;
+                    config.IsAutoConfigUrlEnabled = (connectionSettings[8] & 0x04) != 0;
                 }
 
                 return config;
@@ -147,7 +147,7 @@ namespace Stratus.WindowsClient.Proxy
 
             var proxyConfig = windowsProxyConfig.GetOsProxyConfig();
             var appDomain = AppDomain.CurrentDomain;
-            appDomain.SetData(_currentInternetConfiguration, proxyConfig);
+            appDomain.SetData(CurrentInternetConfigurationKey, proxyConfig);
             appDomain.UnhandledException += UnhandledException;
         }
 
@@ -156,7 +156,7 @@ namespace Stratus.WindowsClient.Proxy
         /// </summary>
         public static void UnhandledException(object sender, UnhandledExceptionEventArgs args)
         {
-            var proxyConfig = (OsProxyConfig) AppDomain.CurrentDomain.GetData(_currentInternetConfiguration);
+            var proxyConfig = (OsProxyConfig) AppDomain.CurrentDomain.GetData(CurrentInternetConfigurationKey);
             var windowsProxyConfig = new WindowsProxyAutoConfig();
             windowsProxyConfig.SetOsProxyConfig(proxyConfig ?? new OsProxyConfig());
         }

@@ -18,11 +18,11 @@ namespace Stratus.WindowsClient.SystemInformation
         private const string FirewallPolicyKey = @"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy\";
         private static readonly string[] FirewallProfiles = { "DomainProfile", "StandardProfile", "PublicProfile" };
 
-        private readonly RegistryFirstWmicBackup _deviceId;
+        private readonly RegistryFirstWmicBackup _deviceIdProvider;
 
-        public SystemInformationProvider(RegistryFirstWmicBackup deviceId)
+        public SystemInformationProvider(RegistryFirstWmicBackup deviceIdProvider)
         {
-            _deviceId = deviceId;
+            _deviceIdProvider = deviceIdProvider;
         }
 
         public Os OsInformation => new Os("Windows", GetOsVersion());
@@ -32,7 +32,7 @@ namespace Stratus.WindowsClient.SystemInformation
         public Dictionary<string, object> GetCustomSystemInformation()
         {
             var information = new Dictionary<string, object> { { "hostname", Environment.MachineName } };
-            var deviceId = _deviceId.GetDeviceId();
+            var deviceId = _deviceIdProvider.GetDeviceId();
             if (deviceId != null)
             {
                 information.Add("deviceId", deviceId);

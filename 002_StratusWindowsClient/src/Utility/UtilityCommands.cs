@@ -27,18 +27,18 @@ namespace Stratus.WindowsClient.Utility
                     return WaitForTray() ? 0 : 1;
                 }
 
-                var process = options.OpenProcess != null ? new ProcessStartInfo(options.OpenProcess)
+                var startInfo = options.OpenProcess != null ? new ProcessStartInfo(options.OpenProcess)
                     : options.Rdp != null ? new ProcessStartInfo("mstsc.exe", $"/v:{options.Rdp}")
                     : options.Ssh != null ? new ProcessStartInfo("ssh.exe", options.Ssh)
                     : null;
-                if (process == null)
+                if (startInfo == null)
                 {
                     Console.Error.WriteLine("No utility option given.");
                     return -1;
                 }
 
-                process.UseShellExecute = true;
-                Process.Start(process)?.Dispose();
+                startInfo.UseShellExecute = true;
+                Process.Start(startInfo)?.Dispose();
                 return 0;
             }
             catch (Exception e) when (e is Win32Exception || e is InvalidOperationException)

@@ -13,7 +13,7 @@ namespace Stratus.WindowsClient.Application.Interfaces
         void PreMigration();
         void PostMigration();
         WindowsLogicConfiguration CreateConfiguration();
-        bool CheckUpdateAvailable(IVersionUpdateLogic windowsConfig);
+        bool CheckUpdateAvailable(IVersionUpdateLogic versionUpdateLogic);
         void Start(WindowsLogicConfiguration windowsConfig);
     }
 }

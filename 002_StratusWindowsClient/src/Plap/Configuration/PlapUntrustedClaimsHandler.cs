@@ -27,10 +27,8 @@ namespace Stratus.WindowsClient.Plap.Configuration
                                                                               AppConfiguration config,
                                                                               ITokenProvider tokenProvider)
         {
-            var untrustedClaimsHandler = new PlapUntrustedClaimsHandler(actionCenter, config, config.SettingsManager.TimeoutSettings.RunScriptTimeout,
-                                                                        config.SettingsManager.TimeoutSettings.DeviceClaimsUpdateInterval, tokenProvider);
-
-            return untrustedClaimsHandler;
+            return new PlapUntrustedClaimsHandler(actionCenter, config, config.SettingsManager.TimeoutSettings.RunScriptTimeout,
+                                                  config.SettingsManager.TimeoutSettings.DeviceClaimsUpdateInterval, tokenProvider);
         }
 
         public PlapUntrustedClaimsHandler(IActionCenterConsumer actionCenter, AppConfiguration config, int scriptTimeout, int deviceClaimUpdateInterval, ITokenProvider tokenProvider) :

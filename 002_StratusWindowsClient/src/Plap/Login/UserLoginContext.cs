@@ -20,7 +20,7 @@ namespace Stratus.WindowsClient.Plap.Login
         private readonly string _servicePath;
 
         private readonly WindowsUser _user;
-        private readonly CancellationTokenSource _clientCancellationToken = new CancellationTokenSource();
+        private readonly CancellationTokenSource _clientCancellationTokenSource = new CancellationTokenSource();
 
 
         private IServiceListener _serviceListener;
@@ -36,7 +36,7 @@ namespace Stratus.WindowsClient.Plap.Login
 
         public void Dispose()
         {
-            _clientCancellationToken.Cancel();
+            _clientCancellationTokenSource.Cancel();
             try
             {
                 _serviceListener?.Dispose();
@@ -71,7 +71,7 @@ namespace Stratus.WindowsClient.Plap.Login
         {
             try
             {
-                await Task.Run(WaitForWindows, _clientCancellationToken.Token);
+                await Task.Run(WaitForWindows, _clientCancellationTokenSource.Token);
             }
             catch (Exception e)
             {
@@ -81,7 +81,7 @@ namespace Stratus.WindowsClient.Plap.Login
 
             try
             {
-                if (!await Task.Run(StartClient, _clientCancellationToken.Token))
+                if (!await Task.Run(StartClient, _clientCancellationTokenSource.Token))
                 {
                     return false;
                 }

@@ -106,7 +106,7 @@ namespace Stratus.WindowsClient.Plap.RpcService
             SetConfigRenewed();
         }
 
-        private bool CheckActionAuthenticating(ILoginAction loginAction)
+        private bool IsAuthenticationActionReady(ILoginAction loginAction)
         {
             return loginAction is { Authenticating: false } && loginAction is IAuthenticationsAction;
         }
@@ -129,7 +129,7 @@ namespace Stratus.WindowsClient.Plap.RpcService
             _onboardingAction = null;
             CleanState();
 
-            var isActionReady = CheckActionAuthenticating(_loginAction);
+            var isActionReady = IsAuthenticationActionReady(_loginAction);
             if (isActionReady)
             {
                 // No need to stop if already logged in
@@ -156,7 +156,7 @@ namespace Stratus.WindowsClient.Plap.RpcService
 
         public InitializeStatusCode IsInitialized()
         {
-            return _actionCenter.ConnectionStatus.IsDisconnected() && CheckActionAuthenticating(_loginAction)
+            return _actionCenter.ConnectionStatus.IsDisconnected() && IsAuthenticationActionReady(_loginAction)
                 ? InitializeStatusCode.Initialized
                 : InitializeStatusCode.Initializing;
         }
@@ -177,7 +177,7 @@ namespace Stratus.WindowsClient.Plap.RpcService
         public bool Login(Credentials credentials)
         {
             Log.Debug($"Doing login with '{credentials}'");
-            if (!CheckActionAuthenticating(_loginAction))
+            if (!IsAuthenticationActionReady(_loginAction))
             {
                 Log.Warn("Can't login, no action exists.");
                 return false;
@@ -366,7 +366,7 @@ namespace Stratus.WindowsClient.Plap.RpcService
                 return;
             }
 
-            if (CheckActionAuthenticating(loginAction))
+            if (IsAuthenticationActionReady(loginAction))
             {
                 Log.Debug("Got authentication action");
                 // No need to answer this since service has started authentication with empty(none) login answers
