@@ -1,4 +1,5 @@
 using System;
+using CommandLine;
 using Shared.Debug;
 using Shared.Utility.Version;
 using Stratus.WindowsClient.Application;

@@ -11,7 +11,7 @@ namespace WindowsShared.CommandLine
             return new WindowsParserResult<T0, T1, T2>(Parse(args, helpWriter, typeof(T0), typeof(T1), typeof(T2)));
         }
 
-        public static WindowsInnerParsed Parse(string[] args, TextWriter helpWriter, params Type[] verbs)
+        public static ParserResult<object> Parse(string[] args, TextWriter helpWriter, params Type[] verbs)
         {
             using var parser = new Parser(settings =>
             {
@@ -19,7 +19,7 @@ namespace WindowsShared.CommandLine
                 settings.CaseInsensitiveEnumValues = true;
             });
 
-            return new WindowsInnerParsed(parser.ParseArguments(args, verbs));
+            return parser.ParseArguments(args, verbs);
         }
     }
 }

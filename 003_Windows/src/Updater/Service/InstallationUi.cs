@@ -16,7 +16,6 @@ namespace Windows.Updater.Service
     public class InstallationUi : IDisposable
     {
         private const string UiParams = " --updater";
-        private const string PipeName = "evsatix.updater.ui";
         private const int UiConnectionTimeout = 10;
         private const int ExitTimeout = 5;
 
@@ -27,7 +26,7 @@ namespace Windows.Updater.Service
 
         public InstallationUi()
         {
-            _clientPipeFactory = new PipeClientFactory(PipeName, UiConnectionTimeout);
+            _clientPipeFactory = new PipeClientFactory(ServiceConstants.UpdateServiceUiPipeName, UiConnectionTimeout);
         }
 
         public void Dispose()

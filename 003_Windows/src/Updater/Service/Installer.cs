@@ -23,7 +23,7 @@ namespace Windows.Updater.Service
 
         private bool _installationInProgress;
         private const int InstallerCopyMaxRetries = 3;
-        private const int InstallerCopyTimeout = 500;
+        private const int InstallerCopyRetryDelay = 500;
 
         public void Dispose() => _installationInProgress = false;
 
@@ -41,7 +41,7 @@ namespace Windows.Updater.Service
                     return false;
                 }
 
-                if (!RunAndVerifyInstaller(path, tempInstallerPath))
+                if (!CopyAndVerifyInstaller(path, tempInstallerPath))
                 {
                     Filesystem.RemoveFileIfExists(tempInstallerPath);
 
@@ -62,7 +62,7 @@ namespace Windows.Updater.Service
             return true;
         }
 
-        private static bool RunAndVerifyInstaller(string path, string tempInstallerPath)
+        private static bool CopyAndVerifyInstaller(string path, string tempInstallerPath)
         {
             // Local copy of the file always
             if (new Uri(path).IsUnc)
@@ -87,7 +87,7 @@ namespace Windows.Updater.Service
                     break;
                 }
 
-                Thread.Sleep(InstallerCopyTimeout);
+                Thread.Sleep(InstallerCopyRetryDelay);
             }
 
             if (!copied)
@@ -96,7 +96,7 @@ namespace Windows.Updater.Service
                 return false;
             }
 
-            if (!RestrictedPermissions(tempInstallerPath))
+            if (!RestrictPermissions(tempInstallerPath))
             {
                 return false;
             }
@@ -150,7 +150,7 @@ namespace Windows.Updater.Service
                     break;
                 }
 
-                Thread.Sleep(InstallerCopyTimeout);
+                Thread.Sleep(InstallerCopyRetryDelay);
             }
 
             if (copiedSuccess)
@@ -162,7 +162,7 @@ namespace Windows.Updater.Service
             return false;
         }
 
-        private static bool RestrictedPermissions(string filePath)
+        private static bool RestrictPermissions(string filePath)
         {
             try
             {
@@ -248,10 +248,10 @@ namespace Windows.Updater.Service
             const int timeoutMs = 3000;
             ProcessUtils.CloseProcess("EvsaTix SDP Service", true, timeoutMs);
 
-            if (!ProcessUtils.WaitForProcToExit("EvsaTix SDP", timeoutMs))
+            if (!ProcessUtils.WaitForProcToExit(ApplicationConstants.Executable, timeoutMs))
             {
                 Log.Debug("EvsaTix SDP still running, kill process");
-                ProcessUtils.CloseProcess("EvsaTix SDP", true, timeoutMs);
+                ProcessUtils.CloseProcess(ApplicationConstants.Executable, true, timeoutMs);
             }
         }
 

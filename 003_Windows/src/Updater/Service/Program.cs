@@ -1,4 +1,5 @@
 using System;
+using CommandLine;
 using Shared.Debug;
 using Windows.Shared.Logs;
 using Windows.Shared.Resources;
@@ -48,7 +49,7 @@ namespace Windows.Updater.Service
 
         private static int RunServiceOptions(string versionString)
         {
-            Log.Logger = new FileLog(ProgramPaths.GetProgramDataPath("EvsaTix"), "updater");
+            Log.Logger = new FileLog(ProgramPaths.GetProgramDataPath(ApplicationConstants.Id), "updater");
 
             Log.Info(versionString);
             Log.Info("Starting in update service mode");
@@ -60,7 +61,7 @@ namespace Windows.Updater.Service
 
         private static int RunSelfUpdateOptions(string versionString)
         {
-            Log.Logger = new FileLog(ProgramPaths.GetProgramDataPath("EvsaTix"), "updater_bootloader");
+            Log.Logger = new FileLog(ProgramPaths.GetProgramDataPath(ApplicationConstants.Id), "updater_bootloader");
 
             Log.Info(versionString);
             Log.Info("Starting in self update mode");

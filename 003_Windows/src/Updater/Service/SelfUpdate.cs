@@ -13,7 +13,7 @@ namespace Windows.Updater.Service
 {
     public static class SelfUpdate
     {
-        private const int MaxTriesGetStatus = 5;
+        private const int MaxTries = 5;
         private const int StatusRetrySleepTime = 1000;
         private const int MaxTriesService = 5;
         private const int InstallRetrySleepTime = 1500;
@@ -27,7 +27,7 @@ namespace Windows.Updater.Service
             {
                 Log.Info("Stopping and waiting for service to end");
 
-                ServiceStatus.StopServiceAndWaitForExit("EvsatixUpdateService");
+                ServiceStatus.StopServiceAndWaitForExit(ApplicationConstants.UpdaterServiceName);
             }
             catch (Exception e)
             {
@@ -36,7 +36,7 @@ namespace Windows.Updater.Service
             }
 
             int copyTries;
-            for (copyTries = 0; copyTries < MaxTriesGetStatus; copyTries++)
+            for (copyTries = 0; copyTries < MaxTries; copyTries++)
             {
                 try
                 {
@@ -54,7 +54,7 @@ namespace Windows.Updater.Service
                 break;
             }
 
-            if (copyTries == MaxTriesGetStatus)
+            if (copyTries == MaxTries)
             {
                 Log.Error("Could not copy upgrade files, upgrade not marked");
             }
@@ -65,9 +65,9 @@ namespace Windows.Updater.Service
             }
 
             int tries;
-            for (tries = 0; tries < MaxTriesGetStatus; tries++)
+            for (tries = 0; tries < MaxTries; tries++)
             {
-                if (InstallAndStartService("EvsatixUpdateService", "EvsaTix SDP Update Service"))
+                if (InstallAndStartService(ApplicationConstants.UpdaterServiceName, ApplicationConstants.UpdaterServiceDisplayName))
                 {
                     break;
                 }
@@ -75,7 +75,7 @@ namespace Windows.Updater.Service
                 Thread.Sleep(InstallRetrySleepTime);
             }
 
-            if (tries == MaxTriesGetStatus)
+            if (tries == MaxTries)
             {
                 Log.Error($"Could not install and start service!");
             }

@@ -25,7 +25,7 @@ namespace Windows.Updater.Service
         public UpdateService()
         {
             _installer = new Installer();
-            _updaterPipeServer = new UpdaterPipeServer(_installer, "evsatix.updater.service", "UpdaterPipeServer");
+            _updaterPipeServer = new UpdaterPipeServer(_installer, ServiceConstants.UpdateServicePipeName, "UpdaterPipeServer");
             _upgradeDir = RegistryManager.ReadRegValue(RegistryQueries.RegistryUpdaterUpgradeLocationQuery);
         }
         
