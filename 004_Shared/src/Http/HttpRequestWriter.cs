@@ -43,9 +43,9 @@ namespace Shared.Http
         {
             var dictionaryCopy = new HttpHeaderDictionary(dictionary);
             dictionaryCopy.Add("Host", _hostname.HostName);
-            var stateLine = HttpRequestHeader.Write(method, uri, dictionaryCopy);
+            var header = HttpRequestHeader.Write(method, uri, dictionaryCopy);
 
-            return System.Text.Encoding.UTF8.GetBytes(stateLine);
+            return System.Text.Encoding.UTF8.GetBytes(header);
         }
     }
 }

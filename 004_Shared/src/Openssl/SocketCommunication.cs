@@ -66,11 +66,11 @@ namespace Shared.Openssl
                 asyncResult = _socket.BeginConnect(endPoint, null, null);
             }
 
-            var timeoutTriggered = asyncResult.AsyncWaitHandle.WaitOne(_timeout);
+            var connectCompleted = asyncResult.AsyncWaitHandle.WaitOne(_timeout);
 
             try
             {
-                if (timeoutTriggered)
+                if (connectCompleted)
                 {
                     _socket.EndConnect(asyncResult);
                 }
@@ -81,7 +81,7 @@ namespace Shared.Openssl
                 throw new IOException("Connection failed.", e);
             }
 
-            if (!timeoutTriggered)
+            if (!connectCompleted)
             {
                 Log.Debug("Connect [" + _debugName + "]: Connection failed.");
                 throw new IOException("Connection failed.");

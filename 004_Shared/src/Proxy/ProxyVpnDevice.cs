@@ -172,10 +172,8 @@ namespace Shared.Proxy
         {
             if (!string.IsNullOrEmpty(pacurl))
             {
-                var osProxyConfig = new OsProxyConfig()
-                { AutoConfigUrl = pacurl, IsAutoConfigUrlEnabled = true };
-                _proxyAutoConfig.SetOsProxyConfig(osProxyConfig);
-                osProxyConfig = null;
+                _proxyAutoConfig.SetOsProxyConfig(new OsProxyConfig()
+                { AutoConfigUrl = pacurl, IsAutoConfigUrlEnabled = true });
             }
         }
 
@@ -213,11 +211,11 @@ namespace Shared.Proxy
             lock (_sites)
             {
                 var conversionResult = SiteConfigToDeploy.ConvertToSiteStatus(site, gatewayId, gatewayHost, gatewayIp, status, error, protocolVersion);
-                foreach (var resulItem in conversionResult)
+                foreach (var statusEntry in conversionResult)
                 {
-                    var vpnSite = resulItem.Key;
-                    var siteStatus = resulItem.Value;
-                    _sites.Statuses[vpnSite] = siteStatus;
+                    var siteName = statusEntry.Key;
+                    var siteStatus = statusEntry.Value;
+                    _sites.Statuses[siteName] = siteStatus;
                 }
 
                 OnSiteStatusChanged?.Invoke(_sites, _ip4, _ip6);
@@ -479,54 +477,54 @@ namespace Shared.Proxy
             if (useDns)
             {
                 var usePolicyDns = false;
-                foreach (var dnssd in _vpnDeployment.SearchDomains ?? new List<string>())
+                foreach (var searchDomainEntry in _vpnDeployment.SearchDomains ?? new List<string>())
                 {
-                    var dnss = dnssd;
-                    if (dnssd.StartsWith("dns.server."))
+                    var searchDomain = searchDomainEntry;
+                    if (searchDomainEntry.StartsWith("dns.server."))
                     {
                         usePolicyDns = true;
-                        var dnss_start = "dns.server.".Length;
-                        if (dnssd.IndexOf(':', dnss_start) == -1)
+                        var serverStart = "dns.server.".Length;
+                        if (searchDomainEntry.IndexOf(':', serverStart) == -1)
                         {
-                            var dns_dot = 0;
-                            var dnss_start_1 = dnss_start;
-                            while (dns_dot < 4 && (dnss_start_1 = dnssd.IndexOf('.', dnss_start_1 + 1)) != -1)
+                            var dotCount = 0;
+                            var serverEnd = serverStart;
+                            while (dotCount < 4 && (serverEnd = searchDomainEntry.IndexOf('.', serverEnd + 1)) != -1)
                             {
-                                dns_dot++;
+                                dotCount++;
                             }
-                            if (dnss_start_1 == -1)
+                            if (serverEnd == -1)
                             {
-                                dnss = string.Empty;
-                                Log.Warn("Invalid DNS Search Domain: " + dnssd);
+                                searchDomain = string.Empty;
+                                Log.Warn("Invalid DNS Search Domain: " + searchDomainEntry);
                             }
                             else
                             {
-                                dnss = dnssd.Substring(dnss_start_1 + 1);
-                                Log.Info("DNS Server: " + dnssd.Substring(dnss_start, dnss_start_1 - dnss_start)
-                                                                             + " will be used for DNS Search Domain: " + dnss);
+                                searchDomain = searchDomainEntry.Substring(serverEnd + 1);
+                                Log.Info("DNS Server: " + searchDomainEntry.Substring(serverStart, serverEnd - serverStart)
+                                                                             + " will be used for DNS Search Domain: " + searchDomain);
                             }
                         }
                         else
                         {
-                            var dnss_end = dnssd.IndexOf('.', dnss_start);
-                            if (dnss_end != -1)
+                            var serverEnd = searchDomainEntry.IndexOf('.', serverStart);
+                            if (serverEnd != -1)
                             {
-                                dnss = dnssd.Substring(dnss_end + 1);
-                                Log.Info("DNS Server: " + dnssd.Substring(dnss_start, dnss_end - dnss_start)
-                                                                             + " will be used for DNS Search Domain: " + dnss);
+                                searchDomain = searchDomainEntry.Substring(serverEnd + 1);
+                                Log.Info("DNS Server: " + searchDomainEntry.Substring(serverStart, serverEnd - serverStart)
+                                                                             + " will be used for DNS Search Domain: " + searchDomain);
                             }
                             else
                             {
-                                dnss = string.Empty;
-                                Log.Warn("Invalid DNS Search Domain: " + dnssd);
+                                searchDomain = string.Empty;
+                                Log.Warn("Invalid DNS Search Domain: " + searchDomainEntry);
                             }
                         }
                     }
 
-                    if (dnss != string.Empty)
+                    if (searchDomain != string.Empty)
                     {
-                        SdpProxyWrapper.sdp_proxy_add_dns_search_domain(_proxyPtr, dnss);
-                        Log.Info("DNS domain: " + dnss);
+                        SdpProxyWrapper.sdp_proxy_add_dns_search_domain(_proxyPtr, searchDomain);
+                        Log.Info("DNS domain: " + searchDomain);
                     }
                 }
                 var dnsServersStr = string.Join(",", _vpnDeployment.DnsServers ?? new List<string>());
@@ -636,34 +634,34 @@ namespace Shared.Proxy
             }
         }
 
-        public void AddSiteRoute(long siteId, string routeIp4)
+        public void AddSiteRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                var routeIp = routeIp4.Split('/');
-                Log.Debug($"Adding route {routeIp4} through site {siteId}");
+                var routeIp = route.Split('/');
+                Log.Debug($"Adding route {route} through site {siteId}");
 
                 SdpProxyWrapper.sdp_proxy_add_route(_proxyPtr, routeIp[0], routeIp[1], siteId);
             }
         }
 
-        public void AddSiteExcludedRoute(long siteId, string routeIp4)
+        public void AddSiteExcludedRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                var routeIp = routeIp4.Split('/');
-                Log.Debug($"Adding Excluded route {routeIp4} through site {siteId}");
+                var routeIp = route.Split('/');
+                Log.Debug($"Adding Excluded route {route} through site {siteId}");
 
                 SdpProxyWrapper.sdp_proxy_add_excluded_route(_proxyPtr, routeIp[0], routeIp[1], siteId);
             }
         }
 
-        public void RemoveSiteRoute(long siteId, string routeIp4)
+        public void RemoveSiteRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                var routeIp = routeIp4.Split('/');
-                Log.Debug($"Removing route {routeIp4} from site {siteId}");
+                var routeIp = route.Split('/');
+                Log.Debug($"Removing route {route} from site {siteId}");
 
                 SdpProxyWrapper.sdp_proxy_del_route(_proxyPtr, routeIp[0], routeIp[1], siteId);
             }

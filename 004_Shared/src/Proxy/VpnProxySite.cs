@@ -109,11 +109,10 @@ namespace Shared.Proxy
 
         private string Lookup(string host)
         {
-            IPAddress address;
             /*
              * Is this a plain IP address or a DNS name? 
              */
-            if (IPAddress.TryParse(host, out address))
+            if (IPAddress.TryParse(host, out _))
                 return host;
 
             /*
@@ -121,14 +120,13 @@ namespace Shared.Proxy
              */
             try
             {
-                IPHostEntry iPHostEntry;
-                DNSLookup.Resolve(host, 10, out iPHostEntry);
+                DNSLookup.Resolve(host, 10, out var hostEntry);
 
                 Random random = new Random();
 
-                int index = random.Next(0, iPHostEntry.AddressList.Length);
+                int index = random.Next(0, hostEntry.AddressList.Length);
                 
-                return iPHostEntry.AddressList[index].ToString();
+                return hostEntry.AddressList[index].ToString();
             }
             catch (SocketException ex)
             {
@@ -372,7 +370,7 @@ namespace Shared.Proxy
         # region SendTo vpn server supporting functions
         public void HandleControlPacket(byte[] packet, int len, bool checkHeader = false)
         {
-            if (len < 4)
+            if (len < CTRL_MSG_HDR_SIZE)
             {
                 // Shortest message is 4 bytes!
                 return;
@@ -382,7 +380,7 @@ namespace Shared.Proxy
             if (checkHeader == true)
             {
                 payload_length = (packet[2] << 8) + packet[3];
-                if ((4 + payload_length) != len)
+                if ((CTRL_MSG_HDR_SIZE + payload_length) != len)
                 {
                     Log.Info(LogExtensions.CreateCallerLog(_debugName, "Invalid control packet."));
                     return;
@@ -390,7 +388,7 @@ namespace Shared.Proxy
             }
             else
             {
-                payload_length = (len - 4);
+                payload_length = (len - CTRL_MSG_HDR_SIZE);
             }
             byte control = packet[1];
 
@@ -436,7 +434,7 @@ namespace Shared.Proxy
                         break;
                     }
 
-                    byte compression = packet[4];
+                    byte compression = packet[CTRL_MSG_HDR_SIZE];
 
                     Log.Debug(LogExtensions.CreateCallerLog(_debugName, $"Compression '{compression}'"));
 
@@ -454,10 +452,10 @@ namespace Shared.Proxy
                                 Log.Debug(LogExtensions.CreateCallerLog(_debugName, "Got compressed SendTo")); 
                                 byte[] decompressed_data = new byte[source_data_length * 64];
 
-                                int compressed_size = OpenSslWrapper.shim_unpack(compression,
+                                int decompressed_size = OpenSslWrapper.shim_unpack(compression,
                                                         source_data, source_data_offset, source_data_length,
                                                         decompressed_data, decompressed_data.Length);
-                                if (compressed_size < 0)
+                                if (decompressed_size < 0)
                                 {
                                     Log.Debug(LogExtensions.CreateCallerLog(_debugName, "Failed to unpack SendTo"));
                                     return;
@@ -465,7 +463,7 @@ namespace Shared.Proxy
 
                                 source_data = decompressed_data;
                                 source_data_offset = 0;
-                                source_data_length = compressed_size;
+                                source_data_length = decompressed_size;
                             }
                             break;
 
@@ -500,10 +498,10 @@ namespace Shared.Proxy
                                     Log.Debug(LogExtensions.CreateCallerLog(_debugName, "Got compressed routes"));
                                     byte[] decompressed_data = new byte[source_data_length_routes * 64];
 
-                                    int compressed_size = OpenSslWrapper.shim_unpack(compressionRoutes,
+                                    int decompressed_size = OpenSslWrapper.shim_unpack(compressionRoutes,
                                                             source_data_routes, source_data_offset_routes, source_data_length_routes,
                                                             decompressed_data, decompressed_data.Length);
-                                    if (compressed_size < 0)
+                                    if (decompressed_size < 0)
                                     {
                                         Log.Debug(LogExtensions.CreateCallerLog(_debugName, "Failed to unpack routes"));
                                         return;
@@ -511,7 +509,7 @@ namespace Shared.Proxy
 
                                     source_data_routes = decompressed_data;
                                     source_data_offset_routes = 0;
-                                    source_data_length_routes = compressed_size;
+                                    source_data_length_routes = decompressed_size;
                                 }
                                 break;
 
@@ -769,21 +767,21 @@ namespace Shared.Proxy
                 UpdateCachedTokens(msg);
             var utf8 = Encoding.UTF8.GetBytes(msg);
             var length = utf8.Length;
-            var message = new byte[CTRL_MSG_HDR_SIZE + 1 + length];
+            var message = new byte[CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + length];
 
             message[0] = VpnTypeCtrl;
             message[1] = VpnSubTypeJsonRpc;
-            message[4] = Uncompressed;
-            Buffer.BlockCopy(utf8, 0, message, CTRL_MSG_HDR_SIZE + 1, length);
+            message[CTRL_MSG_HDR_SIZE] = Uncompressed;
+            Buffer.BlockCopy(utf8, 0, message, CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE, length);
 
             if (length > 100) // Dont try to compress small messages
             {
                 // Try to compress
-                int packed_length = OpenSslWrapper.shim_pack(ZlibCompression, utf8, length, message, CTRL_MSG_HDR_SIZE + 1, length);
+                int packed_length = OpenSslWrapper.shim_pack(ZlibCompression, utf8, length, message, CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE, length);
                 if (packed_length > 0)
                 {
                     length = packed_length;
-                    message[4] = ZlibCompression;
+                    message[CTRL_MSG_HDR_SIZE] = ZlibCompression;
                 }
             }
 
@@ -792,9 +790,9 @@ namespace Shared.Proxy
             // Fragment the message if it's over 65535 bytes
 
             bool success = false;
-            if (length + 4 > TLS_RECORD_SIZE && _currentVpnGateway.Protocol.Equals("dtls"))
+            if (length + CTRL_MSG_HDR_SIZE > TLS_RECORD_SIZE && _currentVpnGateway.Protocol.Equals("dtls"))
             {
-                Log.Debug(LogExtensions.CreateCallerLog(_debugName, $"Packet size too large for DTLS: {length + 4}"));
+                Log.Debug(LogExtensions.CreateCallerLog(_debugName, $"Packet size too large for DTLS: {length + CTRL_MSG_HDR_SIZE}"));
                 return false;
             }
 
@@ -808,31 +806,31 @@ namespace Shared.Proxy
                 {
                     packet_out[0] = VpnTypeCtrl;
                     packet_out[1] = VpnSubTypeFragment;
-                    int fd_length_out = length - pos;
-                    if (fd_length_out > MAX_FRAGMENT_DATA_LEN) fd_length_out = MAX_FRAGMENT_DATA_LEN;
+                    int fragment_data_length = length - pos;
+                    if (fragment_data_length > MAX_FRAGMENT_DATA_LEN) fragment_data_length = MAX_FRAGMENT_DATA_LEN;
 
-                    packet_out[2] = (byte)((fd_length_out + 6) / 256);
-                    packet_out[3] = (byte)((fd_length_out + 6) % 256);
+                    packet_out[2] = (byte)((fragment_data_length + CTRL_FRAGMENT_HDR_SIZE) / 256);
+                    packet_out[3] = (byte)((fragment_data_length + CTRL_FRAGMENT_HDR_SIZE) % 256);
 
                     packet_out[4] = VpnSubTypeJsonRpc; // Type fragmented
-                    packet_out[5] = message[4]; // Compression type
+                    packet_out[5] = message[CTRL_MSG_HDR_SIZE]; // Compression type
 
-                    int remaining = length - pos - fd_length_out;
+                    int remaining = length - pos - fragment_data_length;
                     packet_out[6] = (byte)((remaining >> 24) & 0xff);
                     packet_out[7] = (byte)((remaining >> 16) & 0xff);
                     packet_out[8] = (byte)((remaining >> 8) & 0xff);
                     packet_out[9] = (byte)(remaining & 0xff);
 
-                    Array.Copy(message, 5 + pos, packet_out, 6 + 4, fd_length_out);
+                    Array.Copy(message, CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + pos, packet_out, CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE, fragment_data_length);
 
-                    int rc = _tunnelCtx != IntPtr.Zero ? OpenSslWrapper.shim_write(_tunnelCtx, packet_out, 6 + 4 + fd_length_out, 0) : -1;
-                    if (rc != (6 + 4 + fd_length_out))
+                    int rc = _tunnelCtx != IntPtr.Zero ? OpenSslWrapper.shim_write(_tunnelCtx, packet_out, CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE + fragment_data_length, 0) : -1;
+                    if (rc != (CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE + fragment_data_length))
                     {
                         success = false;
                         break;
                     }
 
-                    pos += fd_length_out;
+                    pos += fragment_data_length;
                 }
             }
             else

@@ -120,12 +120,12 @@ namespace Shared.Client.DeviceClaims {
             };
 
         private static ComparableList GetClientIps() {
-            var unicastIpInformation = new List<string>();
+            var clientIps = new List<string>();
 
             try {
                 foreach (var networkInterface in NetworkInterface.GetAllNetworkInterfaces()) {
                     if (networkInterface.OperationalStatus == OperationalStatus.Up) {
-                        unicastIpInformation.AddRange(
+                        clientIps.AddRange(
                         networkInterface.GetIPProperties().UnicastAddresses
                             .Where(ipInfo => !ipInfo.Address.IsIPv6LinkLocal
                                     && !IPAddress.IsLoopback(ipInfo.Address)
@@ -138,7 +138,7 @@ namespace Shared.Client.DeviceClaims {
                 Log.Error($"Unable to get client IPs for device claims: {(e.InnerException ?? e).Message}");
             }
 
-            return new ComparableList(unicastIpInformation.Distinct().ToList());
+            return new ComparableList(clientIps.Distinct().ToList());
         }
 
         public static ComparableList GetMacAddresses() {

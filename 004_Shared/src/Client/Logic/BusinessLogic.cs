@@ -53,7 +53,7 @@ namespace Shared.Client.Logic
         private readonly LoginLogicFactory _loginLogicFactory;
         private readonly VpnDriverLogicFactory _vpnDriverLogicFactory;
         private readonly ClientIdleLogicFactory _clientIdleLogicFactory;
-        private readonly ClientAppsFactory _clientAppsesFactory;
+        private readonly ClientAppsFactory _clientAppsFactory;
         private readonly IVersionUpdateLogic _versionUpdateLogic;
         private List<Site> _currentSites = new List<Site>();
 
@@ -104,7 +104,7 @@ namespace Shared.Client.Logic
             _sitesLogicFactory = sitesLogicFactory;
             _siteStatusProviderFactory = siteStatusProviderFactory;
             _clientIdleLogicFactory = clientIdleLogicFactory;
-            _clientAppsesFactory = clientAppsFactory;
+            _clientAppsFactory = clientAppsFactory;
             _versionUpdateLogic = versionUpdateLogic;
             _tokenProvider = tokenProvider;
             _actionCenterProvider = actionCenterProvider;
@@ -307,7 +307,7 @@ namespace Shared.Client.Logic
         {
             Log.Debug($"Prepare state '{internalState.PrintClassName()}'");
 
-            if (internalState is SetupState setupState && _actionCenterProvider.AppSettings.Setup.Created == false &&
+            if (internalState is SetupState && _actionCenterProvider.AppSettings.Setup.Created == false &&
                               _setupLogic.WillMigrate == false)
             {
                 _actionCenterProvider.SendCurrentState();
@@ -335,7 +335,7 @@ namespace Shared.Client.Logic
                 _userActionLifeCycleLogic.Consume(_loginData.Consumables);
 
                 _sitesLogic = _sitesLogicFactory.Create(_siteStatusProvider, _userActionLifeCycleLogic);
-                _clientAppLogic = _clientAppsesFactory.Create(_sitesLogic, _userActionLifeCycleLogic);
+                _clientAppLogic = _clientAppsFactory.Create(_sitesLogic, _userActionLifeCycleLogic);
                 _clientAppLogic.ParseEntitlementToken(_actionCenterProvider.SiteEntitlements);
 
                 _controllerLogic = _controllerLogicFactory.Create(_loginData, _userActionLifeCycleLogic);
@@ -444,10 +444,10 @@ namespace Shared.Client.Logic
 
         internal void ProcessLoggingIn(Time currentTime)
         {
-            var loginSucceded = _loginLogic.Process(_logoutErrorMessage, _removeCredentialsOnLogout);
+            var loginSucceeded = _loginLogic.Process(_logoutErrorMessage, _removeCredentialsOnLogout);
             _logoutErrorMessage = null;
 
-            if (loginSucceded == false || _keepRunning == false)
+            if (loginSucceeded == false || _keepRunning == false)
             {
                 return;
             }
@@ -612,15 +612,15 @@ namespace Shared.Client.Logic
 
         public ConnectedSitesStatus GetConnectedSites()
         {
-            var services = _sitesLogic.GetSites();
-            var connectedNumber = services.Count(service => service.Connected);
+            var sites = _sitesLogic.GetSites();
+            var connectedNumber = sites.Count(site => site.Connected);
 
             if (connectedNumber == 0)
             {
                 return ConnectedSitesStatus.None;
             }
 
-            if (connectedNumber != services.Count)
+            if (connectedNumber != sites.Count)
             {
                 return ConnectedSitesStatus.Partially;
             }

@@ -121,17 +121,17 @@ namespace Shared.Client.Logic.Components.ControlChannel
             try
             {
                 // the timeout runs until the request ends
-                var cancellationToken = CommunicationHelper.GetTimeoutTokenSource(null);
+                var timeout = CommunicationHelper.GetTimeoutTokenSource(null);
                 var task = _rpc.InvokeWithParameterObjectAsync<T>(
                     method,
                     contract,
-                    cancellationToken.Token);
-                task.ContinueWith(_ => cancellationToken.Dispose(), CancellationToken.None, TaskContinuationOptions.None, TaskScheduler.Default);
+                    timeout.Token);
+                task.ContinueWith(_ => timeout.Dispose(), CancellationToken.None, TaskContinuationOptions.None, TaskScheduler.Default);
                 return task;
             }
-            catch (RpcException ver)
+            catch (RpcException rpcException)
             {
-                throw ConvertFromErrorCode(ver);
+                throw ConvertFromErrorCode(rpcException);
             }
             catch (Exception e) when (e is IOException || e is TaskCanceledException || e is AggregateException)
             {
@@ -143,7 +143,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
         {
             if (e is RpcException rpcEx)
             {
-                return ConvertFromErrorCode((ControlChannelErrorCodes)(int)rpcEx.RpcError.Code, rpcEx);
+                return ConvertFromErrorCode((ControlChannelErrorCodes)rpcEx.RpcError.Code, rpcEx);
             }
             if (e is RemoteInvocationException invEx)
             {

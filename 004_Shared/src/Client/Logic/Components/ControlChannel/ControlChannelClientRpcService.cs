@@ -132,7 +132,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
             {
                 Log.Debug($"On Apps Update notification '{Serializer.ToJson(apps)}'");
             }
-            var appsDictionary = ((JToken)apps).ToObject<Dictionary<string, AppContract>>();
+            var appsDictionary = apps.ToObject<Dictionary<string, AppContract>>();
             _receiver.HandleAppUpdate(new AppsContract{Apps = appsDictionary});
         }
 

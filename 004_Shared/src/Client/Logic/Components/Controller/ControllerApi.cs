@@ -71,7 +71,7 @@ namespace Shared.Client.Logic.Components.Controller
 
         public IdentityProvider FetchIdentityProviderByDisplayName(string name)
         {
-            return CoreApi.GetIdentityProviderByName(name);
+            return CoreApi.GetIdentityProviderByDisplayName(name);
         }
 
         public IdentityProvider FetchIdentityProviderById(Guid id)

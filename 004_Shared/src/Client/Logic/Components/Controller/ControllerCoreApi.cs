@@ -26,7 +26,7 @@ namespace Shared.Client.Logic.Components.Controller
     /// </summary>
     public class ControllerCoreApi
     {
-        private const int ClientApiVersion = 4;
+        internal const int ClientApiVersion = 4;
 
         private readonly int _connectionTimeout;
         private Uri _baseUri;
@@ -102,7 +102,7 @@ namespace Shared.Client.Logic.Components.Controller
                 .Select(IdentityProvider.Create).Where(provider => provider != null).ToList();
         }
 
-        public IdentityProvider GetIdentityProviderByName(string name)
+        public IdentityProvider GetIdentityProviderByDisplayName(string name)
         {
             return GetProviderNames().Find(provider => provider.DisplayName == name);
         }

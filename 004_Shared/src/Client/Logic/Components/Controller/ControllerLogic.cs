@@ -172,7 +172,7 @@ namespace Shared.Client.Logic.Components.Controller
             {
                 Log.Info("Initializing controller client.");
 
-                _controllerApi.ReinitializeFetcher(controllerUrl, 4);
+                _controllerApi.ReinitializeFetcher(controllerUrl, ControllerCoreApi.ClientApiVersion);
                 return;
             }
             else if (ShouldRefreshClaimsToken(_identityProvider))
@@ -212,12 +212,12 @@ namespace Shared.Client.Logic.Components.Controller
             {                
                 try
                 {
-                    var loginresponse = _controllerApi.UpdateClaimsToken(selectedProvider);
-                    if (loginresponse.PasswordWarning != null)
+                    var postAuthenticationResponse = _controllerApi.UpdateClaimsToken(selectedProvider);
+                    if (postAuthenticationResponse.PasswordWarning != null)
                     {
                         _userActionLifeCycleLogic.Consume(new PasswordWarningConsumable(
-                            loginresponse.PasswordWarning.Message,
-                            loginresponse.PasswordWarning.Expires));
+                            postAuthenticationResponse.PasswordWarning.Message,
+                            postAuthenticationResponse.PasswordWarning.Expires));
                     }
                     _tokenUpdateRetriesLeft = MaxTokenUpdateRetries;
                     _tokenUpdateStatus = TokenUpdateStatus.UpdateEntitlement;

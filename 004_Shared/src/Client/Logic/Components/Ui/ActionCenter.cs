@@ -195,7 +195,7 @@ namespace Shared.Client.Logic.Components.Ui {
         }
 
         public void RequestNewInput(IAction action) {
-            if (!ActionAlreadyExist(action)) AddAction(action);
+            if (!ActionAlreadyExists(action)) AddAction(action);
             Log.Debug($"Request new input for '{action.PrintClassName()}'");
 
             action.WaitForUserInput();
@@ -208,7 +208,7 @@ namespace Shared.Client.Logic.Components.Ui {
                 Log.Debug($"RemoveRequest '{action.PrintClassName()}' {methodDisclaimer}");
             }
 
-            if (!ActionAlreadyExist(action)) {
+            if (!ActionAlreadyExists(action)) {
                 Log.Debug("Action could not be found");
                 return;
             }
@@ -243,7 +243,7 @@ namespace Shared.Client.Logic.Components.Ui {
             _actions.Add(action);
         }
 
-        private bool ActionAlreadyExist(IAction action) => _actions.Contains(action);
+        private bool ActionAlreadyExists(IAction action) => _actions.Contains(action);
 
         private void NotifyOnShutdown() => OnShutdown?.Invoke();
 

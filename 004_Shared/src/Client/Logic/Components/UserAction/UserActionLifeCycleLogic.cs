@@ -110,8 +110,8 @@ namespace Shared.Client.Logic.Components.UserAction {
             switch (consumable) {
                 case RemedyOtp remedy:
                     return StartOtp(remedy);
-                case RemedyEnterPassword remedy when _identityProvider is CertificateIdentityProvider certificateProvider:
-                    return Request(new EnterPasswordCertificateAction(remedy.ActionIdentifier, remedy.Message, remedy.RemedyProperties, certificateProvider.CreateSignedData),
+                case RemedyEnterPassword remedy when _identityProvider is CertificateIdentityProvider certificateIdentityProvider:
+                    return Request(new EnterPasswordCertificateAction(remedy.ActionIdentifier, remedy.Message, remedy.RemedyProperties, certificateIdentityProvider.CreateSignedData),
                         action => Task.Run(() => Complete(action,
                             _remedyActionHandler.ValidateEnterPassword(new EnterPasswordInfo(action.RemedyProperties, null, null, action.CreateSignedDataFunction()), out var error), error)));
                 case RemedyEnterPassword remedy:
@@ -136,7 +136,7 @@ namespace Shared.Client.Logic.Components.UserAction {
                     return RequestTokenRenewal(renewal.Renew);
                 case UpdateClientConsumable update when update.UpdateResult.State == UpdateClientState.Complete:
                     return Request(new NewClientUpdateAction(NewId(), update.UpdateResult),
-                        action => Complete(action, action.UpdateResult.startUpdateAction(out var error), error));
+                        action => Complete(action, action.UpdateResult.StartUpdateAction(out var error), error));
                 case UpdateClientConsumable update:
                     Log.Info($"Client update state '{update.UpdateResult.State}'");
                     return null;

@@ -3,7 +3,7 @@ using Shared.Client.Logic.Components.UserAction.Types;
 namespace Shared.Client.Logic.Components.AutoUpdate.Types {
     public class UpdateClientResult {
         public UpdateClientState State { get; }
-        public StartUpdatingDelegate startUpdateAction { get; }
+        public StartUpdatingDelegate StartUpdateAction { get; }
         public string UpdateLink { get; }
         public bool IsRedHatSeven { get; }
 
@@ -11,7 +11,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate.Types {
         /// <param name="updateLink">URL for the downloaded update package</param>
         public UpdateClientResult(StartUpdatingDelegate startUpdating, string updateLink, bool isRedHatSeven) {
             State = UpdateClientState.Complete;
-            startUpdateAction = startUpdating;
+            StartUpdateAction = startUpdating;
             UpdateLink = updateLink;
             IsRedHatSeven = isRedHatSeven;
         }

@@ -10,8 +10,8 @@ namespace Shared.Client.Logic.Components.UserAction.Types {
             DisplayName = displayName;
         }
 
-        public RemedyProperties(string claimsSuffix, string providerId, string displayName = null) {
-            ClaimSuffix = claimsSuffix;
+        public RemedyProperties(string claimSuffix, string providerId, string displayName = null) {
+            ClaimSuffix = claimSuffix;
             ProviderId = providerId == null ? System.Guid.Empty : new System.Guid(providerId);
             DisplayName = displayName;
         }
